@@ -41,7 +41,7 @@ namespace TORSANO.PA800PlusResources
         {
             // Enum.Parse accepts a member name or a number; a number not defined in DetectorType
             // still parses without error.
-            return (DetectorType) Enum.Parse(typeof (DetectorType), DeviceParameter("DetectorType", "4"));
+            return (DetectorType) System.Enum.Parse(typeof (DetectorType), DeviceParameter("DetectorType", "4"));
         }
 
         internal string GetDeviceName()
@@ -54,13 +54,13 @@ namespace TORSANO.PA800PlusResources
         }
         internal InstrumentType GetInstrumentType()
         {
-            return (InstrumentType)Enum.Parse(typeof(InstrumentType), DeviceParameter("InstrumentType", "4"));
+            return (InstrumentType)System.Enum.Parse(typeof(InstrumentType), DeviceParameter("InstrumentType", "4"));
         }
 
         internal PressureUnit GetPressureUnit()
         {
             // With no entry, the default "0" maps to whichever PressureUnit member has value zero.
-            return (PressureUnit) Enum.Parse(typeof (PressureUnit), DeviceParameter("PressureUnit", "0"));
+            return (PressureUnit) System.Enum.Parse(typeof (PressureUnit), DeviceParameter("PressureUnit", "0"));
         }
 
         internal string GetSerialNumber()

@@ -129,7 +129,12 @@ namespace TORSANO.PA800PlusResources
         /// </summary>
         Info = 1,
         Detailed = 3,
-        Trace = 5
+        Trace = 5,
+
+        // The parts name the same three levels in their own words.
+        Debug = Info, Minimum = Info, Normal = Info, Method = Info, Min = Info, INFO = Info, Comm = Info, Low = Info, GENERAL = Info, Produlog = Info, Information = Info, High = Info, Errors = Info, Level1 = Info, Entry = Info, Minimal = Info, MethodName = Info, Error = Info, Log = Info, Debug_Lvl1 = Info, STAGE = Info, SILENT = Info, Metric = Info, LogInTraceFile = Info, Comms = Info, BatchStartEnd = Info, APP = Info, Informational = Info, General = Info,
+        Verbose = Detailed, Detail = Detailed, DetailedFlow = Detailed, FUNCTION_END = Detailed, Data = Detailed, MethodEventXml = Detailed, Properties = Detailed, Detail_1 = Detailed,
+        Gory = Trace, VeryVerbose = Trace, ALL = Trace, Full = Trace, DebugInternal = Trace
     }
 
     [ComVisible(false)]

@@ -86,7 +86,7 @@ namespace TORSANO.PA800PlusResources
         /// </summary>
         /// <param name="debugLevel">What level was the debug sent at.</param>
         /// <param name="msg">The debug message.</param>
-        public static void Log(DebugLevel debugLevel, string msg, long? instrumentMap = null)
+        public static void Log(DebugLevel debugLevel = DebugLevel.Info, string msg = "", long? instrumentMap = null)
         {
             try
             {
@@ -152,7 +152,7 @@ namespace TORSANO.PA800PlusResources
         /// </summary>
         /// <param name="debugLevel">What level was the debug sent at.</param>
         /// <param name="msg">The debug message.</param>
-        public static void LogInfo(DebugLevel debugLevel, string msg)
+        public static void LogInfo(DebugLevel debugLevel, string msg = "")
         {
             try
             {

@@ -693,7 +693,7 @@ namespace TORSANO.PA800PlusResources
 				{
 					var checkListQuery = new List<string>();
 
-					foreach (var temp in item.List)
+					foreach (ListItem temp in item.List)
 					{
 						checkListQuery.Add(ChromeleonizedString(temp.Value));
 					}
