@@ -61,8 +61,8 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
             {
                 // Both channels resolve their names from the FLU detector configuration, whatever
                 // detector is actually configured.
-                var signalName1 = configurationParser.GetSignalName(DetectorType.DetectorFLU, ChannelType.Channel1);
-                var signalName2 = configurationParser.GetSignalName(DetectorType.DetectorFLU, ChannelType.Channel2);
+                var signalName1 = configurationParser.GetSignalName(DetectorType.LIF, ChannelType.Channel1);
+                var signalName2 = configurationParser.GetSignalName(DetectorType.LIF, ChannelType.Channel2);
 
                 propertyStepComboBoxFluorescenceModeChannel1.SymbolPath = $"{signalName1}.Fluorescence_Mode";
                 propertyStepComboBoxFilterChannel1.SymbolPath = $"{signalName1}.Filter";
@@ -157,7 +157,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
                
                 // The page is disabled only when the method has a Detector_Type prestart value and
                 // the configured detector is not FLU.
-                if (detectorType != null && m_currentDetectorType != DetectorType.DetectorFLU)
+                if (detectorType != null && m_currentDetectorType != DetectorType.LIF)
                 {
                     page.Enabled = false;
                     return;
@@ -224,7 +224,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
 
             // On finish the method's detector type is written as DetectorFLU, and sender is
             // assumed to be an IEditorComponent.
-            Util.UpdateDetectorType(m_currentMethod, m_editorPlugIn, (IEditorComponent)sender, DetectorType.DetectorFLU);
+            Util.UpdateDetectorType(m_currentMethod, m_editorPlugIn, (IEditorComponent)sender, DetectorType.LIF);
         }
 
         /// <summary>

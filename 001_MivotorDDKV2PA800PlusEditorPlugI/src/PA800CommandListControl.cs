@@ -2811,7 +2811,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
         private string FormatRangeString(IPropertyStep step) {
             string rangeStr = string.Empty;
             if (step.Symbol is INumericProperty property && property.ValueType is ITypeNumeric type && type.Range != null) {
-                if (this.DetectorType == DetectorType.VWD && (property.Name == "Wavelength" || property.Name == "Bandwidth")) {
+                if (this.DetectorType == DetectorType.UV && (property.Name == "Wavelength" || property.Name == "Bandwidth")) {
                     rangeStr = "[" + type.Range.Minimum.ToString(CultureInfo.CurrentCulture) + "..." +
                         type.Range.Maximum.ToString(CultureInfo.CurrentCulture) + " " + type.DefaultUnit + "]";
                 } else {

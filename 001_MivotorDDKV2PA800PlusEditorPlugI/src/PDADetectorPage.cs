@@ -105,7 +105,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
 
         // The page is disabled only when the method holds a Detector_Type value and the configured
         // detector is not the PDA.
-        if (Util.GetNumericNumericSymbolValue(m_currentMethod, m_editorPlugIn.Symbol.Name + ".Detector_Type") != null && m_currentDetectorType != DetectorType.PDADetector)
+        if (Util.GetNumericNumericSymbolValue(m_currentMethod, m_editorPlugIn.Symbol.Name + ".Detector_Type") != null && m_currentDetectorType != DetectorType.PDA)
         {
           page.Enabled = false;
         }
@@ -181,11 +181,11 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
       Logger.LogInfo(DebugLevel.Debug, string.Empty);
       try
       {
-        m_channel1Name = configurationParser.GetSignalName(DetectorType.PDADetector, ChannelType.ChannelA);
-        m_channel2Name = configurationParser.GetSignalName(DetectorType.PDADetector, ChannelType.ChannelB);
-        m_channel3Name = configurationParser.GetSignalName(DetectorType.PDADetector, ChannelType.ChannelC);
-        m_channelReferenceName = configurationParser.GetSignalName(DetectorType.PDADetector, ChannelType.ChannelReference);
-        m_channelPeakName = configurationParser.GetSignalName(DetectorType.PDADetector, ChannelType.ChannelPeak);
+        m_channel1Name = configurationParser.GetSignalName(DetectorType.PDA, ChannelType.Channel1);
+        m_channel2Name = configurationParser.GetSignalName(DetectorType.PDA, ChannelType.Channel2);
+        m_channel3Name = configurationParser.GetSignalName(DetectorType.PDA, ChannelType.Channel3);
+        m_channelReferenceName = configurationParser.GetSignalName(DetectorType.PDA, ChannelType.Reference);
+        m_channelPeakName = configurationParser.GetSignalName(DetectorType.PDA, ChannelType.Peak);
 
         propertyStepComboBoxFilter.SymbolPath = m_channel1Name + ".Filter";
         propertyStepComboBoxFilterChannel2.SymbolPath = m_channel2Name + ".Filter";
@@ -536,7 +536,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
         FilterChannel1_PropertyChanged(filter, new PropertyChangedEventArgs("Value"));
       }
       // The detector type is updated after the filter copy.
-      Util.UpdateDetectorType(m_currentMethod, m_editorPlugIn, (IEditorComponent) sender, DetectorType.PDADetector);
+      Util.UpdateDetectorType(m_currentMethod, m_editorPlugIn, (IEditorComponent) sender, DetectorType.PDA);
     }
 
     private IList<ISymbol> Get2DChannels()

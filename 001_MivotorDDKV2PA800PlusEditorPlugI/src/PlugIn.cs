@@ -70,28 +70,26 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
                 IDeviceModel deviceModel = null;
 
                 // PDA, UV and LIF each create a device model with their own icon and then jump
-                // into the shared block. FDA, GeneralAux and MS reach it with deviceModel still
-                // null, so no pages are added for them.
+                // into the shared block. MS reaches it with deviceModel still
+                // null, so no pages are added for it.
                 switch (detectorType)
                 {
-                    case DetectorType.PDADetector:
+                    case DetectorType.PDA:
                         deviceModel = plugIn.DeviceModels.Add(plugIn.Symbol, DeviceIcon.UvDetector);
-                        goto case DetectorType.FDADetector;
+                        goto case DetectorType.MS;
 
-                    case DetectorType.UVDetector:
+                    case DetectorType.UV:
                         deviceModel = plugIn.DeviceModels.Add(plugIn.Symbol, DeviceIcon.UvDetector);
-                        goto case DetectorType.FDADetector;
+                        goto case DetectorType.MS;
 
-                    case DetectorType.LIFDetector:
+                    case DetectorType.LIF:
                         deviceModel = plugIn.DeviceModels.Add(plugIn.Symbol, DeviceIcon.FluorescenceDetector);
-                        goto case DetectorType.FDADetector;
+                        goto case DetectorType.MS;
 
                     // Shared block: every type that created a model gets a general page, an editor
                     // view and a time program page; the inner switch adds the detector-specific
                     // page in between.
-                    case DetectorType.FDADetector:
-                    case DetectorType.GeneralAux:
-                    case DetectorType.MSDetector:
+                    case DetectorType.MS:
                         var generalItemsPage = new GeneralItemsPage();
                         if (deviceModel != null)
                         {
@@ -104,7 +102,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
 
                             switch (detectorType)
                             {
-                                case DetectorType.PDADetector:
+                                case DetectorType.PDA:
                                     var pdaDetectorPage = new PDADetectorPage(m_configurationParser, plugIn);
                                     var pdaParametersPage = deviceModel.CreatePage(pdaDetectorPage, Resources.PagePDAParameters_Name, plugIn.Symbol);
                                     viewPanel.Pages.Add(pdaParametersPage);
@@ -115,14 +113,14 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
                                     deviceModel.WizardPages.Add(pdaParametersPage, (WizardPageOrder)(WizardPageOrder.Control + 1440));
                                     break;
 
-                                case DetectorType.UVDetector:
+                                case DetectorType.UV:
                                     var uvDetectorPage = new UVDetectorPage(m_configurationParser, plugIn);
                                     var uvParametersPage = deviceModel.CreatePage(uvDetectorPage, Resources.PageUVParameters_Name, plugIn.Symbol);
                                     viewPanel.Pages.Add(uvParametersPage);
                                     deviceModel.WizardPages.Add(uvParametersPage, (WizardPageOrder)(WizardPageOrder.Control + 1440));
                                     break;
 
-                                case DetectorType.LIFDetector:
+                                case DetectorType.LIF:
                                     var lifDetectorPage = new LIFDetectorPage(m_configurationParser, plugIn);
                                     var lifParametersPage = deviceModel.CreatePage(lifDetectorPage, Resources.PageLIFParameters_Name, plugIn.Symbol);
                                     viewPanel.Pages.Add(lifParametersPage);
@@ -136,9 +134,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
 
                                 // Listed so these types fall out of the inner switch without a
                                 // detector page instead of hitting the default throw.
-                                case DetectorType.FDADetector:
-                                case DetectorType.GeneralAux:
-                                case DetectorType.MSDetector:
+                                case DetectorType.MS:
                                     break;
                             }
 

@@ -455,18 +455,18 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
         /// </summary>
         private void Initialize2DChannels(ConfigurationParser configurationParser)
         {
-            if (configurationParser.GetDetectorType() == DetectorType.AbsorbanceDetector)
+            if (configurationParser.GetDetectorType() == DetectorType.UV)
             {
-                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.AbsorbanceDetector, ChannelType.Channel_A));
+                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.UV, ChannelType.Channel1));
                 return;
             }
 
-            if (configurationParser.GetDetectorType() == DetectorType.PhotoDiodeArray)
+            if (configurationParser.GetDetectorType() == DetectorType.PDA)
             {
-                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.AbsorbanceDetector, ChannelType.Channel_A));
-                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.AbsorbanceDetector, ChannelType.Channel_B));
-                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.AbsorbanceDetector, ChannelType.Channel_C));
-                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.AbsorbanceDetector, ChannelType.Channel_D));
+                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.UV, ChannelType.Channel1));
+                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.UV, ChannelType.Channel2));
+                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.UV, ChannelType.Channel3));
+                m_detectorChannelList.Add(configurationParser.GetSignalName(DetectorType.UV, ChannelType.Peak));
             }
         }
 

@@ -78,7 +78,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
 
             try
             {
-                m_channel1Name = configurationParser.GetSignalName(DetectorType.PA800Plus, ChannelType.UV);
+                m_channel1Name = configurationParser.GetSignalName(DetectorType.UV, ChannelType.Channel1);
                 propertyStepComboBoxFilter.SymbolPath = $"{m_channel1Name}.Filter";
             }
             catch (Exception ex)

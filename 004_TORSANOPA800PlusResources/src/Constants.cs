@@ -23,6 +23,8 @@ namespace TORSANO.PA800PlusResources
         public const long AutoZeroItemId = 1;
         public const long HomeXYZItemId = 2;
         public const short CategoryXml3RdPartyData = 293;
+        /// <summary>Audit level of the messages that run-time commands write.</summary>
+        public const Mivotor.Chromeleon.Symbols.AuditLevel RunAuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel.Default;
         public const long SetD2LampItemId = 4;
         public const int MinutesToSeconds = 60;
         /// <summary>

@@ -102,7 +102,19 @@ namespace TORSANO.PA800PlusResources
         [XmlEnum(Name = "INTERNAL")]
         INTERNAL,
         [XmlEnum(Name = "LIST")]
-        LIST
+        LIST,
+        // Kinds the driver tells apart that the table above has no name for: LISTITEM is what a
+        // LIST item with entries becomes (an int with named values), never read from XML.
+        [XmlEnum(Name = "LISTITEM")]
+        LISTITEM,
+        [XmlEnum(Name = "BOOLEAN")]
+        BOOLEAN,
+        [XmlEnum(Name = "FLAGS")]
+        FLAGS,
+        [XmlEnum(Name = "INTARRAY")]
+        INTARRAY,
+        [XmlEnum(Name = "COMMENT")]
+        COMMENT
     }
 
     [Serializable]
@@ -190,6 +202,9 @@ namespace TORSANO.PA800PlusResources.Enums
         Pressure,
         [Description("Spectrum")]
         Spectrum,
+
+        // The driver's channel code names the signal channels Signal1..3, SignalPeak, SignalReference.
+        Signal1 = Channel1, Signal2 = Channel2, Signal3 = Channel3, SignalPeak = Peak, SignalReference = Reference,
     }
 
     internal enum CommandType
@@ -459,7 +474,9 @@ namespace TORSANO.PA800PlusResources.Enums
         Tray6x6,
         Tray8x6,
         Tray96PositionOrNoTray,
-        LargeReservoir
+        LargeReservoir,
+        // Not a tray: what a tray check returns for a tray selection it cannot map.
+        Invalid = -1
     }
     internal enum VialConversionFactor
     {

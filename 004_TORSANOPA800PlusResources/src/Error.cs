@@ -421,7 +421,7 @@ namespace TORSANO.PA800PlusResources
                 case 60:
                     level = ServiceMessageLevel.TimeProgramFatal;
                     shortDescription = "Time out - Wait filter wheel open";
-                    longDescription = $"{errorCode}: The shutter has failed to close.\r\n    • STOP data and END statements may be needed in the Time Program.\r\n    • The END time must be later than the end of the Separation Event.";
+                    longDescription = $"{errorCode}: The shutter has failed to open.\r\n    • STOP data and END statements may be needed in the Time Program.\r\n    • The END time must be later than the end of the Separation Event.";
                     break;
 
                 // Codes 61, 62 and 91 return the same long text. Only the short title tells them

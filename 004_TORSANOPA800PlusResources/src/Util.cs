@@ -281,6 +281,49 @@ namespace TORSANO.PA800PlusResources
 		}
 
 		/// <summary>
+		/// The value of the last property step in the method whose symbol has this dotted path
+		/// ("&lt;Instrument&gt;.Detector_Type"), in any stage; null when the method has none.
+		/// </summary>
+		internal static Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.INumericSymbolValue GetNumericNumericSymbolValue(Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IEditMethod method, string symbolPath)
+		{
+			Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.INumericSymbolValue value = null;
+			foreach (var stage in method.Stages)
+				foreach (var timeStep in stage.TimeSteps)
+					foreach (var step in timeStep.SymbolSteps)
+						if (step is Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IPropertyStep propertyStep && step.Symbol.Path == symbolPath)
+							value = propertyStep.SymbolValue as Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.INumericSymbolValue;
+			return value;
+		}
+
+		/// <summary>
+		/// Writes the detector type (its number) into the method's "&lt;Instrument&gt;.Detector_Type" step,
+		/// adding the step to the first instrument configuration time step when the method has none.
+		/// </summary>
+		internal static void UpdateDetectorType(Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IEditMethod method, Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IEditorPlugIn plugIn, Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IEditorComponent component, DetectorType detectorType)
+		{
+			string path = plugIn.Symbol.Name + "." + Constants.PropertyNameDetectorMethod;
+			var value = GetNumericNumericSymbolValue(method, path);
+			if (value == null)
+			{
+				var symbol = method.SymbolTable.Child(path);
+				if (symbol == null)
+				{
+					Logger.LogError(DebugLevel.Info, $"{path} not found");
+					return;
+				}
+				var step = (Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.IPropertyStep)method.CreateStep(symbol, component);
+				var stage = method.Stages.GetStage(Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.SeparationMethodStage.InstrumentConfiguration, true);
+				if (stage.TimeSteps.Count == 0)
+				{
+					stage.TimeSteps.Insert(0, Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.MethodTime.Zero);
+				}
+				stage.TimeSteps[0].SymbolSteps.Add(step);
+				value = (Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.INumericSymbolValue)step.SymbolValue;
+			}
+			value.Value = (int)detectorType;
+		}
+
+		/// <summary>
 		/// Helper method for converting a status string into a Chromeleon conform name string.
 		/// </summary>
 		/// <param name="inputString">String value describing a pressure, temperature, valve position etc.</param>
@@ -800,15 +843,15 @@ namespace TORSANO.PA800PlusResources
 				switch (inletTrayType)
 				{
 					case TrayType.Tray6x6:
-						// The column is vial / per-column count + 1, with no - 1 offset. On a 6x6
-						// tray vial 5 gives column 1 and vial 6 gives column 2.
-						inletColumn = Math.DivRem(inletVial, 6, out var _) + 1;
+						// The column is the letter of the position: (vial - 1) / per-column count + 1.
+						// On a 6x6 tray vial 6 (A6) gives column 1 and vial 7 (B1) gives column 2.
+						inletColumn = Math.DivRem(inletVial - 1, 6, out var _) + 1;
 						break;
 					case TrayType.Tray8x6:
-						inletColumn = Math.DivRem(inletVial, 8, out var _) + 1;
+						inletColumn = Math.DivRem(inletVial - 1, 8, out var _) + 1;
 						break;
 					case TrayType.Tray96PositionOrNoTray:
-						inletColumn = Math.DivRem(inletVial, 12, out var _) + 1;
+						inletColumn = Math.DivRem(inletVial - 1, 12, out var _) + 1;
 						break;
 					default:
 						throw new ArgumentOutOfRangeException("inletTrayType", inletTrayType, null);
@@ -817,15 +860,15 @@ namespace TORSANO.PA800PlusResources
 				switch (outletTrayType)
 				{
 					case TrayType.Tray6x6:
-						outletColumn = Math.DivRem(outletVial, 6, out var _) + 1;
+						outletColumn = Math.DivRem(outletVial - 1, 6, out var _) + 1;
 						break;
 
 					case TrayType.Tray8x6:
-						outletColumn = Math.DivRem(outletVial, 8, out var _) + 1;
+						outletColumn = Math.DivRem(outletVial - 1, 8, out var _) + 1;
 						break;
 
 					case TrayType.Tray96PositionOrNoTray:
-						outletColumn = Math.DivRem(outletVial, 12, out var _) + 1;
+						outletColumn = Math.DivRem(outletVial - 1, 12, out var _) + 1;
 						break;
 					default:
 						throw new ArgumentOutOfRangeException("outletTrayType", outletTrayType, null);
@@ -876,7 +919,7 @@ namespace TORSANO.PA800PlusResources
 				if (validCombinations.ContainsKey(inletColumn))
 				{
 					// True means allowed. For example, inlet vial 1 on 6x6 (column 1) with outlet
-					// vial 20 on 6x6 (20 / 6 + 1 = column 4) is rejected.
+					// vial 20 on 6x6 (19 / 6 + 1 = column 4) is rejected.
 					result = !validCombinations[inletColumn].Contains(outletColumn);
 				}
 			}
@@ -1348,8 +1391,8 @@ namespace TORSANO.PA800PlusResources
 								}
 
 								// we compare the parameter extracted as string to pass on the lowest common denominator
-								string currentValue = GetPropertyStringValue("0.0#####", currentPropertyStep);
-								string newValue = GetPropertyStringValue("0.0#####", newPropertyStep);
+								string currentValue = GetPropertyStringValue("0.0#####", currentPropertyStep.Value);
+								string newValue = GetPropertyStringValue("0.0#####", newPropertyStep.Value);
 
 								// we compare the string representation
 								if (currentValue != newValue)

@@ -71,7 +71,7 @@ namespace TORSANO.PA800Plus.Comm
         {
             // Warning stays null until set, unlike Message.
             Message = string.Empty;
-            Status = LIFCalibrationStatus.NotCalibrated;
+            Status = LIFCalibrationStatus.Idle;
         }
 
         public string Message { get; set; }

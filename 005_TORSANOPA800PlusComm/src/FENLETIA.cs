@@ -10,6 +10,9 @@ using TORSANO.PA800PlusResources.Enums;
 using TORSANO.PA800Plus.Comm.Enums;
 using TORSANO.PA800Plus.Comm.structs;
 
+using MdqCommand = TORSANO.PA800Plus.Comm.Comm.MdqCommand;
+
+using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
 namespace TORSANO.PA800Plus.Comm
 {
     /// <summary>
@@ -56,7 +59,7 @@ namespace TORSANO.PA800Plus.Comm
             {
                 Method = string.Empty;
                 m_status = string.Empty;
-                InstrumentStatus = DeviceState.NotApplicable;
+                InstrumentStatus = DeviceState.Unknown;
 
                 // Exceptions here are only logged. If QaWorker construction fails, m_mWorker stays
                 // null, which is why most members check it before use.
@@ -129,10 +132,10 @@ namespace TORSANO.PA800Plus.Comm
                 bool ret = false;
                 if (m_mWorker != null)
                 {
-                    // InstrumentStatus starts as NotApplicable in the constructor, so this returns
+                    // InstrumentStatus starts as Unknown in the constructor, so this returns
                     // false until the worker reports its first status change.
-                    if (InstrumentStatus == DeviceState.NotApplicable ||
-                        InstrumentStatus == DeviceState.NotConnected)
+                    if (InstrumentStatus == DeviceState.Unknown ||
+                        InstrumentStatus == DeviceState.Disconnected)
                     {
                         Logger.LogWarning(DebugLevel.Minimum, $"Not connected due to InstrumentStatus={InstrumentStatus}");
                     }
@@ -864,7 +867,7 @@ namespace TORSANO.PA800Plus.Comm
                         // An item with DataType List, or with any list entries, expects the value
                         // to be an index into its list, so "2" stores the value of the third
                         // entry. An index outside the list throws, and SetItem then returns false.
-                        if (item.DataType == DataType.List || item.List.Count > 0)
+                        if (item.DataType == DataType.LIST || item.List.Count > 0)
                         {
                             // should be the index of the list value
                             if (int.TryParse(itemValue, out var index))

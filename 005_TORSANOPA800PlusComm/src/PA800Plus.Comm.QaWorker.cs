@@ -462,7 +462,7 @@ namespace TORSANO.PA800Plus.Comm
 
                                 switch (item.ConventionType)
                                 {
-                                    case ConventionType.InletVial:
+                                    case ConventionType.INLET_VIAL:
                                         if (true == incrementVial.InletTraySampleList)
                                         {
                                             incrementVial.InletVial = m_injectionType.Vial;
@@ -473,7 +473,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.IncInletTray:
+                                    case ConventionType.INLET_TRAY:
                                         // The value may be a number or a list entry's text, and
                                         // text is mapped to its position in item.List. A failed
                                         // TryParse leaves iValue at 0, so text that matches no
@@ -547,7 +547,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.OutletVial:
+                                    case ConventionType.OUTLET_VIAL:
                                         if (true == incrementVial.OutletTraySampleList)
                                         {
                                             incrementVial.OutletVial = m_injectionType.Vial;
@@ -558,7 +558,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.IncOutletTray:
+                                    case ConventionType.OUTLET_TRAY:
                                         // Same mapping as the inlet: a number, otherwise a list
                                         // position, and 0 when neither matches.
                                         if (false == int.TryParse(value, out int optValue) &&
@@ -623,7 +623,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.IncInletVial:
+                                    case ConventionType.INCREMENT_INLET:
                                         if (true == incrementVial.InletTraySampleList)
                                         {
                                             incrementVial.IncrementInlet = 0;
@@ -634,7 +634,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.IncOutletVial:
+                                    case ConventionType.INCREMENT_OUTLET:
                                         if (true == incrementVial.OutletTraySampleList)
                                         {
                                             incrementVial.IncrementOutlet = 0;
@@ -648,7 +648,7 @@ namespace TORSANO.PA800Plus.Comm
                                     // item was already checked for non-null, so the else branch
                                     // runs only for an empty Name. For example, id 42 adds
                                     // "inc(42)".
-                                    case ConventionType.IncOther:
+                                    case ConventionType.INCREMENT_KEY:
                                         if (null != item &&
                                             false == string.IsNullOrEmpty(item.Name))
                                         {
@@ -660,7 +660,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.Pressure:
+                                    case ConventionType.PRESSURE:
                                         if (double.TryParse(Utility.ReplaceDecimalPoint(value), out double dValue))
                                         {
                                             // The cast truncates toward zero, so only values above
@@ -678,7 +678,7 @@ namespace TORSANO.PA800Plus.Comm
                                         }
                                         break;
 
-                                    case ConventionType.Increment:
+                                    case ConventionType.INCREMENT_KEY_VALUE:
                                         key += "incKey(" + value + ")";
                                         break;
                                 }

@@ -9,6 +9,8 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 
+using MdqCommand = TORSANO.PA800Plus.Comm.Comm.MdqCommand;
+
 namespace TORSANO.PA800Plus.Comm
 {
     internal partial class QaWorker : IDisposable
@@ -146,7 +148,8 @@ namespace TORSANO.PA800Plus.Comm
         }
 
         /// <summary>
-        /// Returns the first ReadyToSend command in the chosen queue. If none is found, tempCommand
+        /// Returns the first command in the chosen queue that is ready to send or waiting for its
+        /// response (the head, which ExecuteCommand and the replies update). If none is found, tempCommand
         /// is returned unchanged. Each queue is scanned only while its own lock is held.
         /// </summary>
         private structs.MdqCommandType CommandToSend(Enums.BufferType bufferType, structs.MdqCommandType tempCommand)
@@ -157,10 +160,10 @@ namespace TORSANO.PA800Plus.Comm
                     string directActionMessage;
                     if (!LockedAction.ExecuteAction(() =>
                     {
-                        for (int i = 0; i < DirectCommandList.CommandList.Count; i++)
+                        for (int i = 0; i < m_directCommands.Count; i++)
                         {
-                            structs.MdqCommandType rowCommand = (structs.MdqCommandType)DirectCommandList.CommandList[i];
-                            if (rowCommand.CommandState == Enums.CommandState.ReadyToSend)
+                            structs.MdqCommandType rowCommand = m_directCommands[i].MdqCommand;
+                            if (rowCommand.CommandState != Enums.CommandState.Unknown)
                             {
                                 tempCommand = rowCommand;
                                 break;
@@ -178,9 +181,9 @@ namespace TORSANO.PA800Plus.Comm
                         // Only the head of the configuration queue is examined, so a ready command
                         // behind an unsent head waits. An empty list makes index 0 throw inside
                         // the locked action.
-                        if (ConfigurationItemList.CommandList[0].CommandState == Enums.CommandState.ReadyToSend && ConfigurationItemList.CommandList[0].CommandType != Enums.CommandType.ReadDeviceState)
+                        if (m_configurationItems[0].MdqCommand.CommandState != Enums.CommandState.Unknown && m_configurationItems[0].MdqCommand.CommandType != Enums.CommandType.ReadDeviceState)
                         {
-                            tempCommand = ConfigurationItemList.CommandList[0];
+                            tempCommand = m_configurationItems[0].MdqCommand;
                         }
                     }, m_lockConfigurationItemList, out configurationActionMessage))
                     {
@@ -191,10 +194,10 @@ namespace TORSANO.PA800Plus.Comm
                     string methodActionMessage;
                     if (!LockedAction.ExecuteAction(() =>
                     {
-                        for (int i = 0; i < MethodItemList.CommandList.Count; i++)
+                        for (int i = 0; i < m_methodItems.Count; i++)
                         {
-                            structs.MdqCommandType rowCommand = (structs.MdqCommandType)MethodItemList.CommandList[i];
-                            if (rowCommand.CommandState == Enums.CommandState.ReadyToSend)
+                            structs.MdqCommandType rowCommand = m_methodItems[i].MdqCommand;
+                            if (rowCommand.CommandState != Enums.CommandState.Unknown)
                             {
                                 tempCommand = rowCommand;
                                 break;
@@ -206,15 +209,15 @@ namespace TORSANO.PA800Plus.Comm
                     }
                     break;
                 case Enums.BufferType.Other:
-                    MdqCommandWithDescription item = null;
+                    OtherItem item = null;
                     string otherActionMessage;
                     if (!LockedAction.ExecuteAction(() =>
                     {
-                        item = (MdqCommandWithDescription)OtherItemsList.CommandList.FirstOrDefault(row =>
+                        item = (OtherItem)m_otherItems.FirstOrDefault(row =>
                         {
-                            MdqCommandWithDescription temp = (MdqCommandWithDescription)row;
+                            OtherItem temp = (OtherItem)row;
                             // ReadDeviceState commands in the Other queue are never picked here.
-                            return (temp.MdqCommand.CommandState == Enums.CommandState.ReadyToSend) && (temp.MdqCommand.CommandType != Enums.CommandType.ReadDeviceState);
+                            return (temp.MdqCommand.CommandState != Enums.CommandState.Unknown) && (temp.MdqCommand.CommandType != Enums.CommandType.ReadDeviceState);
                         });
                     }, m_lockOtherItemsList, out otherActionMessage))
                     {
@@ -503,14 +506,14 @@ namespace TORSANO.PA800Plus.Comm
                         case 95: // XgmRateID
                             // Item 95 is forced to be treated as an integer. This changes the
                             // shared Item object, so the change persists for later lookups.
-                            searchedItem.DataType = DataType.LONG;
+                            searchedItem.DataType = DataType.INTEGER;
                             break;
                     }
 
                     int intVal;
                     switch (searchedItem.DataType)
                     {
-                        case DataType.LONG:
+                        case DataType.INTEGER:
                             if (int.TryParse(itemValue, out intVal))
                             {
                                 if (drawSample)
@@ -572,7 +575,7 @@ namespace TORSANO.PA800Plus.Comm
                             {
                                 returnVal = itemValue;
                             }
-                            else if (searchedItem.DataType == DataType.LIST && searchedItem.DataType != DataType.UNKNOWN)
+                            else if (searchedItem.DataType == DataType.LIST && searchedItem.DataType != DataType.NONE)
                             {
                                 {
                                     // When listValue is set, the display text of the list entry is
@@ -641,25 +644,25 @@ namespace TORSANO.PA800Plus.Comm
                         // a sample list.
                         switch (searchedItem.ConventionType)
                         {
-                            case ConventionType.DualVialInletTray:
+                            case ConventionType.INLET_TRAY:
                                 if (incrementVial.InletTraySampleList)
                                 {
                                     returnVal = incrementVial.InletTrayType.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialInletVial:
+                            case ConventionType.INLET_VIAL:
                                 if (incrementVial.InletTraySampleList)
                                 {
                                     returnVal = incrementVial.InletVial.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialOutletTray:
+                            case ConventionType.OUTLET_TRAY:
                                 if (incrementVial.OutletTraySampleList)
                                 {
                                     returnVal = incrementVial.OutletTrayType.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialOutletVial:
+                            case ConventionType.OUTLET_VIAL:
                                 if (incrementVial.OutletTraySampleList)
                                 {
                                     returnVal = incrementVial.OutletVial.ToString(CultureInfo.InvariantCulture);
@@ -674,19 +677,19 @@ namespace TORSANO.PA800Plus.Comm
                     {
                         switch (searchedItem.ConventionType)
                         {
-                            case ConventionType.DualVialInletTray:
+                            case ConventionType.INLET_TRAY:
                                 m_timeProgramItem.InletTray = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialInletVial:
+                            case ConventionType.INLET_VIAL:
                                 m_timeProgramItem.InletVial = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialOutletTray:
+                            case ConventionType.OUTLET_TRAY:
                                 m_timeProgramItem.OutletTray = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialOutletVial:
+                            case ConventionType.OUTLET_VIAL:
                                 m_timeProgramItem.OutletVial = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
@@ -738,14 +741,14 @@ namespace TORSANO.PA800Plus.Comm
                             }
                             break;
                         case 95: // XgmRateID
-                            searchedItem.DataType = DataType.LONG;
+                            searchedItem.DataType = DataType.INTEGER;
                             break;
                     }
 
                     int intVal;
                     switch (searchedItem.DataType)
                     {
-                        case DataType.LONG:
+                        case DataType.INTEGER:
                             if (int.TryParse(itemValue, out intVal))
                             {
                                 if (drawSample)
@@ -794,7 +797,7 @@ namespace TORSANO.PA800Plus.Comm
                                     Logger.LogError(DebugLevel.Error, "Unable to parse " + itemValue + " to a double");
                                 }
                             }
-                            else if (searchedItem.DataType == DataType.LIST && searchedItem.DataType != DataType.UNKNOWN)
+                            else if (searchedItem.DataType == DataType.LIST && searchedItem.DataType != DataType.NONE)
                             {
                                 {
                                     if (listValue && searchedItem.DataType == DataType.LIST)
@@ -847,25 +850,25 @@ namespace TORSANO.PA800Plus.Comm
 
                         switch (searchedItem.ConventionType)
                         {
-                            case ConventionType.DualVialInletTray:
+                            case ConventionType.INLET_TRAY:
                                 if (incrementVial.InletTraySampleList)
                                 {
                                     returnVal = incrementVial.InletTrayType.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialInletVial:
+                            case ConventionType.INLET_VIAL:
                                 if (incrementVial.InletTraySampleList)
                                 {
                                     returnVal = incrementVial.InletVial.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialOutletTray:
+                            case ConventionType.OUTLET_TRAY:
                                 if (incrementVial.OutletTraySampleList)
                                 {
                                     returnVal = incrementVial.OutletTrayType.ToString(CultureInfo.InvariantCulture);
                                 }
                                 break;
-                            case ConventionType.DualVialOutletVial:
+                            case ConventionType.OUTLET_VIAL:
                                 if (incrementVial.OutletTraySampleList)
                                 {
                                     returnVal = incrementVial.OutletVial.ToString(CultureInfo.InvariantCulture);
@@ -878,19 +881,19 @@ namespace TORSANO.PA800Plus.Comm
                     {
                         switch (searchedItem.ConventionType)
                         {
-                            case ConventionType.DualVialInletTray:
+                            case ConventionType.INLET_TRAY:
                                 m_timeProgramItem.InletTray = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialInletVial:
+                            case ConventionType.INLET_VIAL:
                                 m_timeProgramItem.InletVial = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialOutletTray:
+                            case ConventionType.OUTLET_TRAY:
                                 m_timeProgramItem.OutletTray = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;
-                            case ConventionType.DualVialOutletVial:
+                            case ConventionType.OUTLET_VIAL:
                                 m_timeProgramItem.OutletVial = returnVal;
                                 m_timeProgramItem.ID++;
                                 break;

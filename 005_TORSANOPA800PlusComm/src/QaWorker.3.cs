@@ -9,6 +9,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 
+using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
 namespace TORSANO.PA800Plus.Comm
 {
     internal partial class QaWorker : IDisposable
@@ -806,21 +807,21 @@ namespace TORSANO.PA800Plus.Comm
                     var detector = singleNode.InnerText;
                     if (detector == "PDA")
                     {
-                        SelectedDetectorType = DetectorType.PDADetector;
+                        SelectedDetectorType = DetectorType.PDA;
                         xpath =
                             "/Method/Instrument/Category[@CategoryType='GENERAL' or @CategoryType='PDADETECTOR' or @CategoryType='DETECTOR']/Item/@ID";
                     }
 
                     if (detector == "LIF")
                     {
-                        SelectedDetectorType = DetectorType.LIFDetector;
+                        SelectedDetectorType = DetectorType.LIF;
                         xpath =
                             "/Method/Instrument/Category[@CategoryType='GENERAL' or @CategoryType='LIFDETECTOR' or @CategoryType='DETECTOR']/Item/@ID";
                     }
 
                     if (detector == "UV")
                     {
-                        SelectedDetectorType = DetectorType.UVDetector;
+                        SelectedDetectorType = DetectorType.UV;
                         xpath =
                             "/Method/Instrument/Category[@CategoryType='GENERAL' or @CategoryType='UVDETECTOR' or @CategoryType='DETECTOR']/Item/@ID";
                     }
@@ -1019,7 +1020,7 @@ namespace TORSANO.PA800Plus.Comm
             try
             {
                 var item = ItemCollection.Find(it => it.ID == itemId);
-                if (item != null && item.DataType == DataType.NOEDIT)
+                if (item != null && item.DataType == DataType.READONLY)
                 {
                     result = true;
                     Logger.Log(DebugLevel.Comm, " Item(" + itemId + ") -  is READONLY");

@@ -9,6 +9,8 @@ using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using Util = TORSANO.PA800PlusResources.Util;
 
+using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
+using Enum = System.Enum;
 namespace TORSANO.PA800Plus.Comm
 {
     /// <summary>
@@ -393,10 +395,8 @@ namespace TORSANO.PA800Plus.Comm
                                 item = ItemValues.Items.ItemCollection.Add();
                                 item.ID = itemId;
                             }
-                            // Replace removes every occurrence of the id text, not only the
-                            // leading one, so an id of "7" would also strip a "7" inside the
-                            // value.
-                            var itemValue = valueIdDur.Replace(valueIdVal[0], string.Empty).Trim(' ').Trim('\b');
+                            // Only the leading id text is cut off.
+                            var itemValue = valueIdDur.Substring(valueIdVal[0].Length).Trim(' ').Trim('\b');
                             Logger.Log(DebugLevel.Data, "itemValue after removing ID: [" + itemValue + "]");
                             // The itemVal could contain the combination of real value and duration.
                             // for example: itemID = 2000; value = "0&5"; duration = 23.89 (seconds) 
@@ -462,7 +462,7 @@ namespace TORSANO.PA800Plus.Comm
                                 item.ID = itemId;
                             }
 
-                            var itemValue = valueIdDur.Replace(valueIdVal[0], string.Empty).Trim(' ').Trim('\b');
+                            var itemValue = valueIdDur.Substring(valueIdVal[0].Length).Trim(' ').Trim('\b');
                             Logger.Log(DebugLevel.Data, "itemValue after removing ID: [" + itemValue + "]");
                             // The itemVal could contain the combination of real value and duration.
                             // for example: itemID = 2000; value = "0&5"; duration = 23.89 (seconds) 
@@ -724,22 +724,22 @@ namespace TORSANO.PA800Plus.Comm
                         deviceState = DeviceState.SeparatePower;
                         break;
                     case @"Separate Voltage + Pressure":
-                        deviceState = DeviceState.SeparateVoltagePlusPressure;
+                        deviceState = DeviceState.SeparateVoltageAndPressure;
                         break;
                     case @"Separate Current + Pressure":
-                        deviceState = DeviceState.SeparateCurrentPlusPressure;
+                        deviceState = DeviceState.SeparateCurrentAndPressure;
                         break;
                     case @"Separate Power + Pressure":
-                        deviceState = DeviceState.SeparatePowerPlusPressure;
+                        deviceState = DeviceState.SeparatePowerAndPressure;
                         break;
                     case @"Separate Voltage + Vacuum":
-                        deviceState = DeviceState.SeparateVoltagePlusVacuum;
+                        deviceState = DeviceState.SeparateVoltageAndVacuum;
                         break;
                     case @"Separate Current + Vacuum":
-                        deviceState = DeviceState.SeparateCurrentPlusVacuum;
+                        deviceState = DeviceState.SeparateCurrentAndVacuum;
                         break;
                     case @"Separate Power + Vacuum":
-                        deviceState = DeviceState.SeparatePowerPlusVacuum;
+                        deviceState = DeviceState.SeparatePowerAndVacuum;
                         break;
                     case @"Fraction Collect":
                         deviceState = DeviceState.FractionCollect;
@@ -760,7 +760,7 @@ namespace TORSANO.PA800Plus.Comm
                         deviceState = DeviceState.Preview;
                         break;
                     case @"Communication Error":
-                        deviceState = DeviceState.CommunicationError;
+                        deviceState = DeviceState.Disconnected;
                         break;
                     default:
                         deviceState = DeviceState.Unknown;

@@ -3,7 +3,6 @@ using TORSANO.PA800Plus.Comm;
 using TORSANO.PA800Plus.Comm.Enums;
 using TORSANO.PA800Plus.Comm.structs;
 using TORSANO.PA800PlusResources;
-using TORSANO.PA800PlusResources.ConfigurationItemsDefaultValues;
 using TORSANO.PA800PlusResources.Enums;
 using System;
 using System.Collections.Generic;
@@ -16,6 +15,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Xsl;
 
+using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
 namespace TORSANO.PA800Plus.Comm
 {
     /// <summary>
@@ -431,7 +431,7 @@ namespace TORSANO.PA800Plus.Comm
                                     {
                                         ServiceMessage?.Invoke(this, new ServiceMessageEventHandlerArgs
                                         {
-                                            Level = ServiceMessageLevel.Notification,
+                                            Level = ServiceMessageLevel.Information,
                                             LongDescription = $"Filter Position {pos} Changed from {oldValue} to {value} nm",
                                             ShortDescription = $"Filter Position {pos} Changed from {oldValue} to {value} nm",
                                             ServiceId = 1000

@@ -10,6 +10,7 @@ namespace TORSANO.PA800Plus.Comm
     using TORSANO.PA800Plus.Comm.structs;
     using TORSANO.PA800PlusResources;
     using TORSANO.PA800PlusResources.Enums;
+    using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
 
     internal partial class QaWorker : IDisposable
     {
@@ -192,7 +193,7 @@ namespace TORSANO.PA800Plus.Comm
                     statusDescription = $"Item({tempCommand.ItemId}) - Command({CommandDescription(tempCommand.Command)}) not being set. Message={receivedResponse}";
                     ItemValues.DeviceState.Description = statusDescription;
                     ItemValues.DeviceState.Value =
-                        (int)DeviceState.Warning;
+                        (int)DeviceState.CommandRefused;
                     IsStatusChanged(false);
                     Logger.Log(
                         DebugLevel.DetailedFlow,
@@ -281,7 +282,7 @@ namespace TORSANO.PA800Plus.Comm
                         $"Item({tempCommand.ItemId}) - Command({CommandDescription(tempCommand.Command)}) not being set. Message={receivedResponse}";
                     ItemValues.DeviceState.Description = statusDescription;
                     ItemValues.DeviceState.Value =
-                        (int)DeviceState.Warning;
+                        (int)DeviceState.CommandRefused;
                     IsStatusChanged(false);
                     Logger.Log(
                         DebugLevel.DetailedFlow,
@@ -496,8 +497,8 @@ namespace TORSANO.PA800Plus.Comm
                 {
                     ItemValues.DeviceState.Description = description;
                     ItemValues.DeviceState.Value =
-                        (int)DeviceState.Error;
-                    DeviceState = DeviceState.Error;
+                        (int)DeviceState.Disconnected;
+                    DeviceState = DeviceState.Disconnected;
                     IsStatusChanged(true);
                     // A timeout sets the device to Error and then resets the worker.
                     Reset();

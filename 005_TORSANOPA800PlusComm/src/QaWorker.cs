@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 
+using CommandType = TORSANO.PA800Plus.Comm.Enums.CommandType;
 namespace TORSANO.PA800Plus.Comm
 {
     internal partial class QaWorker : IDisposable

@@ -281,9 +281,8 @@ namespace TORSANO.PA800Plus.Comm
             for (var i = 0; i < length; i++)
             {
                 list[i] = Marshal.PtrToStructure(pointer, structureType);
-                // Each pointer step is the managed size of the struct, and ToInt32 limits the
-                // addresses to 32 bits.
-                pointer = new IntPtr(pointer.ToInt32() + Marshal.SizeOf(list[i]));
+                // Each pointer step is the managed size of the struct.
+                pointer = new IntPtr(pointer.ToInt64() + Marshal.SizeOf(list[i]));
             }
             return list;
         }

@@ -1,79 +1,62 @@
 // Stand-in for the host data system's driver API (Mivotor.Chromeleon.DDK): the members the project
-// calls, over a plain in-memory symbol tree. Not the host's code; see README.
-using System.Collections.Generic;
+// calls. The plain in-memory objects behind them are in StandIn.cs. Not the host's code; see README.
+using System;
 using Mivotor.Chromeleon.Symbols;
 
 namespace Mivotor.Chromeleon.DDK
 {
-    /// <summary>A named node of the symbol tree.</summary>
-    public interface ISymbol
+    /// <summary>Names the driver class the host loads.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DriverIDAttribute : Attribute
     {
-        string Name { get; }
-        ISymbolCollection Children { get; }
+        public DriverIDAttribute(string id) { ID = id; }
+        public string ID { get; }
     }
 
-    /// <summary>The children of a symbol, by name.</summary>
-    public interface ISymbolCollection : IEnumerable<ISymbol>
+    /// <summary>What the host calls on a driver.</summary>
+    public interface IDriver
     {
-        ISymbol this[string name] { get; }
+        string Configuration { get; set; }
+        void Init(IDDK cmDDK);
+        void Exit();
+        void Connect();
+        void Disconnect();
     }
 
-    /// <summary>A value type that can carry named values.</summary>
-    public interface IDataType { }
-
-    public interface ITypeInt : IDataType
+    /// <summary>A driver that answers text queries of the configuration dialog.</summary>
+    public interface IDriverSendReceive
     {
-        int Minimum { get; }
-        int Maximum { get; }
-        void AddNamedValue(string name, int value);
+        void OnSendReceive(IDDK cmDDK, string sendData, out string receiveData);
     }
 
+    /// <summary>The host's side of one driver instance: creates devices, channels and data types.</summary>
     public interface IDDK
     {
+        int InstrumentMap { get; }
         ITypeInt CreateInt(int minimum, int maximum);
-    }
-
-    public interface IProperty : ISymbol
-    {
-        object CustomData { get; set; }
-    }
-
-    public interface IParameter : ISymbol { }
-    public interface IIntParameter : IParameter { }
-    public interface IDoubleParameter : IParameter { }
-    public interface IStringParameter : IParameter { }
-
-    public interface ICommand : ISymbol { }
-
-    /// <summary>The value a step gives a parameter or a property.</summary>
-    public interface IParameterValue { }
-    public interface IIntParameterValue : IParameterValue { int? Value { get; } }
-    public interface IDoubleParameterValue : IParameterValue { double? Value { get; } }
-    public interface IStringParameterValue : IParameterValue { string Value { get; } }
-
-    public interface IPropertyValue { }
-    public interface IIntPropertyValue : IPropertyValue { int? Value { get; } }
-    public interface IDoublePropertyValue : IPropertyValue { double? Value { get; } }
-    public interface IStringPropertyValue : IPropertyValue { string Value { get; } }
-
-    /// <summary>One step of an instrument method's program.</summary>
-    public interface IProgramStep { }
-
-    public interface ICommandStep : IProgramStep
-    {
-        ICommand Command { get; }
-        IParameterValue ParameterValue(IParameter parameter);
-    }
-
-    public interface IPropertyAssignmentStep : IProgramStep
-    {
-        IProperty Property { get; }
-        IPropertyValue Value { get; }
-    }
-
-    public interface IProgramSteps : IEnumerable<IProgramStep>
-    {
-        int Count { get; }
-        IProgramStep this[int index] { get; }
+        ITypeDouble CreateDouble(double minimum, double maximum, int precision);
+        ITypeString CreateString(int maxLength);
+        IDevice CreateDevice(string name, string helpText);
+        IChannel CreateChannel(string name, string helpText, ITypeDouble signalType);
+        IPDAChannel CreatePDAChannel(string name, string helpText, ITypeDouble signalType, ITypeDouble minType,
+            ITypeDouble maxType, ITypeDouble bunchType, int maxDiodes, PDAWriteMode mode);
+        /// <summary>The driver reports that it lost its instrument.</summary>
+        void Disconnect();
     }
 }
+
+namespace Mivotor.Chromeleon.DDK.Extensions { internal static class Placeholder { } }
+namespace Mivotor.Chromeleon.Symbols.Extensions
+{
+    /// <summary>A symbol that can carry attributes (e.g. 293, third-party data read by the editor).</summary>
+    public interface IAttributeDefinition
+    {
+        void AddString(short id, string value);
+        string GetString(short id);
+    }
+}
+namespace Mivotor.Chromeleon.Exceptions { internal static class Placeholder { } }
+namespace Mivotor.Chromeleon.Extensibility { internal static class Placeholder { } }
+namespace Mivotor.Chromeleon.DDKApi { internal static class Placeholder { } }
+namespace Mivotor.Chromeleon.Trees { internal static class Placeholder { } }
+namespace Mivotor.XmlApi { internal static class Placeholder { } }

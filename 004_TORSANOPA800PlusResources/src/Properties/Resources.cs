@@ -631,6 +631,12 @@ namespace TORSANO.PA800PlusResources.Properties {
             }
         }
         
+        internal static string InitialStatus {
+            get {
+                return ResourceManager.GetString("InitialStatus", resourceCulture);
+            }
+        }
+        
         /// <summary>
         /// This is a dotted key; the literal in the string is what the .resx must contain.
         /// </summary>
