@@ -189,7 +189,7 @@ namespace TORSANO.PA800Plus.Comm
                 }
                 else
                 {
-                    // A rejection sets the device to Warning with the instrument's reply text.
+                    // A rejection sets the device to CommandRefused with the instrument's reply text.
                     statusDescription = $"Item({tempCommand.ItemId}) - Command({CommandDescription(tempCommand.Command)}) not being set. Message={receivedResponse}";
                     ItemValues.DeviceState.Description = statusDescription;
                     ItemValues.DeviceState.Value =
@@ -500,7 +500,7 @@ namespace TORSANO.PA800Plus.Comm
                         (int)DeviceState.Disconnected;
                     DeviceState = DeviceState.Disconnected;
                     IsStatusChanged(true);
-                    // A timeout sets the device to Error and then resets the worker.
+                    // A timeout sets the device to Disconnected and then resets the worker.
                     Reset();
                     Logger.Log(DebugLevel.DetailedFlow, " GPIB COMMUNICATION ERROR");
                 }

@@ -26,7 +26,7 @@ namespace NationalInstruments.NI4882
         private readonly Stopwatch m_runClock = new Stopwatch();
         private byte[] m_reply;
         private bool m_downloading, m_running;
-        private int m_xgmSent, m_scansSent, m_runTicks = -1;
+        private int m_xgmSent, m_scansSent, m_runTicks = -1, m_scanInfo;
         private bool m_xgmEnd, m_scanEnd;
 
         /// <summary>Banner byte 0 (MDQ=0, PA800=1, PA800Plus=2, CESI8000Plus=3).</summary>
@@ -46,7 +46,6 @@ namespace NationalInstruments.NI4882
         /// <summary>Item ids of execute commands (30) received, in order.</summary>
         public List<int> Executed { get; } = new List<int>();
 
-        public static List<string> Trace = new List<string>();
         public static Instrument Attach(int address, int board = 0)
         {
             var instrument = new Instrument { Board = board, Address = address };
@@ -106,7 +105,6 @@ namespace NationalInstruments.NI4882
         internal void Write(byte[] frame)
         {
             lock (m_lock) m_reply = Answer(frame);
-            lock (Trace) Trace.Add(frame[0].ToString("X2") + ">" + m_reply[0].ToString("X2"));
         }
 
         private byte[] Answer(byte[] frame)
@@ -150,7 +148,9 @@ namespace NationalInstruments.NI4882
                     return Ack(Accepted);
                 case 0x55: return XgmRecords();
                 case 0x5E: return ScanRecords();
-                case 0xE2: StartRun(); return Ack(Accepted);
+                case 0xE2: StartRun("Run", true, 88); return Ack(Accepted);
+                case 0xE7: StartRun("Preview", false, 88); return Ack(Accepted);   // monitor baseline: data until stopped
+                case 0xEB: StartRun("Preview", false, 0); return Ack(Accepted);    // raw PDA spectra (info 0)
                 case 0xE3:
                 case 0xE9: StopRun(); return Ack(Accepted);
                 default:
@@ -177,16 +177,18 @@ namespace NationalInstruments.NI4882
 
         private void SetState(string state) => Store(71, state);
 
-        private void StartRun()
+        /// <summary>Starts data collection; a timed run ends at the time program's last step.</summary>
+        private void StartRun(string state, bool timed, int scanInfo)
         {
             m_running = true;
             m_xgmSent = m_scansSent = 0;
             m_xgmEnd = m_scanEnd = false;
+            m_scanInfo = scanInfo;
             // The run ends by itself at the last step of the time program (minutes), else on E3/E9.
-            var end = TimeProgram.Count == 0 ? 0 : TimeProgram.Max(s => s.Time);
+            var end = !timed || TimeProgram.Count == 0 ? 0 : TimeProgram.Max(s => s.Time);
             m_runTicks = end > 0 ? (int)Math.Ceiling(end * 60 * TicksPerSecond) : -1;
             m_runClock.Restart();
-            SetState("Run");
+            SetState(state);
         }
 
         private void StopRun()
@@ -278,7 +280,7 @@ namespace NationalInstruments.NI4882
             for (var scan = m_scansSent; scan < m_scansSent + count; scan++)
             {
                 var tick = scan * TicksPerScan;
-                foreach (var v in new[] { 1, tick, 88, 190, 600, 2 }) data.AddRange(BitConverter.GetBytes(v));
+                foreach (var v in new[] { 1, tick, m_scanInfo, 190, 600, 2 }) data.AddRange(BitConverter.GetBytes(v));
                 for (var diode = 0; diode < 256; diode++) data.AddRange(BitConverter.GetBytes(Peak(tick) * (256 - diode) / 256));
             }
             m_scansSent += count;
