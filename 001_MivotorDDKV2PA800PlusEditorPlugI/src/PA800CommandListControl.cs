@@ -831,9 +831,8 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
         /// first InjectPreparation time step. Any other command goes by its typed time. If no Run
         /// time step has that time, one comes from GetOrCreateTimeStep and the command is appended
         /// to it. If one does, the result depends on the selection. A selected Run step at the same
-        /// time gets the command placed just before it. Nothing selected, or a selected step in
-        /// another stage, sends the command to the end of the last Run time step. Otherwise it is
-        /// appended to the time step for its time.
+        /// time gets the command placed just before it. Otherwise (nothing selected, or a selected
+        /// step in another stage or at another time) it is appended to the time step for its time.
         /// </summary>
         private void ButtonCommandInsert_Click(object sender, EventArgs e) {
             Logger.LogInfo(DebugLevel.Normal, string.Empty);
@@ -881,7 +880,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                     else {
                         if (this.ItemIsSelected && this.methodEventsListView.SelectedItems[0].Tag is ISymbolStep previousStep) {
                             if (previousStep.TimeStep.Stage.Name != this.RunTimeStage.Name) {
-                                this.Insert(sel);
+                                this.Insert(sel, this.editMethod.GetOrCreateTimeStep(minutes));
                             }
                             else {
                                 if (previousStep.TimeStep.Time == minutes) {
@@ -895,7 +894,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                             }
                         }
                         else {
-                            this.Insert(sel);
+                            this.Insert(sel, this.editMethod.GetOrCreateTimeStep(minutes));
                         }
                     }
                 }
@@ -961,13 +960,12 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                 }
                 else {
                     if (this.ItemIsSelected && this.methodEventsListView.SelectedItems[0].Tag is ISymbolStep previousStep) {
-                        // Here the time is compared before the stage. A selected step at the same
-                        // time outside the Run stage sends the property to the end of the last Run
-                        // time step. A selected Run step at the same time gets it placed just
-                        // before. Any other selection uses the time step for the typed time.
+                        // Here the time is compared before the stage. A selected Run step at the
+                        // same time gets the property placed just before it. Any other selection
+                        // uses the time step for the typed time.
                         if (previousStep.TimeStep.Time == minutes) {
                             if (previousStep.TimeStep.Stage.Name != RunTimeStage.Name) {
-                                this.InsertProperty(sel);
+                                this.InsertProperty(sel, this.editMethod.GetOrCreateTimeStep(minutes));
                             }
                             else {
                                 this.InsertProperty(sel, previousStep);
@@ -980,7 +978,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                         }
                     }
                     else {
-                        this.InsertProperty(sel);
+                        this.InsertProperty(sel, this.editMethod.GetOrCreateTimeStep(minutes));
                     }
                 }
 

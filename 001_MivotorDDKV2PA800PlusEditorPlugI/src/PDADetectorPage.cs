@@ -294,7 +294,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
               // Example: a max rate of 8.0 has index 4, so the allowed min rates are {2.0, 4.0,
               // 8.0}; 1.0 gives {0.5, 1.0}, and 0.5 gives only {0.5}. The min rate must equal the
               // max rate or be at most two doubling steps below it.
-              var selectedMaxRateIndex = possibleMaxRates.IndexOf((double)maxRateSymbol.Value);
+              var selectedMaxRateIndex = possibleMaxRates.IndexOf(RateInHz(maxRateSymbol));
               List<double> selectionIntervalMinRateValues;
               if (selectedMaxRateIndex > 1)
               {
@@ -309,7 +309,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
                 selectionIntervalMinRateValues = possibleMaxRates.GetRange(selectedMaxRateIndex, 1);
               }
 
-              if (!selectionIntervalMinRateValues.Contains((double)minRateSymbol.Value))
+              if (!selectionIntervalMinRateValues.Contains(RateInHz(minRateSymbol)))
               {
                 e.AddErrorMessage(string.Format(TORSANO.PA800PlusResources.Properties.Resources.MethodValidationError__Invalid_rate_combination, maxRateSymbol.Symbol.Name, minRateSymbol.Symbol.Name, string.Join(",", selectionIntervalMinRateValues.ToArray())));
               }
@@ -323,6 +323,12 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
         throw;
       }
     }
+
+    /// <summary>
+    /// A rate's value is the position of its choice; the rate in Hz is the choice text ("0.5" ... "32").
+    /// </summary>
+    private static double RateInHz(INumericSymbolValue rate) =>
+      double.TryParse(rate.BindingValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double hz) ? hz : (double)rate.Value;
 
     /// <summary>
     /// A 2D grid channel counts as active only if the MethodInitDirectCall stage holds an AcqOn

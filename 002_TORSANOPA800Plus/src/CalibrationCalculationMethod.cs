@@ -83,8 +83,8 @@ namespace TORSANO.PA800Plus
             m_dSeparateDuration = (2.0 * m_time2 + ExtendDataCollectionTime) / 60.0;
 
             // this condition is based on technical information page 41
-            // (PA800 Plus Intelligent CE System Technical Information)
-            if (m_time1 > 120 || m_time2 > 150)
+            // (PA800 Plus Intelligent CE System Technical Information); -1 is CalcT1/CalcT2's error
+            if (m_time1 > 120 || m_time2 > 150 || m_time1 < 0 || m_time2 < 0)
             {
                 bRet = false;
             }
@@ -94,7 +94,7 @@ namespace TORSANO.PA800Plus
         private double CalcT1(double dDeltaP)
         {
             // Scales the base 24 by how far the pressure exceeds 100, so pressure times time stays
-            // constant; a result of -1 passes the later 120 check.
+            // constant; a result of -1 fails the later check.
             var dRet = dDeltaP / 100.0 * 24.0;
             if (dRet > 120.0)
             {
@@ -106,7 +106,7 @@ namespace TORSANO.PA800Plus
         private double CalcT2(double dDeltaP)
         {
             // Same proportional stretch for the separation time from base 60; a result of -1
-            // passes the later 150 check.
+            // fails the later check.
             var dRet = dDeltaP / 100.0 * 60.0;
             if (dRet > 150.0)
             {

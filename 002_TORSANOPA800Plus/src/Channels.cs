@@ -15,6 +15,7 @@ using TORSANO.PA800PlusResources.Enums;
 using Constants = TORSANO.PA800PlusResources.Constants;
 using Logger = TORSANO.PA800PlusResources.Logger;
 using Util = TORSANO.PA800PlusResources.Util;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 
 namespace TORSANO.PA800Plus
 {
@@ -195,6 +196,10 @@ namespace TORSANO.PA800Plus
 
             try
             {
+                // A stop signalled while no poll thread ran (a disconnect without threads) must
+                // not end the new threads at once.
+                m_poll2DDataThreadShouldStop.Reset();
+                m_poll3DDataThreadShouldStop.Reset();
                 m_poll2DDataThread = new Thread(Poll2DData)
                 {
                     Name = "Poll2DData thread"
@@ -286,7 +291,7 @@ namespace TORSANO.PA800Plus
                 // Non-Matrix detectors scale signal by 2^28/1000 = 268435.456. Matrix detectors
                 // use 2^21 = 2097152 instead. Both are divisors applied in ProcessXgmData.
                 m_powerFactor = Math.Pow(2, Factor28) / 1000;
-                if (detectorType == DetectorType.Matrix)
+                if (detectorType == DetectorType.LIF)
                 {
                     m_powerFactor = Math.Pow(2, Factor21);
                 }
@@ -307,19 +312,19 @@ namespace TORSANO.PA800Plus
                 // Signal2 exists for Xenon and Matrix. Signal3, Peak, Reference and the 3D
                 // spectrum exist only for Xenon. ProcessXgmData relies on missing channels reading
                 // as disabled.
-                if (detectorType == DetectorType.Xenon || detectorType == DetectorType.Matrix)
+                if (detectorType == DetectorType.PDA || detectorType == DetectorType.LIF)
                 {
                     Channels2D.Add(Create2DChannel(cmDDK, device, true, ChannelType.Signal2, detectorType));
                 }
 
-                if (detectorType == DetectorType.Xenon)
+                if (detectorType == DetectorType.PDA)
                 {
                     Channels2D.Add(Create2DChannel(cmDDK, device, true, ChannelType.Signal3, detectorType));
                     Channels2D.Add(Create2DChannel(cmDDK, device, true, ChannelType.SignalPeak, detectorType));
                     Channels2D.Add(Create2DChannel(cmDDK, device, true, ChannelType.SignalReference, detectorType));
                 }
 
-                if (detectorType == DetectorType.Xenon)
+                if (detectorType == DetectorType.PDA)
                 {
                     Channel3D = Create3DChannel(cmDDK, device);
                 }
@@ -603,18 +608,18 @@ namespace TORSANO.PA800Plus
                 {
                     case ChannelType.Signal1:
                         helpText = PA800PlusResources.Properties.Resources.AcquireChannel1_HelpText;
-                        rhoLinMZeroOneAUType.Unit = detectorType == DetectorType.Matrix ? PA800PlusResources.Properties.Resources.Units_RFU : PA800PlusResources.Properties.Resources.Units_mAU;
+                        rhoLinMZeroOneAUType.Unit = detectorType == DetectorType.LIF ? PA800PlusResources.Properties.Resources.Units_RFU : PA800PlusResources.Properties.Resources.Units_mAU;
                         channel2D.Channel = cmDDK.CreateChannel(signalName, helpText, rhoLinMZeroOneAUType);
                         channel2D.Channel.OnDataFinished += Channel1_OnDataFinished;
                         channel2D.Channel.CustomData = channelType;
                         switch (detectorType)
                         {
-                            case DetectorType.Incandescent:
+                            case DetectorType.UV:
                                 InitializeWavelengthChannel1(channel2D.Channel, cmDDK);
                                 InitializeDataRateProperty(channel2D.Channel, cmDDK.CreateDouble(0.0, 32.0, 1), detectorType);
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 97L);
                                 break;
-                            case DetectorType.Xenon:
+                            case DetectorType.PDA:
                                 InitializeUseReferenceChannelProperty(channel2D.Channel);
                                 // For Xenon and Matrix the data rate is created on the device, not
                                 // on the channel, unlike Incandescent. Matrix stops at 16 Hz.
@@ -622,7 +627,7 @@ namespace TORSANO.PA800Plus
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 97L);
                                 InitializeWavelengthAndBandwidthProperty(channel2D.Channel, cmDDK);
                                 break;
-                            case DetectorType.Matrix:
+                            case DetectorType.LIF:
                                 InitializeDataRateProperty(device, cmDDK.CreateDouble(0.5, 16.0, 1), detectorType);
                                 InitializeDynamicRangeProperty(channel2D.Channel, cmDDK, 257L);
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 261L);
@@ -636,18 +641,18 @@ namespace TORSANO.PA800Plus
                         break;
                     case ChannelType.Signal2:
                         helpText = PA800PlusResources.Properties.Resources.AcquireChannel2_HelpText;
-                        rhoLinMZeroOneAUType.Unit = detectorType == DetectorType.Matrix ? PA800PlusResources.Properties.Resources.Units_RFU : PA800PlusResources.Properties.Resources.Units_mAU;
+                        rhoLinMZeroOneAUType.Unit = detectorType == DetectorType.LIF ? PA800PlusResources.Properties.Resources.Units_RFU : PA800PlusResources.Properties.Resources.Units_mAU;
                         channel2D.Channel = cmDDK.CreateChannel(signalName, helpText, rhoLinMZeroOneAUType);
                         channel2D.Channel.OnDataFinished += Channel2_OnDataFinished;
                         channel2D.Channel.CustomData = channelType;
                         switch (detectorType)
                         {
-                            case DetectorType.Xenon:
+                            case DetectorType.PDA:
                                 InitializeUseReferenceChannelProperty(channel2D.Channel);
                                 InitializeWavelengthAndBandwidthProperty(channel2D.Channel, cmDDK);
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 173L);
                                 break;
-                            case DetectorType.Matrix:
+                            case DetectorType.LIF:
                                 InitializeDynamicRangeProperty(channel2D.Channel, cmDDK, 258L);
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 262L);
                                 InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 260L);
@@ -664,7 +669,7 @@ namespace TORSANO.PA800Plus
                         channel2D.Channel = cmDDK.CreateChannel(signalName, helpText, rhoLinMZeroOneAUType);
                         channel2D.Channel.OnDataFinished += Channel3_OnDataFinished;
                         channel2D.Channel.CustomData = channelType;
-                        if (detectorType == DetectorType.Xenon)
+                        if (detectorType == DetectorType.PDA)
                         {
                             InitializeUseReferenceChannelProperty(channel2D.Channel);
                             InitializeWavelengthAndBandwidthProperty(channel2D.Channel, cmDDK);
@@ -677,7 +682,7 @@ namespace TORSANO.PA800Plus
                         channel2D.Channel = cmDDK.CreateChannel(signalName, helpText, rhoLinMZeroOneAUType);
                         channel2D.Channel.OnDataFinished += ChannelPeak_OnDataFinished;
                         channel2D.Channel.CustomData = channelType;
-                        if (detectorType == DetectorType.Xenon)
+                        if (detectorType == DetectorType.PDA)
                         {
                             InitializeUseReferenceChannelProperty(channel2D.Channel);
                             InitializeWavelengthAndBandwidthProperty(channel2D.Channel, cmDDK);
@@ -690,7 +695,7 @@ namespace TORSANO.PA800Plus
                         channel2D.Channel = cmDDK.CreateChannel(signalName, helpText, rhoLinMZeroOneAUType);
                         channel2D.Channel.OnDataFinished += ChannelReference_OnDataFinished;
                         channel2D.Channel.CustomData = channelType;
-                        if (detectorType == DetectorType.Xenon)
+                        if (detectorType == DetectorType.PDA)
                         {
                             InitializeWavelengthAndBandwidthProperty(channel2D.Channel, cmDDK);
                             InitializeCustomChannelProperty(channel2D.Channel, cmDDK, 176L);
@@ -778,7 +783,7 @@ namespace TORSANO.PA800Plus
 
                 rhoLinMZeroOneAUType.Unit = PA800PlusResources.Properties.Resources.Units_mAU;
 
-                string signalName = ConfigurationParser.GetSignalName(DetectorType.Xenon, ChannelType.Spectrum);
+                string signalName = ConfigurationParser.GetSignalName(DetectorType.PDA, ChannelType.Spectrum);
 
                 channel = cmDDK.CreatePDAChannel(
                     signalName,
@@ -790,7 +795,7 @@ namespace TORSANO.PA800Plus
                     410,
                     PDAWriteMode.PartialScan | PDAWriteMode.SeparateArrays);
 
-                double spectralScanRate = InitializeDataRateProperty(channel, cmDDK.CreateDouble(0.5, 32.0, 1), DetectorType.Xenon, true);
+                double spectralScanRate = InitializeDataRateProperty(channel, cmDDK.CreateDouble(0.5, 32.0, 1), DetectorType.PDA, true);
                 InitializePDAProperties(channel, cmDDK);
 
                 channel.AcquisitionOnCommand.OnCommand += AcquisitionOnCommand_OnCommand;
@@ -854,14 +859,14 @@ namespace TORSANO.PA800Plus
 
                 DataType dataType;
 
-                if (currentItem.DataType == DataType.Enum)
+                if (currentItem.DataType == DataType.LIST)
                 {
                     // An Enum with a list and a non-Boolean return type becomes an integer list
                     // property. Otherwise it takes its return type, so an Enum with no list and an
                     // Enum return type is skipped below.
-                    if (currentItem.List.Count > 0 && currentItem.Return != DataType.Boolean)
+                    if (currentItem.List.Count > 0 && currentItem.Return != DataType.BOOLEAN)
                     {
-                        dataType = DataType.ListIntegerString;
+                        dataType = DataType.LISTITEM;
                     }
                     else
                     {
@@ -875,15 +880,15 @@ namespace TORSANO.PA800Plus
 
                 switch (dataType)
                 {
-                    case DataType.Boolean:
+                    case DataType.BOOLEAN:
                         // Skipped
                         Logger.Log(DebugLevel.Verbose, $"Skipped ItemID={currentItem.ID}, Name={signalName} because it has data type={dataType}");
                         break;
-                    case DataType.Button:
+                    case DataType.EXECUTE:
                         // Skipped
                         Logger.Log(DebugLevel.Verbose, $"Skipped ItemID={currentItem.ID}, Name={signalName} because it has data type={dataType}");
                         break;
-                    case DataType.Integer:
+                    case DataType.INTEGER:
                         int minInt = string.IsNullOrEmpty(currentItem.MinValue) ? int.MinValue : Convert.ToInt32(currentItem.MinValue);
                         int maxInt = string.IsNullOrEmpty(currentItem.MaxValue) ? int.MaxValue : Convert.ToInt32(currentItem.MaxValue);
                         ITypeInt atInt = cmDDK.CreateInt(minInt, maxInt);
@@ -891,7 +896,7 @@ namespace TORSANO.PA800Plus
                         IIntProperty intProperty = channel.CreateProperty(signalName, currentItem.Description, atInt);
                         // Enum-backed items are writable only when marked DirectControl. All other
                         // types are always writable.
-                        intProperty.Writeable = currentItem.DataType != DataType.Enum || currentItem.DirectControl;
+                        intProperty.Writeable = currentItem.DataType != DataType.LIST || currentItem.DirectControl;
                         if (intProperty.Writeable)
                         {
                             intProperty.OnSetProperty += Property_OnSetProperty;
@@ -904,7 +909,7 @@ namespace TORSANO.PA800Plus
                             intProperty.Update(defaultInt);
                         }
                         break;
-                    case DataType.Real:
+                    case DataType.FLOAT:
                         double minDouble = string.IsNullOrEmpty(currentItem.MinValue) ? double.MinValue : Convert.ToDouble(currentItem.MinValue, CultureInfo.InvariantCulture);
                         double maxDouble = string.IsNullOrEmpty(currentItem.MaxValue) ? double.MaxValue : Convert.ToDouble(currentItem.MaxValue, CultureInfo.InvariantCulture);
                         int digits = string.IsNullOrEmpty(currentItem.Digits) ? 0 : Convert.ToInt32(currentItem.Digits);
@@ -913,7 +918,7 @@ namespace TORSANO.PA800Plus
                             maxDouble,
                             digits);
                         string description;
-                        if (currentItem.ConventionType == ConventionType.Pressure)
+                        if (currentItem.ConventionType == ConventionType.PRESSURE)
                         {
                             atDouble.Unit = PA800PlusResources.Enum.GetEnumDescription(PressureUnit);
                             // The description is written with PSI, so PSI is swapped for the
@@ -929,7 +934,7 @@ namespace TORSANO.PA800Plus
                             signalName,
                             description,
                             atDouble);
-                        doubleProperty.Writeable = currentItem.DataType != DataType.Enum || currentItem.DirectControl;
+                        doubleProperty.Writeable = currentItem.DataType != DataType.LIST || currentItem.DirectControl;
                         if (doubleProperty.Writeable)
                         {
                             doubleProperty.OnSetProperty += Property_OnSetProperty;
@@ -945,13 +950,13 @@ namespace TORSANO.PA800Plus
                             doubleProperty.Update(defaultDouble);
                         }
                         break;
-                    case DataType.String:
+                    case DataType.STRING:
                         ITypeString atString = cmDDK.CreateString(30);
                         IStringProperty stringProperty = channel.CreateProperty(
                             signalName,
                             currentItem.Description,
                             atString);
-                        stringProperty.Writeable = currentItem.DataType != DataType.Enum || currentItem.DirectControl;
+                        stringProperty.Writeable = currentItem.DataType != DataType.LIST || currentItem.DirectControl;
                         if (stringProperty.Writeable)
                         {
                             stringProperty.OnSetProperty += Property_OnSetProperty;
@@ -960,14 +965,14 @@ namespace TORSANO.PA800Plus
                         stringProperty.CustomData = currentItem.ID;
                         stringProperty.Update(currentItem.DefaultValue);
                         break;
-                    case DataType.Enum:
+                    case DataType.LIST:
                         Logger.Log(DebugLevel.Verbose, $"Skipped ItemID={currentItem.ID}, Name={signalName} because it has data type={dataType}");
                         break;
-                    case DataType.Comment:
+                    case DataType.COMMENT:
                         // Skipped
                         Logger.Log(DebugLevel.Verbose, $"Skipped ItemID={currentItem.ID}, Name={signalName} because it has data type={dataType}");
                         break;
-                    case DataType.ListIntegerString:
+                    case DataType.LISTITEM:
                         int minEnum = Convert.ToInt32(currentItem.MinValue);
                         int maxEnum = Convert.ToInt32(currentItem.MaxValue);
                         ITypeInt atEnum = cmDDK.CreateInt(minEnum, maxEnum);
@@ -983,7 +988,7 @@ namespace TORSANO.PA800Plus
                             signalName,
                             currentItem.Description,
                             atEnum);
-                        enumProperty.Writeable = currentItem.DataType != PA800PlusResources.DataType.Enum || currentItem.DirectControl;
+                        enumProperty.Writeable = currentItem.DataType != PA800PlusResources.DataType.LIST || currentItem.DirectControl;
                         if (enumProperty.Writeable)
                         {
                             enumProperty.OnSetProperty += Property_OnSetProperty;
@@ -1078,7 +1083,7 @@ namespace TORSANO.PA800Plus
                 }
                 else
                 {
-                    if (detectorType != DetectorType.Matrix)
+                    if (detectorType != DetectorType.LIF)
                     {
                         possibleValues = new[] { 0.5, 1, 2, 4, 8, 16, 32 };
                     }
@@ -1436,13 +1441,12 @@ namespace TORSANO.PA800Plus
                     }
                     Logger.Log(endOfData ? DebugLevel.Verbose : DebugLevel.Gory, $": Data Spectrum: endOfData   : {endOfData}");
 
-                    // Data points are computed even when the 3D channel is disabled. This still
-                    // drains the scan, so endOfData is seen, but it requires Channel3D to exist,
-                    // because CalculateDataPoints reads its properties.
-                    int[] dataPoints = CalculateDataPoints(scanData.diode);
-
+                    // The scan is drained either way, so endOfData is seen; data points are computed
+                    // only when the 3D channel exists, because CalculateDataPoints reads its
+                    // properties.
                     if (Channel3D != null && IsChannel3DEnabled())
                     {
+                        int[] dataPoints = CalculateDataPoints(scanData.diode);
                         try
                         {
                             // The post-increment passes the index before counting, so the first

@@ -166,7 +166,7 @@ namespace TORSANO.PA800Plus
             m_pa800PlusDriver.DataErrorRaised += Pa800PlusDriver_DataErrorRaised;
             m_pa800PlusDriver.StatusChanged += Pa800PlusDriver_StatusChanged;
             m_pa800PlusDriver.ReadyForInjectionChanged += Pa800PlusDriver_ReadyForInjectionChanged;
-            m_lifCalibrationStatus = LIFCalibrationStatus.NONE;
+            m_lifCalibrationStatus = LIFCalibrationStatus.Idle;
             m_infoMessageLIFCalibration = string.Empty;
         }
 
@@ -234,9 +234,9 @@ namespace TORSANO.PA800Plus
             // Calibration starts only from NONE or FAILED, so a second start while RUNNING or
             // COMPLETED falls through and returns false. Any other command id with extra data is
             // not forwarded to the driver and also returns false.
-            if (commandId == (long)Commands.LIF_CALIBRATION_START &&
-                (m_lifCalibrationStatus == LIFCalibrationStatus.NONE ||
-                 m_lifCalibrationStatus == LIFCalibrationStatus.FAILED))
+            if (commandId == (long)CommandType.StartLifCalibration &&
+                (m_lifCalibrationStatus == LIFCalibrationStatus.Idle ||
+                 m_lifCalibrationStatus == LIFCalibrationStatus.Failed))
             {
                 // A payload that is not a LIFCalibrationMethod, including null, leaves the status
                 // unchanged and returns false.
@@ -252,8 +252,8 @@ namespace TORSANO.PA800Plus
                     // restore path (cancel, failure, completion, reject) writes these saved values
                     // back. Parse throws if the item comes back null or as non-numeric text, and
                     // that exception reaches the caller.
-                    m_currentChannel1CCF = float.Parse(GetItem((int)Commands.CCF_VALUE_CHANNEL1).ToString());
-                    m_currentChannel2CCF = float.Parse(GetItem((int)Commands.CCF_VALUE_CHANNEL2).ToString());
+                    m_currentChannel1CCF = float.Parse(GetItem((int)Constants.LIFChannel1CCFItemId).ToString());
+                    m_currentChannel2CCF = float.Parse(GetItem((int)Constants.LIFChannel2CCFItemId).ToString());
                     Logger.LogInfo(DebugLevel.GENERAL,
                         $"Current CCF Channel 1 {m_currentChannel1CCF}, Channel 2 {m_currentChannel2CCF}");
 
@@ -273,7 +273,7 @@ namespace TORSANO.PA800Plus
                         // starts. GetXgmData and the ready and status handlers only act while the
                         // status is RUNNING, so samples or a ready signal that arrive early are
                         // ignored.
-                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.RUNNING,
+                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Running,
                             Resources.LIF_Calibration_Loading_Method);
 
                         // Samples from an earlier run are dropped so the step analysis only sees
@@ -293,7 +293,7 @@ namespace TORSANO.PA800Plus
                     }
 
                     Logger.LogError(DebugLevel.GENERAL, "Set CCF = 1 for channels failed");
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED, Resources.LIF_Calibration_Failed);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
                     return false;
                 }
             }
@@ -315,13 +315,13 @@ namespace TORSANO.PA800Plus
             {
                 // Any channel number other than 1 writes channel 2.
                 status = channel == 1
-                    ? m_pa800PlusDriver.SetItem((long)Commands.CCF_VALUE_CHANNEL1, value)
-                    : m_pa800PlusDriver.SetItem((long)Commands.CCF_VALUE_CHANNEL2, value);
+                    ? m_pa800PlusDriver.SetItem(Constants.LIFChannel1CCFItemId, value)
+                    : m_pa800PlusDriver.SetItem(Constants.LIFChannel2CCFItemId, value);
             }
             catch (Exception ex)
             {
                 Logger.LogError(DebugLevel.GENERAL, ex.Message ?? "");
-                ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED, Resources.LIF_Calibration_Failed);
+                ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
                 // The status is set to FAILED before the exception is rethrown, so listeners hear
                 // about the failure even though the caller gets the exception.
                 throw;
@@ -375,7 +375,7 @@ namespace TORSANO.PA800Plus
                                     else
                                     {
                                         Logger.LogError(DebugLevel.GENERAL, "failed to start run");
-                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                             Resources.LIF_Calibration_Failed);
                                     }
                                 }
@@ -383,7 +383,7 @@ namespace TORSANO.PA800Plus
                                 {
                                     // Cancellation is reported as NONE, not FAILED, so a new
                                     // calibration can be started straight away.
-                                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE,
+                                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                                         Resources.LIF_Calibration_Canceled_By_User);
                                 }
                             }
@@ -391,34 +391,34 @@ namespace TORSANO.PA800Plus
                             {
                                 Logger.LogError(DebugLevel.GENERAL,
                                     $"Timed-out in Trigger process after {WaitForReadyTimeoutMs} msec");
-                                ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                                ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                     Resources.LIF_Calibration_Failed);
                             }
                         }
                         else
                         {
-                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE,
+                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                                 Resources.LIF_Calibration_Canceled_By_User);
                         }
                     }
                     else
                     {
                         Logger.LogError(DebugLevel.GENERAL, "set time program failed");
-                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                             Resources.LIF_Calibration_Failed);
                     }
                 }
                 else
                 {
                     Logger.LogError(DebugLevel.GENERAL, "settings is not correct");
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                         Resources.LIF_Calibration_Failed);
                 }
             }
             catch (Exception ex)
             {
                 Logger.LogError(DebugLevel.GENERAL, ex.Message ?? "");
-                ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED, Resources.LIF_Calibration_Failed);
+                ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
                 // The rethrow happens on a worker thread with no handler above it. Listeners are
                 // notified first through the FAILED status.
                 throw;
@@ -571,7 +571,7 @@ namespace TORSANO.PA800Plus
                                         // finally block below skips its own restore, and the
                                         // instrument keeps the original factors until the user
                                         // accepts or rejects.
-                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.COMPLETED, completedMsg,
+                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.CCFCalculated, completedMsg,
                                             warningMsg);
 
                                         // Restore original CCF values
@@ -585,7 +585,7 @@ namespace TORSANO.PA800Plus
                                     {
                                         Logger.LogError(DebugLevel.GENERAL,
                                             $"Cannot calculate CCF, step height = {nStepHeight} < 30000");
-                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                             Resources.LIF_Calibration_Step_Not_Found);
                                     }
                                 }
@@ -593,7 +593,7 @@ namespace TORSANO.PA800Plus
                                 {
                                     Logger.LogError(DebugLevel.GENERAL,
                                         "Saving data points failed");
-                                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                         Resources.LIF_Calibration_Failed);
                                 }
                             }
@@ -601,13 +601,13 @@ namespace TORSANO.PA800Plus
                             {
                                 Logger.LogError(DebugLevel.GENERAL,
                                     "No data points are collected");
-                                ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                                ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                     Resources.LIF_Calibration_Failed);
                             }
                         }
                         else
                         {
-                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE,
+                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                                 Resources.LIF_Calibration_Canceled_By_User);
                         }
                     }
@@ -615,40 +615,40 @@ namespace TORSANO.PA800Plus
                     {
                         if (m_isLIFCalibrationCanceled)
                         {
-                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE,
+                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                                 Resources.LIF_Calibration_Canceled_By_User);
                         }
                         else
                         {
                             Logger.LogError(DebugLevel.GENERAL,
                                 $"Timed-out in Calculate LIF CalibrationCCF process after {methodRunTime} msec");
-                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                     Resources.LIF_Calibration_Failed);
                         }
                     }
                 }
                 else
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                         Resources.LIF_Calibration_Canceled_By_User);
                 }
             }
             catch (Exception ex)
             {
                 Logger.LogError(DebugLevel.GENERAL, ex.Message ?? "");
-                ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED, Resources.LIF_Calibration_Failed);
+                ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
                 throw;
             }
             finally
             {
                 // On any path other than COMPLETED, including exceptions, the original factors are
                 // written back. The non-short-circuit | makes sure both channels are attempted.
-                if (m_lifCalibrationStatus != LIFCalibrationStatus.COMPLETED)
+                if (m_lifCalibrationStatus != LIFCalibrationStatus.CCFCalculated)
                 {
                     if (!SetCCFValueForChannel(1, m_currentChannel1CCF) |
                         !SetCCFValueForChannel(2, m_currentChannel2CCF))
                     {
-                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.FAILED,
+                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed,
                                     Resources.LIF_Calibration_Failed);
                     }
                 }
@@ -695,7 +695,7 @@ namespace TORSANO.PA800Plus
         {
             // Cancel is intercepted only while a calibration is in a non-NONE state. Otherwise the
             // command id goes straight to the driver.
-            if (commandId == (long)Commands.LIF_CALIBRATION_CANCEL && m_lifCalibrationStatus != LIFCalibrationStatus.NONE)
+            if (commandId == (long)CommandType.StopLifCalibration && m_lifCalibrationStatus != LIFCalibrationStatus.Idle)
             {
                 return StopLIFCalibration(true);
             }
@@ -732,7 +732,7 @@ namespace TORSANO.PA800Plus
             Logger.LogInfo(DebugLevel.GENERAL, userCanceled ? "Canceled by the user" : "Canceled due to the error: " + serviceMessage);
             // A user cancel reports NONE; a cancel caused by an instrument error reports FAILED.
             // Either way a restart through SendDirectCommand is allowed.
-            ChangeLIFCalibrationStatus(userCanceled ? LIFCalibrationStatus.NONE : LIFCalibrationStatus.FAILED,
+            ChangeLIFCalibrationStatus(userCanceled ? LIFCalibrationStatus.Idle : LIFCalibrationStatus.Failed,
                 userCanceled
                     ? Resources.LIF_Calibration_Canceled_By_User
                     : Resources.LIF_Calibration_Failed);
@@ -828,7 +828,7 @@ namespace TORSANO.PA800Plus
             var status = m_pa800PlusDriver.GetXgmData(out data, out endOfData);
             // Samples are buffered only while calibration is RUNNING. End-of-data samples are not
             // buffered.
-            if (m_lifCalibrationStatus == LIFCalibrationStatus.RUNNING && status && !endOfData)
+            if (m_lifCalibrationStatus == LIFCalibrationStatus.Running && status && !endOfData)
             {
                 m_calibrationData.Add(data);
             }
@@ -865,14 +865,14 @@ namespace TORSANO.PA800Plus
                 success = SetCCFValueForChannel(m_lifDetectorChannel, m_calculatedCCF);
                 if (success)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE, string.Empty);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle, string.Empty);
                 }
                 else
                 {
                     Logger.LogError(DebugLevel.GENERAL, $"Failed to save calculated CCF {m_calculatedCCF}  for channel {m_lifDetectorChannel}");
                     // On a write failure the status returns to COMPLETED, so the user can try
                     // accepting or rejecting again.
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.COMPLETED, Resources.LIF_Calibration_Failed);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.CCFCalculated, Resources.LIF_Calibration_Failed);
                 }
             }
             else
@@ -882,12 +882,12 @@ namespace TORSANO.PA800Plus
                           SetCCFValueForChannel(2, m_currentChannel2CCF);
                 if (success)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.NONE, string.Empty);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle, string.Empty);
                 }
                 else
                 {
                     Logger.LogError(DebugLevel.GENERAL, $"Failed to save current CCF {m_calculatedCCF}  for channel {m_lifDetectorChannel}");
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.COMPLETED, Resources.LIF_Calibration_Failed);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.CCFCalculated, Resources.LIF_Calibration_Failed);
                 }
             }
             return success;
@@ -926,7 +926,7 @@ namespace TORSANO.PA800Plus
 
             // Only a transition to ready, seen during calibration, releases the trigger thread.
             // Ready signals outside a calibration are ignored.
-            if (m_lifCalibrationStatus == LIFCalibrationStatus.RUNNING && e.IsReadyForInjection)
+            if (m_lifCalibrationStatus == LIFCalibrationStatus.Running && e.IsReadyForInjection)
             {
                 m_waitForReadyForInjectionEvent.Set();
             }
@@ -963,8 +963,8 @@ namespace TORSANO.PA800Plus
 
             // A FatalError stops calibration in any state. A plain Error stops it only while
             // RUNNING.
-            if ((m_lifCalibrationStatus == LIFCalibrationStatus.RUNNING && e.Level == ServiceMessageLevel.Error) ||
-                e.Level == ServiceMessageLevel.FatalError)
+            if ((m_lifCalibrationStatus == LIFCalibrationStatus.Running && e.Level == ServiceMessageLevel.TimeProgramFatal) ||
+                e.Level == ServiceMessageLevel.InstrumentFatal)
             {
                 StopLIFCalibration(false, e.LongDescription);
             }
@@ -986,30 +986,30 @@ namespace TORSANO.PA800Plus
                 return;
             }
 
-            if (m_lifCalibrationStatus == LIFCalibrationStatus.RUNNING)
+            if (m_lifCalibrationStatus == LIFCalibrationStatus.Running)
             {
-                if (m_currentDeviceState == DeviceState.ERROR &&
-                    e.DeviceState == DeviceState.RUN_IN_PROGRESS)
+                if (m_currentDeviceState == DeviceState.Idle &&
+                    e.DeviceState == DeviceState.Run)
                 {
                     Logger.LogInfo(DebugLevel.GENERAL, $"Status: {m_currentDeviceState} => {e.DeviceState}");
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.RUNNING, Resources.LIF_Calibration_Running_Method);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Running, Resources.LIF_Calibration_Running_Method);
                 }
 
-                if (e.DeviceState == DeviceState.RAW_DATA_COLLECTION)
+                if (e.DeviceState == DeviceState.SeparatePressure)
                 {
                     Logger.LogInfo(DebugLevel.GENERAL, $"Status: {m_currentDeviceState} => {e.DeviceState}");
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.RUNNING, Resources.LIF_Calibration_Collecting_Data);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Running, Resources.LIF_Calibration_Collecting_Data);
                 }
 
-                if (e.DeviceState == DeviceState.RINSE_IN_PROGRESS)
+                if (e.DeviceState == DeviceState.Rinse)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.RUNNING, Resources.LIF_Calibration_Rinse_Running);
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Running, Resources.LIF_Calibration_Rinse_Running);
                 }
 
                 // The first ERROR_ABORT to ERROR transition during a calibration only sets the
                 // flag. The second one ends the wait for method completion.
-                if (e.DeviceState == DeviceState.ERROR &&
-                    m_currentDeviceState == DeviceState.ERROR_ABORT)
+                if (e.DeviceState == DeviceState.Idle &&
+                    m_currentDeviceState == DeviceState.RinsePressure)
                 {
                     if (m_firstRinseEventIsTriggered)
                     {

@@ -139,18 +139,15 @@ namespace TORSANO.PA800Plus
             Logger.Log(DebugLevel.Debug);
             try
             {
-                if (m_pa800PlusDevice == null)
+                if (m_pa800PlusDevice == null || m_pa800PlusDevice.SimulationMode)
                 {
-                    // This path runs when GetConfig arrives before Init has created a device.
-                    Logger.Log(DebugLevel.Debug, "myDevice == null");
-                    m_pa800PlusDevice = new PA800PlusDevice(false, address);
-                }
-                else if (m_pa800PlusDevice.SimulationMode)
-                {
-                    //if we're in simulation mode we need to create a new "real" device so we can try to connect and read the xml config
-                    m_pa800PlusDevice.OnDisconnect(true);
-                    m_pa800PlusDevice.Dispose();
-                    m_pa800PlusDevice = new PA800PlusDevice(false, address);
+                    // Before Init, or in simulation mode, a temporary "real" device connects and reads
+                    // the config; it is disposed afterwards and the driver's own device is kept.
+                    Logger.Log(DebugLevel.Debug, "myDevice == null or simulated");
+                    using (var device = new PA800PlusDevice(false, address))
+                    {
+                        return device.DownloadConfiguration();
+                    }
                 }
                 else
                 {

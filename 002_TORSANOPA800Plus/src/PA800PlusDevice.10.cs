@@ -7,6 +7,7 @@ using TORSANO.PA800PlusResources;
 using System.Threading;
 using TORSANO.PA800PlusResources.Properties;
 using System.ComponentModel;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 
 namespace TORSANO.PA800Plus
 {
@@ -349,7 +350,7 @@ namespace TORSANO.PA800Plus
 
 			try
 			{
-				if (m_communicationLayer.IsConnected && DeviceState == DeviceState.Ready)
+				if (m_communicationLayer.IsConnected && DeviceState == DeviceState.Idle)
 				{
 					// Calibration starts only from a manual command. Inside a method or sequence
 					// it is ignored without an audit entry.
@@ -371,7 +372,7 @@ namespace TORSANO.PA800Plus
 					// Any channel number other than 1 uses the channel 2 target.
 					int targetRFU = lifCalibrationChannel == 1 ? m_targetRFUChannel1Property.Value.Value : m_targetRFUChannel2Property.Value.Value;
 
-					LIFCalibrationMethod lifCalibrationMethod = new LIFCalibrationMethod(PressureUnit == PressureUnit.psi, capillaryTotalLength, capillaryInternalDiameter, lifCalibrationChannel, targetRFU);
+					LIFCalibrationMethod lifCalibrationMethod = new LIFCalibrationMethod(PressureUnit == PressureUnit.PSI, capillaryTotalLength, capillaryInternalDiameter, lifCalibrationChannel, targetRFU);
 					Logger.LogInfo(DebugLevel.Low, lifCalibrationMethod.GetLIFCalibrationMethodReport());
 					if (!m_communicationLayer.SendDirectCommand((long)CommandType.StartLifCalibration, lifCalibrationMethod))
 					{
@@ -441,7 +442,7 @@ namespace TORSANO.PA800Plus
 				// Stopping is allowed only when the device is not Ready, which is the reverse of
 				// the start condition. A stop sent while Ready is audited as a warning about the
 				// state.
-				if (m_communicationLayer.IsConnected && DeviceState != DeviceState.Ready)
+				if (m_communicationLayer.IsConnected && DeviceState != DeviceState.Idle)
 				{
 					if (args.RunContext == null || args.RunContext.IsManual == false)
 					{

@@ -10,6 +10,7 @@ namespace TORSANO.PA800Plus
     using Mivotor.Chromeleon.Symbols;
     using Mivotor.Chromeleon.DDK;
     using TORSANO.PA800PlusResources;
+    using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 
 
     internal partial class PA800PlusDevice : IDisposable
@@ -188,7 +189,7 @@ namespace TORSANO.PA800Plus
                                         // value is logged instead of updated.
                                         if (double.TryParse(statusItem.Value, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var valueDouble))
                                         {
-                                            if (itemForDataType?.ConventionType == ConventionType.Pressure)
+                                            if (itemForDataType?.ConventionType == ConventionType.PRESSURE)
                                             {
                                                 // Pressure items arrive in PSI and are converted to
                                                 // the selected PressureUnit, rounded to 2 decimals
@@ -222,10 +223,10 @@ namespace TORSANO.PA800Plus
 
                         // If a bit is absent from BitCollection, the value is null, which the
                         // comparisons below treat as 0, meaning not closed or not latched.
-                        string sampleCoverClosed = ItemValues.BitsStatus.BitCollection.Find(x => x.Name == "ZsSampleCoverClosed")
+                        string sampleCoverClosed = ItemValues.BitsStatus.BitCollection.Find(x => x.Description == "Sample Cover is Closed")
                             ?.Value;
 
-                        string cartridgeLatched = ItemValues.BitsStatus.BitCollection.Find(x => x.Name == "Cartridge_Latch")
+                        string cartridgeLatched = ItemValues.BitsStatus.BitCollection.Find(x => x.Description == "Cartridge is Latched")
                             ?.Value;
 
                         m_sampleCoverClosedProperty.Update(sampleCoverClosed == "1" ? 1 : 0);

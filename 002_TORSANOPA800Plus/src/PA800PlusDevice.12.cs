@@ -4,6 +4,7 @@ using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.Symbols;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 
 namespace TORSANO.PA800Plus
 {
@@ -26,13 +27,13 @@ namespace TORSANO.PA800Plus
 				{
 					#region Item Map-Indexed Fields
 
-					case (long)ItemIndex.InletBufferSelect:
+					case (long)Constants.InletBufferTrayTypeItemId:
 					{
 						// Both lookups assume the property list holds exactly these items. A
 						// missing entry leaves the variable null, and the dereference below
 						// throws.
-						IIntProperty inletBufferTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletBufferSelect) as IIntProperty;
-						IIntProperty inletBufferVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletSampleVial) as IIntProperty;
+						IIntProperty inletBufferTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletBufferTrayTypeItemId) as IIntProperty;
+						IIntProperty inletBufferVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletVialItemId) as IIntProperty;
 						InletBufferTrayType = (TrayType)Util.GetIntItemValueOrIndex(statusItem);
 
 						// The tray type is compared with the property that still holds the
@@ -65,10 +66,10 @@ namespace TORSANO.PA800Plus
 						}
 						break;
 					}
-					case (long)ItemIndex.OutletBufferSelect:
+					case (long)Constants.OutletBufferTrayTypeItemId:
 					{
-						IIntProperty outletBufferTrayType = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletBufferSelect) as IIntProperty;
-						IIntProperty outletBufferVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletSampleVial) as IIntProperty;
+						IIntProperty outletBufferTrayType = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletBufferTrayTypeItemId) as IIntProperty;
+						IIntProperty outletBufferVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletVialItemId) as IIntProperty;
 						OutletBufferTrayType = (TrayType)Util.GetIntItemValueOrIndex(statusItem);
 
 						// The int? comparison is true when the property value is null. A first
@@ -96,10 +97,10 @@ namespace TORSANO.PA800Plus
 						break;
 					}
 
-					case (long)ItemIndex.InletSampleDisDatunSelect:
+					case (long)Constants.InletSampleTrayTypeItemId:
 					{
-						IIntProperty inletSampleTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletSampleDisDatunSelect) as IIntProperty;
-						IIntProperty inletSampleVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletSampleVial) as IIntProperty;
+						IIntProperty inletSampleTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletSampleTrayTypeItemId) as IIntProperty;
+						IIntProperty inletSampleVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletVialItemId) as IIntProperty;
 						// Only the inlet sample tray feeds the injection handler's position type.
 						// The outlet sample case below does not touch it.
 						m_inletSampleTrayType = (TrayType)Util.GetIntItemValueOrIndex(statusItem);
@@ -127,17 +128,17 @@ namespace TORSANO.PA800Plus
 							// whenever it changes. The position parameters and properties for the
 							// inlet side are then re-typed to match.
 							m_injectionHandler.UpdateDataTypes(m_volumeType, Util.CreatePositionType(
-								m_cmDDK, Side.INLET, m_inletSampleTrayType));
-							UpdatePositionParametersValueType(Side.INLET);
-							UpdatePositionPropertiesDataType(Side.INLET);
+								m_cmDDK, Side.Inlet, m_inletSampleTrayType));
+							UpdatePositionParametersValueType(Side.Inlet);
+							UpdatePositionPropertiesDataType(Side.Inlet);
 						}
 						break;
 					}
 
-					case (long)ItemIndex.OutletSampleDisDatunSelect:
+					case (long)Constants.OutletSampleTrayTypeItemId:
 					{
-						IIntProperty outletSampleTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletSampleDisDatunSelect) as IIntProperty;
-						IIntProperty outletSampleVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletSampleVial) as IIntProperty;
+						IIntProperty outletSampleTrayTypeProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletSampleTrayTypeItemId) as IIntProperty;
+						IIntProperty outletSampleVialProperty = m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletVialItemId) as IIntProperty;
 						m_outletSampleTrayType = (TrayType)Util.GetIntItemValueOrIndex(statusItem);
 
 						if ((int)m_outletSampleTrayType != outletSampleTrayTypeProperty.Value)
@@ -159,8 +160,8 @@ namespace TORSANO.PA800Plus
 							}
 
 							m_trayDescriptionProperty.Update(GenerateTrayDescription());
-							UpdatePositionParametersValueType(Side.OUTLET);
-							UpdatePositionPropertiesDataType(Side.OUTLET);
+							UpdatePositionParametersValueType(Side.Outlet);
+							UpdatePositionPropertiesDataType(Side.Outlet);
 						}
 						break;
 					}
@@ -169,7 +170,7 @@ namespace TORSANO.PA800Plus
 
 					#region Vial-Based Fields
 
-					case (long)ItemIndex.InletSampleVial:
+					case (long)Constants.InletVialItemId:
 					{
 						// Update Inlet Vial description
 						if (int.TryParse(statusItem.Value, out int vialID))
@@ -180,8 +181,8 @@ namespace TORSANO.PA800Plus
 							// written while that tray type is still unknown.
 							int? inletTrayType =
 								(m_inletTrayDescriptionProperty.Value == (int)InletTray.Buffer) ?
-								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletBufferSelect) as IIntProperty).Value :
-								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.InletSampleDisDatunSelect) as IIntProperty).Value;
+								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletBufferTrayTypeItemId) as IIntProperty).Value :
+								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.InletSampleTrayTypeItemId) as IIntProperty).Value;
 
 							if (inletTrayType != null)
 							{
@@ -191,7 +192,7 @@ namespace TORSANO.PA800Plus
 						}
 						break;
 					}
-					case (long)ItemIndex.OutletSampleVial:
+					case (long)Constants.OutletVialItemId:
 					{
 						// Update Outlet Vial description
 						if (int.TryParse(statusItem.Value, out int vialID))
@@ -201,8 +202,8 @@ namespace TORSANO.PA800Plus
 							// item.
 							int? outletSampleTrayType =
 								(m_outletTrayDescriptionProperty.Value == (int)OutletTray.Buffer) ?
-								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletBufferSelect) as IIntProperty).Value :
-								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)ItemIndex.OutletSampleDisDatunSelect) as IIntProperty).Value;
+								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletBufferTrayTypeItemId) as IIntProperty).Value :
+								(m_propertyList.Find((prop) => (long)prop.CustomData == (long)Constants.OutletSampleTrayTypeItemId) as IIntProperty).Value;
 
 							if (outletSampleTrayType != null)
 							{
@@ -217,7 +218,7 @@ namespace TORSANO.PA800Plus
 
 					#region Map-Field Updates
 
-					case (long)ItemIndex.InletTray:
+					case (long)Constants.InletTrayItemId:
 					{
 						// A tray index that does not parse as an integer leaves the tray
 						// description unchanged.
@@ -227,7 +228,7 @@ namespace TORSANO.PA800Plus
 						}
 						break;
 					}
-					case (long)ItemIndex.OutletTray:
+					case (long)Constants.OutletTrayItemId:
 					{
 						if (int.TryParse(statusItem.Value, out int index))
 						{
@@ -240,7 +241,7 @@ namespace TORSANO.PA800Plus
 
 					#region Spectral Scanning
 
-					case (long)ItemIndex.SpectralScanRate:
+					case (long)Constants.SpectralScanRateItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "SpectralScanRate.Value=" + statusItem.Value);
 
@@ -258,7 +259,7 @@ namespace TORSANO.PA800Plus
 						m_dataChannels.SpectralScanRate = scanRate;
 						break;
 					}
-					case (long)ItemIndex.ScanRangeFrom:
+					case (long)Constants.ScanRangeFromItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "ScanRangeFrom.Value=" + statusItem.Value);
 
@@ -272,7 +273,7 @@ namespace TORSANO.PA800Plus
 						m_dataChannels.MinWavelength = from;
 						break;
 					}
-					case (long)ItemIndex.ScanRangeTo:
+					case (long)Constants.ScanRangeToItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "ScanRangeTo.Value=" + statusItem.Value);
 						if (!double.TryParse(statusItem.Value,
@@ -285,7 +286,7 @@ namespace TORSANO.PA800Plus
 						m_dataChannels.MaxWavelength = to;
 						break;
 					}
-					case (long)ItemIndex.ScanInterval:
+					case (long)Constants.ScanIntervalItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "ScanInterval.Value=" + statusItem.Value);
 						if (!double.TryParse(statusItem.Value,
@@ -304,27 +305,27 @@ namespace TORSANO.PA800Plus
 
 					#region Device Info Fields
 
-					case (long)ItemIndex.ElapsedTime:
+					case (long)Constants.ElapsedTimeItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "ElapsedTimeItem=" + statusItem.Value);
 						break;
 					}
-					case (long)ItemIndex.SerialNum:
+					case (long)Constants.SerialNumberItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "SerialNumber.Value=" + statusItem.Value);
 						break;
 					}
-					case (long)ItemIndex.MajorVersionNumber:
+					case (long)Constants.MajorVersionNumberItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "MajorVersionNumber.Value=" + statusItem.Value);
 						break;
 					}
-					case (long)ItemIndex.MinorVersionNumber:
+					case (long)Constants.MinorVersionNumberItemId:
 					{
 						Logger.Log(DebugLevel.ALL, "MinorVersionNumber.Value=" + statusItem.Value);
 						break;
 					}
-					case (long)ItemIndex.DetectorType:
+					case (long)Constants.DetectorTypeItemId:
 					{
 						// A detector type that is not an integer is ignored rather than treated as
 						// a mismatch.
@@ -427,7 +428,7 @@ namespace TORSANO.PA800Plus
 
 				// String values have no range check. Connection and idle state are the only
 				// conditions here.
-				if (m_communicationLayer.IsConnected && m_communicationLayer.DeviceState == DeviceState.IDLE)
+				if (m_communicationLayer.IsConnected && m_communicationLayer.DeviceState == DeviceState.Idle)
 				{
 					value = stringArgs.NewValue;
 					isValid = true;
@@ -483,7 +484,7 @@ namespace TORSANO.PA800Plus
 				int itemId = Convert.ToInt32(doubleProperty.CustomData);
 				Item selectedField = ItemCollection.Find((it) => it.ID == itemId);
 
-				if (m_communicationLayer.IsConnected && m_communicationLayer.DeviceState == DeviceState.IDLE)
+				if (m_communicationLayer.IsConnected && m_communicationLayer.DeviceState == DeviceState.Idle)
 				{
 					value = doubleArgs.NewValue;
 

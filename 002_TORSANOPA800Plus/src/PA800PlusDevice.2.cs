@@ -8,6 +8,8 @@ using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.Symbols;
 using TORSANO.PA800PlusResources;
 using Properties = TORSANO.PA800PlusResources.Properties;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
+using Enums = TORSANO.PA800PlusResources.Enums;
 
 #endregion
 
@@ -53,7 +55,7 @@ namespace TORSANO.PA800Plus
                 m_volumeType.Unit = Properties.Resources.Units_micro_liters;
 
                 // Create the inject handler object.
-                m_injectionHandler = m_cmDevice.CreateInjectHandler(m_volumeType, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Buffer));
+                m_injectionHandler = m_cmDevice.CreateInjectHandler(m_volumeType, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Tray6x6));
                 // Parameter information for injection is not posted separately.
                 m_injectionHandler.DeactivateSeparateInjectParameterInformationPosts();
                 m_injectionHandler.PositionProperty.HelpText = Properties.Resources.InjectInletPosition_HelpText;
@@ -186,7 +188,7 @@ namespace TORSANO.PA800Plus
                 m_sampleCoverClosedProperty.Update(1);
 
                 // Find returns null when no item has ID 48, and the next loop then throws. The
-                // catch swallows it, so every property after this point is never created.
+                // catch logs it and passes it on, so Init fails.
                 Item activeFlowRateItem = ItemCollection.Find((Item it) => { return it.ID == 48; }); // ActiveFlowRateID = 48
                 List<Int32> activeFlowrateList = new List<Int32>();
                 foreach (ListItem eachActiveFlowrate in activeFlowRateItem.List)
@@ -195,7 +197,7 @@ namespace TORSANO.PA800Plus
                 }
                 // Assumes the flow-rate list is already sorted ascending: the first entry becomes
                 // the range minimum and the last the maximum. An empty list throws here, and the
-                // catch below ends device creation early.
+                // catch below passes it on.
                 int minActiveFlowrate = activeFlowrateList[0];
                 int maxActiveFlowrate = activeFlowrateList[activeFlowrateList.Count - 1];
 
@@ -205,7 +207,7 @@ namespace TORSANO.PA800Plus
                 // the min..max range but missing from the list are rejected.
                 ITypeInt_Active_Flowrate.LegalValues = activeFlowrateList.ToArray();
                 ITypeInt_Active_Flowrate.EnforceLegalValues = true;
-                IIntProperty prop = m_cmDevice.CreateProperty(activeFlowRateItem.Name.ChromeleonizedString(), activeFlowRateItem.Description, ITypeInt_Active_Flowrate);
+                IIntProperty prop = m_cmDevice.CreateProperty(Util.ChromeleonizedString(activeFlowRateItem.Name), activeFlowRateItem.Description, ITypeInt_Active_Flowrate);
                 // DefaultValue is used as an index into the list, not as a flow rate. For example,
                 // a default of 1 with list values 30, 60, 90 gives an initial rate of 60.
                 int activeFlowrateInitial = Convert.ToInt32(activeFlowRateItem.List[Convert.ToInt32(activeFlowRateItem.DefaultValue)].Value, CultureInfo.InvariantCulture);
@@ -243,30 +245,30 @@ namespace TORSANO.PA800Plus
 
                 // Each position property gets its own position type instance. All start at
                 // position 1.
-                m_injectInletPositionProperty = m_cmDevice.CreateProperty("Inject_Inlet_Position", Properties.Resources.InjectInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Buffer));
+                m_injectInletPositionProperty = m_cmDevice.CreateProperty("Inject_Inlet_Position", Properties.Resources.InjectInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Tray6x6));
                 m_injectInletPositionProperty.Update(1);
                 m_injectInletPositionProperty.OnSetProperty += InjectInletPositionProperty_OnSetProperty;
 
-                m_injectOutletPositionProperty = m_cmDevice.CreateProperty("Inject_Outlet_Position", Properties.Resources.InjectOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Buffer));
+                m_injectOutletPositionProperty = m_cmDevice.CreateProperty("Inject_Outlet_Position", Properties.Resources.InjectOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Tray6x6));
                 m_injectOutletPositionProperty.Update(1);
                 m_injectOutletPositionProperty.OnSetProperty += InjectOutletPositionProperty_OnSetProperty;
 
-                m_separateInletPositionProperty = m_cmDevice.CreateProperty("Separation_Inlet_Position", Properties.Resources.SeparateInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Buffer));
+                m_separateInletPositionProperty = m_cmDevice.CreateProperty("Separation_Inlet_Position", Properties.Resources.SeparateInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Tray6x6));
                 m_separateInletPositionProperty.Update(1);
                 m_separateInletPositionProperty.OnSetProperty += SeparateInletPositionProperty_OnSetProperty;
 
-                m_separateOutletPositionProperty = m_cmDevice.CreateProperty("Separation_Outlet_Position", Properties.Resources.SeparateOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Buffer));
+                m_separateOutletPositionProperty = m_cmDevice.CreateProperty("Separation_Outlet_Position", Properties.Resources.SeparateOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Tray6x6));
                 m_separateOutletPositionProperty.Update(1);
                 m_separateOutletPositionProperty.OnSetProperty += SeparateOutletPositionProperty_OnSetProperty;
 
-                m_setInletPositionProperty = m_cmDevice.CreateProperty("Set_Inlet_Position", Properties.Resources.SetInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Buffer));
+                m_setInletPositionProperty = m_cmDevice.CreateProperty("Set_Inlet_Position", Properties.Resources.SetInletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Inlet, Enums.TrayType.Tray6x6));
                 // Set-position writes are not audited; the inject and separation positions stay
                 // audited by default.
                 m_setInletPositionProperty.AuditLevel = AuditLevel.None;
                 m_setInletPositionProperty.Update(1);
                 m_setInletPositionProperty.OnSetProperty += SetInletPositionProperty_OnSetProperty;
 
-                m_setOutletPositionProperty = m_cmDevice.CreateProperty("Set_Outlet_Position", Properties.Resources.SetOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Buffer));
+                m_setOutletPositionProperty = m_cmDevice.CreateProperty("Set_Outlet_Position", Properties.Resources.SetOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Enums.Side.Outlet, Enums.TrayType.Tray6x6));
                 m_setOutletPositionProperty.AuditLevel = AuditLevel.None;
                 m_setOutletPositionProperty.Update(1);
                 m_setOutletPositionProperty.OnSetProperty += SetOutletPositionProperty_OnSetProperty;
@@ -285,9 +287,9 @@ namespace TORSANO.PA800Plus
                 m_lifCalibrationStatusProperty.AuditLevel = AuditLevel.None;
                 // The calibration properties below exist only for the Lif488 detector. Code that
                 // touches them must allow for them being null with other detectors.
-                if (DetectorType == Enums.DetectorType.Lif488)
+                if (DetectorType == Enums.DetectorType.LIF)
                 {
-                    m_lifCalibrationStatusProperty.Update((int)Enums.LIFCalibrationStatus.NotCalibrated);
+                    m_lifCalibrationStatusProperty.Update((int)Enums.LIFCalibrationStatus.Idle);
 
                     string LIFCalibrationErrorMessageProperty_HelpText = Properties.Resources.LIFCalibrationErrorMessageProperty_HelpText;
                     m_lifCalibrationErrorMessageProperty = m_cmDevice.CreateProperty("LIF_Calibration_Error_Message", LIFCalibrationErrorMessageProperty_HelpText, m_cmDDK.CreateString(255));
@@ -309,7 +311,7 @@ namespace TORSANO.PA800Plus
                     m_lifCalibrationModeProperty = m_cmDevice.CreateProperty("LIF_Calibration_Mode", lifCalibrationModeProperty_HelpText, lifCalibrationModeType);
                     m_lifCalibrationModeProperty.Writeable = true;
                     m_lifCalibrationModeProperty.AuditLevel = AuditLevel.None;
-                    m_lifCalibrationModeProperty.Update((int)Enums.LIFCalibrationMode.Auto);
+                    m_lifCalibrationModeProperty.Update((int)Enums.LIFCalibrationMode.Automatic);
                     // The calibration settings go through Property_OnSetVirtualProperty rather
                     // than Property_OnSetProperty.
                     m_lifCalibrationModeProperty.OnSetProperty += new SetPropertyEventHandler(Property_OnSetVirtualProperty);
@@ -401,13 +403,12 @@ namespace TORSANO.PA800Plus
             }
             catch (Exception err)
             {
-                // Every exception is logged and swallowed here, so a failure in any step stops all
-                // later steps without telling the caller.
+                // Every exception is logged and passed on, so a device that could not be built
+                // completely makes Init fail instead of running without its properties.
                 Logger.LogError(DebugLevel.Trace, string.Format("{0}", err));
+                throw;
             }
 
-            // Returns m_cmDevice even when creation threw partway. It can then be a device with
-            // only some properties created, or null if CreateDevice itself failed.
             return m_cmDevice;
         }
     }

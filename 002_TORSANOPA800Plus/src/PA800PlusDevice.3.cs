@@ -10,6 +10,8 @@ using TORSANO.PA800PlusResources.Properties;
 using TORSANO.PA800Plus;
 using TORSANO.PA800Plus.Comm;
 using System.Collections;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
+using Enum = System.Enum;
 
 namespace TORSANO.PA800Plus
 {
@@ -263,7 +265,7 @@ namespace TORSANO.PA800Plus
                     // Pressure and duration are validated only for Inject_Flush steps where
                     // parameter 22 equals 0 and the pressure is above zero. Any other inject step
                     // skips both checks.
-                    if (zerovialcommand && compositeCommand == CompositeCommand.Inject_Flush && pressureGradient > 0)
+                    if (zerovialcommand && compositeCommand == CompositeCommand.Inject && pressureGradient > 0)
                     {
                       if (!Util.IsValidPressureDurationCombination(pressureGradient, flushInjection, PressureUnit, injectionDuration, sample.Number, injectCommandCounter, out string error))
                       {
@@ -367,28 +369,28 @@ namespace TORSANO.PA800Plus
       int commandIndex;  //0-based index
       switch (compositeCommand)
       {
-        case CompositeCommand.Rinse_Wash:
+        case CompositeCommand.Rinse:
           commandIndex = rinseCommandCounter++;
           inletVialItemId = 8L;
           inletTrayItemId = 10L;
           outletVialItemId = 9L;
           outletTrayItemId = 11L;
           break;
-        case CompositeCommand.Inject_Flush:
+        case CompositeCommand.Inject:
           commandIndex = injectCommandCounter++;
           inletTrayItemId = 19L;
           inletVialItemId = 17L;
           outletTrayItemId = 20L;
           outletVialItemId = 18L;
           break;
-        case CompositeCommand.Load_Separate:
+        case CompositeCommand.Separate:
           commandIndex = separateCommandCounter++;
           inletVialItemId = 29L;
           inletTrayItemId = 31L;
           outletVialItemId = 30L;
           outletTrayItemId = 32L;
           break;
-        case CompositeCommand.Wait:
+        case CompositeCommand.Pause:
           commandIndex = waitCommandCounter++;
           inletVialItemId = 220L;
           inletTrayItemId = 219L;
@@ -410,10 +412,10 @@ namespace TORSANO.PA800Plus
     {
       switch (inletTray)
       {
-        case InletTray.Inlet_x2____Buffer:
+        case InletTray.Buffer:
           inletTrayType = InletBufferTrayType;
           break;
-        case InletTray.Inlet_x3___Buffered_Sample_48:
+        case InletTray.Sample:
           inletTrayType = m_inletSampleTrayType;
           break;
         default:
@@ -432,10 +434,10 @@ namespace TORSANO.PA800Plus
     {
       switch (outletTray)
       {
-        case OutletTray.Outlet_x3___Buffer:
+        case OutletTray.Buffer:
           outletTrayType = OutletBufferTrayType;
           break;
-        case OutletTray.Outlet_x4______Sample_48:
+        case OutletTray.Sample:
           outletTrayType = m_outletSampleTrayType; ;
           break;
         default:
@@ -505,7 +507,8 @@ namespace TORSANO.PA800Plus
               m_propertyUpdateThread.Start();
             }
 
-            m_dataChannels.Connect();
+            // A configuration download (no loadConfig) polls no data: its device may have no channels.
+            if (loadConfig) m_dataChannels.Connect();
             // The flag is set only after the data channels connect, so a throw from them leaves
             // m_isConnected false.
             m_isConnected = true;
@@ -519,11 +522,11 @@ namespace TORSANO.PA800Plus
             // may succeed on retry.
             if (permanentFailure)
             {
-              throw new Exception("Failed to connect to module " + m_cmDevice.Name + ". The failure is permanent.");
+              throw new Exception("Failed to connect to module " + m_cmDevice?.Name + ". The failure is permanent.");
             }
             else
             {
-              throw new Exception("Failed to connect to module " + m_cmDevice.Name + ". Please retry.");
+              throw new Exception("Failed to connect to module " + m_cmDevice?.Name + ". Please retry.");
             }
           }
         }

@@ -4,6 +4,9 @@ using System.Globalization;
 using System.Linq;
 using Mivotor.Chromeleon.Symbols;
 using TORSANO.PA800PlusResources;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
+using Enums = TORSANO.PA800PlusResources.Enums;
+using Properties = TORSANO.PA800PlusResources.Properties;
 
 namespace TORSANO.PA800Plus
 {
@@ -65,7 +68,7 @@ namespace TORSANO.PA800Plus
                         throw new Exception("SetItem(FilterPosition8ItemId) failed.");
                     }
                 }
-                else if (DetectorType == Enums.DetectorType.PhotoDiode)
+                else if (DetectorType == Enums.DetectorType.LIF)
                 {
                     //Get Manual CCF
                     if (m_calibrationCorrectionFactorChannel1Property != null)
@@ -83,7 +86,7 @@ namespace TORSANO.PA800Plus
                         m_calibrationCorrectionFactorChannel2Property.Update(ccf2);
                     }
                 }
-                else if (DetectorType == Enums.DetectorType.Corona)
+                else if (DetectorType == Enums.DetectorType.PDA)
                 {
                     // Sets a fixed value of 2 for the Corona detector on every start-up,
                     // regardless of any earlier setting.

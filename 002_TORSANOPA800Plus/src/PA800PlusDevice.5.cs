@@ -13,6 +13,7 @@ using static TORSANO.PA800PlusResources.Util;
 using static TORSANO.PA800PlusResources.Logger;
 using static Mivotor.Chromeleon.Symbols.AuditLevel;
 using static Mivotor.Chromeleon.Symbols.SymbolType;
+using Enums = TORSANO.PA800PlusResources.Enums;
 
 namespace TORSANO.PA800Plus
 {
@@ -239,7 +240,7 @@ namespace TORSANO.PA800Plus
           // Nothing is sent while the device is still initializing; the built program is discarded
           // and the preflight returns normally.
           if (m_deviceStateProperty.Value.HasValue)
-            if (m_deviceStateProperty.Value.Value == (int) DeviceState.Initializing)
+            if (m_deviceStateProperty.Value.Value == (int) DeviceState.LoadingConfig)
             {
               m_cmDevice.AuditMessage(Info, Resources.AuditMessage_StillInitializing);
               return;
@@ -356,15 +357,15 @@ namespace TORSANO.PA800Plus
 
       switch (e.Level)
       {
-        case ServiceMessageLevel.Clear:
+        case ServiceMessageLevel.Unknown:
           m_cmDevice.AuditMessage(Clear, e.LongDescription);
           break;
-        case ServiceMessageLevel.Warning:
+        case ServiceMessageLevel.Skip:
           m_cmDevice.AuditMessage(Warning, e.LongDescription);
           break;
-        case ServiceMessageLevel.Error:
+        case ServiceMessageLevel.TimeProgramFatal:
         // Error level is reported to the audit trail as Info, the same as Info.
-        case ServiceMessageLevel.Info:
+        case ServiceMessageLevel.Information:
           m_cmDevice.AuditMessage(Info, e.LongDescription);
           break;
       }
@@ -405,14 +406,14 @@ namespace TORSANO.PA800Plus
 
             // Post-init settings are applied only on the Initializing to Idle edge, and not while
             // a configuration download is in progress.
-            if (m_previousDeviceState == DeviceState.Initializing && e.DeviceState == DeviceState.Idle &&
+            if (m_previousDeviceState == DeviceState.LoadingConfig && e.DeviceState == DeviceState.Idle &&
                 !m_isDownloadingConfig)
               ApplyPostInitSettings();
 
             // The DDK is disconnected before the device-level disconnect handling runs.
             if (e.DeviceState == DeviceState.Disconnected)
             {
-              m_cmDDK.Disconnect();
+              m_cmDDK?.Disconnect();   // null on GetConfig's temporary device
               OnDisconnect(true);
             }
 
@@ -517,8 +518,9 @@ namespace TORSANO.PA800Plus
       try
       {
         m_lifCalibrationStatusProperty.Update((int) e.Status);
-        m_lifCalibrationErrorMessageProperty.Update(e.Message);
-        m_lifCalibrationWarningMessageProperty.Update(e.Warning);
+        // The message properties exist for the LIF detector only.
+        m_lifCalibrationErrorMessageProperty?.Update(e.Message);
+        m_lifCalibrationWarningMessageProperty?.Update(e.Warning);
       }
       catch (Exception ex)
       {
@@ -557,8 +559,8 @@ namespace TORSANO.PA800Plus
             }
             switch (enumCommandId)
             {
-              case Enums.CompositeCommand.AcquisitionOn:
-                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.AcquisitionOn);
+              case Enums.CompositeCommand.Rinse:
+                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.Rinse);
                 break;
               case Enums.CompositeCommand.Inject:
                 m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.Inject);
@@ -575,11 +577,11 @@ namespace TORSANO.PA800Plus
                 }
 
                 break;
-              case Enums.CompositeCommand.SeparationOn:
-                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.SeparationOn);
+              case Enums.CompositeCommand.Separate:
+                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.Separate);
                 break;
-              case Enums.CompositeCommand.PeakCollectSampleThrowaway:
-                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.PeakCollectSampleThrowaway);
+              case Enums.CompositeCommand.Pause:
+                m_communicationLayer.SendDirectCommand((long) Enums.CompositeCommand.Pause);
                 break;
               default:
                 // Composite commands other than the four listed throw after their parameters have

@@ -10,6 +10,7 @@ using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using TORSANO.PA800PlusResources.Properties;
 using Util = TORSANO.PA800PlusResources.Util;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 
 namespace TORSANO.PA800Plus
 {
@@ -19,6 +20,10 @@ namespace TORSANO.PA800Plus
     internal partial class PA800PlusDevice : IDisposable
     {
         #region internals
+
+        // No item id of the detector's rise (response) time is known: no item has this id, so the
+        // Rise_Time case below never applies.
+        private const long RiseTimeItemId = -1;
 
         /// <summary>
         /// Converts a program value to the form the instrument expects: scan rates become list
@@ -33,7 +38,7 @@ namespace TORSANO.PA800Plus
             {
                 switch (item.ID)
                 {
-                    case (long)CommandParameterIdEx.Spectral_Scan_Rate:
+                    case (long)Constants.SpectralScanRateItemId:
                         if (itemData != null)
                         {
                             // The double is formatted with at most two decimals and invariant
@@ -56,7 +61,7 @@ namespace TORSANO.PA800Plus
                             }
                         }
                         break;
-                    case (long)CommandParameterIdEx.Channel_Scan_Rate:
+                    case (long)Constants.ChannelScanRateItemId:
                         if (itemData != null)
                         {
                             string channelScanRate = ((double)itemData).ToString("0.##", CultureInfo.InvariantCulture);
@@ -83,7 +88,7 @@ namespace TORSANO.PA800Plus
                             }
                         }
                         break;
-                    case (long)CommandParameterId.Array_Scan_Rate:
+                    case (long)Constants.ArrayScanRateItemId:
                         if (itemData != null)
                         {
                             // Array scan rate arrives as an int, so no decimal formatting is
@@ -110,7 +115,7 @@ namespace TORSANO.PA800Plus
                             }
                         }
                         break;
-                    case (long)CommandParameterId.Rise_Time:
+                    case RiseTimeItemId:
                         // Workaround for Rise_Time or "response time" configured at Parameters > Detector tab
                         itemTime += 0.33f;
                         break;
@@ -118,14 +123,14 @@ namespace TORSANO.PA800Plus
 
                 // Only Number items are reformatted; after this block itemData is a string, not a
                 // double, so callers must not cast it back.
-                if ((item.DataType == DataType.Number) && (itemData != null))
+                if ((item.DataType == DataType.FLOAT) && (itemData != null))
                 {
                     double value;
                     // verify if itemData is a double value
                     if (itemData is double)
                     {
                         value = (double)itemData;
-                        if (item.ConventionType == ConventionType.Pressure)
+                        if (item.ConventionType == ConventionType.PRESSURE)
                         {
                             // Pressure values are entered in the current PressureUnit and
                             // converted to PSI before formatting, so the instrument always
@@ -228,11 +233,11 @@ namespace TORSANO.PA800Plus
                 tray.SetRectangularForm(0, 0, 110, 140);
                 switch (m_inletSampleTrayType)
                 {
-                    case TrayType.Vial48:
+                    case TrayType.Tray8x6:
                         AddSampleTray(ref tray, FirstUsableLocationIndexInPlateA, out firstUsableLocationIndexInPlateB);
                         break;
 
-                    case TrayType.Plate96:
+                    case TrayType.Tray96PositionOrNoTray:
                         Add96WellPlate(ref tray, FirstUsableLocationIndexInPlateA, out firstUsableLocationIndexInPlateB);
                         break;
 
@@ -242,9 +247,9 @@ namespace TORSANO.PA800Plus
 
                 tray = builder.AddTray("BI", 0, 150);
                 tray.SetRectangularForm(0, 0, 110, 110);
-                // Only TrayType.None is accepted for the buffer position; any other configured
+                // Only TrayType.Tray6x6 is accepted for the buffer position; any other configured
                 // type throws.
-                if (InletBufferTrayType == TrayType.None)
+                if (InletBufferTrayType == TrayType.Tray6x6)
                 {
                     AddBufferTray(ref tray, firstUsableLocationIndexInPlateB);
                 }
@@ -311,14 +316,14 @@ namespace TORSANO.PA800Plus
 
                 switch (commandId)
                 {
-                    case (long)CommandParameterId.Time_Zero:            // 42
+                    case (long)Constants.SeparateItemId:            // 42
                         // the command has to be executed at time zero
                         timeProgramTimeZeroPassed = true;
                         itemTime = (float)Convert.ToSingle(commandStep.Retention.Minutes);
                         break;
-                    case (long)CommandParameterId.Column_Temperature:   // 1
-                    case (long)CommandParameterId.AccuracyLevel:        // 16
-                    case (long)CommandParameterIdEx.BufferTemperature:  // 139
+                    case (long)Constants.AutoZeroItemId:   // 1
+                    case (long)Constants.RinseItemId:        // 16
+                    case (long)Constants.TimeProgramPauseItemId:  // 139
                         // Temperature and accuracy settings before Time_Zero are given -1, so only
                         // those after time zero are timed.
                         if (timeProgramTimeZeroPassed)
@@ -331,8 +336,8 @@ namespace TORSANO.PA800Plus
                         }
                         break;
                     // Values not handled correctly by the CE: Assign to -1. Ignore the settings.
-                    case (long)CommandParameterId.Inlet_Buffer_Pressure:   // 28    
-                    case (long)CommandParameterId.Circulation_time:     // 123
+                    case (long)Constants.InjectItemId:   // 28    
+                    case (long)Constants.SetChannelParamsItemId:     // 123
                         itemTime = -1;
                         break;
                     default:

@@ -8,6 +8,9 @@ using Mivotor.XmlApi;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using PA800PlusProps = TORSANO.PA800PlusResources.Properties;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
+using Enums = TORSANO.PA800PlusResources.Enums;
+using Enum = System.Enum;
 
 namespace TORSANO.PA800Plus
 {
@@ -78,9 +81,9 @@ namespace TORSANO.PA800Plus
                 // Only these four commands carry inlet and outlet position parameters, so
                 // GetPositionParameters must know an id mapping for each of them.
                 if (compositeCommand == Enums.CompositeCommand.Inject
-                    || compositeCommand == Enums.CompositeCommand.SampleLoader_Inject
-                    || compositeCommand == Enums.CompositeCommand.Equilibrate_Cartridge
-                    || compositeCommand == Enums.CompositeCommand.UV_Calibration)
+                    || compositeCommand == Enums.CompositeCommand.Separate
+                    || compositeCommand == Enums.CompositeCommand.Rinse
+                    || compositeCommand == Enums.CompositeCommand.Pause)
                 {
                     bool isSequenceInletPosition, isSequenceOutletPosition;
                     GetPositionParameters(SequencePreflight?.RunningSample, ref parameterItemList, command, parameter, out isSequenceInletPosition, out isSequenceOutletPosition, isManual);
@@ -111,11 +114,11 @@ namespace TORSANO.PA800Plus
                         // Sample-tray positions are converted with the sample tray type, and
                         // everything else with the buffer tray type. Mixing them gives a different
                         // alphanumeric name for the same vial number.
-                        var inletBufferTrayType = sequencePosition.InletTray == Enums.InletTray.Sample_Tray
+                        var inletBufferTrayType = sequencePosition.InletTray == Enums.InletTray.Sample
                             ? m_inletSampleTrayType
                             : InletBufferTrayType;
 
-                        var outletBufferTrayType = sequencePosition.OutletTray == Enums.OutletTray.Sample_Tray
+                        var outletBufferTrayType = sequencePosition.OutletTray == Enums.OutletTray.Sample
                             ? m_outletSampleTrayType 
                             : OutletBufferTrayType; 
 
@@ -268,14 +271,14 @@ namespace TORSANO.PA800Plus
                             var inletTray =
                                 (InletTray) Enum.Parse(typeof(InletTray), trayProp.Value.Value.ToString());
                             alphaNumericPosition = Util.ConvertToAlphanumericPosition(vialProp.Value.Value,
-                                inletTray == InletTray.Sample_Tray ? m_inletSampleTrayType : InletBufferTrayType,
+                                inletTray == InletTray.Sample ? m_inletSampleTrayType : InletBufferTrayType,
                                 inletTray);
                         }
                         else
                         {
                             var outletTray = (OutletTray) Enum.Parse(typeof(OutletTray), trayProp.Value.Value.ToString());
                             alphaNumericPosition = Util.ConvertToAlphanumericPosition(vialProp.Value.Value,
-                                outletTray == OutletTray.Sample_Tray ? m_outletSampleTrayType : OutletBufferTrayType,
+                                outletTray == OutletTray.Sample ? m_outletSampleTrayType : OutletBufferTrayType,
                                 outletTray);
                         }
 
@@ -346,7 +349,7 @@ namespace TORSANO.PA800Plus
                         bufferToUpdateItemId = 18;
                         break;
 
-                    case Enums.CompositeCommand.SampleLoader_Inject:
+                    case Enums.CompositeCommand.Separate:
                         inletPosition = command.Children["Inlet_Position"];
                         positionParameterItemId = 31;
                         positionToUpdateItemId = 29;
@@ -354,7 +357,7 @@ namespace TORSANO.PA800Plus
                         bufferToUpdateItemId = 30;
                         break;
 
-                    case Enums.CompositeCommand.Equilibrate_Cartridge:
+                    case Enums.CompositeCommand.Rinse:
                         inletPosition = command.Children["Inlet_Position"];
                         positionParameterItemId = 10;
                         positionToUpdateItemId = 8;
@@ -362,7 +365,7 @@ namespace TORSANO.PA800Plus
                         bufferToUpdateItemId = 9;
                         break;
 
-                    case Enums.CompositeCommand.UV_Calibration:
+                    case Enums.CompositeCommand.Pause:
                         inletPosition = command.Children["Inlet_Position"];
                         positionParameterItemId = 219;
                         positionToUpdateItemId = 220;

@@ -9,7 +9,8 @@ using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.Extensibility;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
-using Label = TORSANO.PA800PlusResources.Label;
+using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
+using Properties = TORSANO.PA800PlusResources.Properties;
 using Enum = TORSANO.PA800PlusResources.Enum;
 
 namespace TORSANO.PA800Plus
@@ -50,25 +51,25 @@ namespace TORSANO.PA800Plus
                 // CustomData carries the PA800PlusDeviceCommand id, letting shared handling
                 // identify the command. End and StopDataCollection have no OnCommand handler
                 // attached here.
-                m_methodEndCommand.CustomData = (long)PA800PlusDeviceCommand.MethodEnd;
+                m_methodEndCommand.CustomData = Constants.MethodEndItemId;
                 m_methodEndCommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
 
                 m_dataStopCommand = m_cmDevice.CreateCommand("StopDataCollection", Properties.Resources.DataStopCommand_HelpText);
-                m_dataStopCommand.CustomData = (long)PA800PlusDeviceCommand.DataStop;
+                m_dataStopCommand.CustomData = Constants.StopDataCollectionItemId;
                 m_dataStopCommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
 
                 // Vial Positioning Command
                 m_executeVialPositioningCommand = m_cmDevice.CreateCommand("ExecuteVialPositioning", Properties.Resources.ExecuteVialPositioningCommand_HelpText);
-                m_executeVialPositioningCommand.CustomData = (long)PA800PlusDeviceCommand.ExecuteVialPositioning;
+                m_executeVialPositioningCommand.CustomData = Constants.ExecuteVialPositioningItemId;
                 m_executeVialPositioningCommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
                 m_executeVialPositioningCommand.OnCommand += ExecuteVialPositioningCommand_OnCommand;
 
-                m_setChannelParamsCommand = m_cmDevice.CreateCommand(nameof(PA800PlusDeviceCommand.SetChannelParams), "Commits changes of channel parameters.");
-                m_setChannelParamsCommand.CustomData = (long)PA800PlusDeviceCommand.SetChannelParams;
+                m_setChannelParamsCommand = m_cmDevice.CreateCommand(nameof(CommandType.SetChannelParams), "Commits changes of channel parameters.");
+                m_setChannelParamsCommand.CustomData = Constants.SetChannelParamsItemId;
                 m_setChannelParamsCommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
 
                 m_autoZeroCommand = m_cmDevice.CreateCommand("AutoZero", Properties.Resources.AutoZeroCommand_HelpText);
-                m_autoZeroCommand.CustomData = (long)PA800PlusDeviceCommand.AutoZero;
+                m_autoZeroCommand.CustomData = Constants.AutoZeroItemId;
                 m_autoZeroCommand.OnCommand += AutoZeroCommand_OnCommand;
                 // ImmediateNotReady is set only for AutoZero.
                 m_autoZeroCommand.ImmediateNotReady = true;
@@ -77,7 +78,7 @@ namespace TORSANO.PA800Plus
                 InitializeCompositeCommand(CompositeCommand.Separate);
                 InitializeCompositeCommand(CompositeCommand.Rinse);
                 InitializeCompositeCommand(CompositeCommand.Inject);
-                InitializeCompositeCommand(CompositeCommand.Wait);
+                InitializeCompositeCommand(CompositeCommand.Pause);
 
                 // Detector specific symbols
                 switch (DetectorType)
@@ -85,7 +86,7 @@ namespace TORSANO.PA800Plus
                     case DetectorType.PDA:
                         m_calibratePDACommand = m_cmDevice.CreateCommand("Calibrate_PDA", Properties.Resources.CalibratePDACommand_HelpText);
                         m_calibratePDACommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
-                        m_calibratePDACommand.CustomData = (long)PA800PlusDeviceCommand.CalibratePDA;
+                        m_calibratePDACommand.CustomData = Constants.CalibratePDAItemId;
                         m_calibratePDACommand.OnCommand += CalibratePDACommand_OnCommand;
 
                         // The PDA detector gets both calibration and the D2 lamp command, while UV
@@ -95,7 +96,7 @@ namespace TORSANO.PA800Plus
                     case DetectorType.UV:
                         CreateD2LampCommand();
                         break;
-                    case DetectorType.MSD:
+                    case DetectorType.LIF:
                         // Show calibration controls
                         m_startLIFCalibrationCommand = m_cmDevice.CreateCommand("Start_LIF_Calibration", Properties.Resources.StartLIFCalibrationCommand_HelpText);
                         m_startLIFCalibrationCommand.AuditLevel = (global::Mivotor.Chromeleon.Symbols.AuditLevel)(-64);
@@ -123,7 +124,7 @@ namespace TORSANO.PA800Plus
                         m_setCCFValueCommand.AddParameter("Channel", Properties.Resources.SetCCF_HelpText, channelValue);
                         m_setCCFValueCommand.OnCommand += SetCCFValueCommand_OnCommand;
                         break;
-                    case DetectorType.Undefined:
+                    case DetectorType.MS:
                     case DetectorType.None:
                     case DetectorType.Unknown:
                         break;
@@ -149,7 +150,7 @@ namespace TORSANO.PA800Plus
             try
             {
                 // find item in collection that stores StateLamp control
-                var lampItem = ItemCollection.Find(it => it.ID == (long)Label.Status_State_Lamp);
+                var lampItem = ItemCollection.Find(it => it.ID == Constants.SetD2LampItemId);
 
                 var min = Convert.ToInt32(lampItem.MinValue);
                 var max = Convert.ToInt32(lampItem.MaxValue);
@@ -274,14 +275,14 @@ namespace TORSANO.PA800Plus
                                 {
                                     if (m_calibrationCorrectionFactorChannel1Property.Value.HasValue)
                                     {
-                                        m_communicationLayer.SetItem((long)Label.Msd_Calibration_CCF_1, m_calibrationCorrectionFactorChannel1Property.Value.Value);
+                                        m_communicationLayer.SetItem(Constants.LIFChannel1CCFItemId, m_calibrationCorrectionFactorChannel1Property.Value.Value);
                                     }
                                 }
                                 if (channel == 2)
                                 {
                                     if (m_calibrationCorrectionFactorChannel2Property.Value.HasValue)
                                     {
-                                        m_communicationLayer.SetItem((long)Label.Msd_Calibration_CCF_2, m_calibrationCorrectionFactorChannel2Property.Value.Value);
+                                        m_communicationLayer.SetItem(Constants.LIFChannel2CCFItemId, m_calibrationCorrectionFactorChannel2Property.Value.Value);
                                     }
                                 }
                             }
@@ -372,7 +373,7 @@ namespace TORSANO.PA800Plus
                             compositeCommand.AddParameter("Outlet_Position", Properties.Resources.InjectOutletPosition_HelpText, Util.CreatePositionType(m_cmDDK, Side.Outlet, m_outletSampleTrayType));
                             break;
                         }
-                    case CompositeCommand.Wait:
+                    case CompositeCommand.Pause:
                         {
                             var name = "Wait";
                             var helpText = Properties.Resources.WaitCommand_HelpText;
@@ -407,27 +408,27 @@ namespace TORSANO.PA800Plus
                     // A Function item that carries a list and a defined return type is treated as
                     // a list; otherwise the return type decides. A plain Function whose return
                     // type is Function or Undefined falls through to the skip cases below.
-                    var dataType = itemCandidate.DataType == DataType.Function
-                                            ? itemCandidate.List.Count > 0 && itemCandidate.Return != DataType.Undefined
-                                                ? DataType.ListItem
+                    var dataType = itemCandidate.DataType == DataType.LIST
+                                            ? itemCandidate.List.Count > 0 && itemCandidate.Return != DataType.NONE
+                                                ? DataType.LISTITEM
                                                 : itemCandidate.Return
                                             : itemCandidate.DataType;
 
                     switch (dataType)
                     {
-                        case DataType.Undefined:
+                        case DataType.NONE:
                             {
                                 Logger.Log(DebugLevel.Info, $"Skipped ItemID={itemCandidate.ID}, Name={Util.GetItemName(itemCandidate.ID)} because it has data type={dataType}");
                                 // Items of these types get no parameter, and continue moves
                                 // straight to the next item in the collection.
                                 continue;
                             }
-                        case DataType.Bool:
+                        case DataType.BOOLEAN:
                             {
                                 Logger.Log(DebugLevel.Info, $"Skipped ItemID={itemCandidate.ID}, Name={Util.GetItemName(itemCandidate.ID)} because it has data type={dataType}");
                                 continue;
                             }
-                        case DataType.Int:
+                        case DataType.INTEGER:
                             {
                                 // An empty bound becomes the full Int32 range, so an item without
                                 // limits is unbounded in that direction. A non-numeric bound
@@ -442,7 +443,7 @@ namespace TORSANO.PA800Plus
                                 compositeCommand.AddParameter(name, itemCandidate.Description, valueType).CustomData = itemCandidate.ID;
                                 break;
                             }
-                        case DataType.Double:
+                        case DataType.FLOAT:
                             {
                                 // Bounds are parsed with the invariant culture, so the item
                                 // strings must use "." as the decimal separator regardless of the
@@ -457,7 +458,7 @@ namespace TORSANO.PA800Plus
                                 string description = string.Empty;
 
                                 // check if item refers to a pressure value
-                                if (itemCandidate.ConventionType == ConventionType.Pressure)
+                                if (itemCandidate.ConventionType == ConventionType.PRESSURE)
                                 {
                                     // use the pressure unit reported by the instrument
                                     valueType.Unit = Enum.GetEnumDescription(PressureUnit);
@@ -482,24 +483,24 @@ namespace TORSANO.PA800Plus
                                 compositeCommand.AddParameter(name, description, valueType).CustomData = itemCandidate.ID;
                                 break;
                             }
-                        case DataType.String:
+                        case DataType.STRING:
                             {
                                 // String parameters are limited to 30 characters.
                                 var valueType = m_cmDDK.CreateString(30);
                                 compositeCommand.AddParameter(name, itemCandidate.Description, valueType).CustomData = itemCandidate.ID;
                                 break;
                             }
-                        case DataType.Function:
+                        case DataType.LIST:
                             {
                                 Logger.Log(DebugLevel.Info, $"Skipped ItemID={itemCandidate.ID}, Name={Util.GetItemName(itemCandidate.ID)} because it has data type={dataType}");
                                 continue;
                             }
-                        case DataType.IntArray:
+                        case DataType.INTARRAY:
                             {
                                 Logger.Log(DebugLevel.Info, $"Skipped ItemID={itemCandidate.ID}, Name={Util.GetItemName(itemCandidate.ID)} because it has data type={dataType}");
                                 continue;
                             }
-                        case DataType.ListItem:
+                        case DataType.LISTITEM:
                             {
                                 var miv = Convert.ToInt32(itemCandidate.MinValue);
                                 var mav = Convert.ToInt32(itemCandidate.MaxValue);

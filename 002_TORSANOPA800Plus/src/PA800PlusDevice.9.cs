@@ -141,28 +141,28 @@ namespace TORSANO.PA800Plus
                 // before anything is registered.
                 switch (DetectorType)
                 {
-                    case DetectorType.Pda:
+                    case DetectorType.PDA:
                         itemOfInterestList = m_pdaItemsOfInterest;
-                        goto case DetectorType.Default;
+                        goto case DetectorType.MS;
 
-                    case DetectorType.Uv:
+                    case DetectorType.UV:
                         itemOfInterestList = m_uvItemsOfInterest;
-                        goto case DetectorType.Default;
+                        goto case DetectorType.MS;
 
-                    case DetectorType.Lif:
+                    case DetectorType.LIF:
                         itemOfInterestList = m_lifItemsOfInterest;
-                        goto case DetectorType.Default;
+                        goto case DetectorType.MS;
 
                     case DetectorType.Unknown:
                         itemOfInterestList = m_detectorUnknownItemsOfInterest;
-                        goto case DetectorType.Default;
+                        goto case DetectorType.MS;
 
                     default:
                         throw new ArgumentOutOfRangeException("DetectorType",
                             DetectorType,
                             null);
 
-                    case DetectorType.Default:
+                    case DetectorType.MS:
                     case DetectorType.None:
                         foreach (var item1 in ItemCollection)
                         {
@@ -176,26 +176,26 @@ namespace TORSANO.PA800Plus
                             // registered as a named-value int list. A StateList with no entries,
                             // or with a Bool return, takes its Return type, which may route it to
                             // a skip branch below.
-                            var dataType = item1.DataType != DataType.StateList
+                            var dataType = item1.DataType != DataType.LIST
                                 ? item1.DataType
-                                : item1.List.Count > 0 && item1.Return != DataType.Bool
-                                    ? DataType.IntList
+                                : item1.List.Count > 0 && item1.Return != DataType.BOOLEAN
+                                    ? DataType.LISTITEM
                                     : item1.Return;
                             switch (dataType)
                             {
-                                case DataType.Bool:
+                                case DataType.BOOLEAN:
 
                                     Logger.Log(DebugLevel.Level1,
                                         $"Skipped ItemID={item1.ID}, Name={Util.GetItemName(item1.ID)} because it has data type={dataType}");
 
                                     break;
-                                case DataType.Flags:
+                                case DataType.FLAGS:
 
                                     Logger.Log(DebugLevel.Level1,
                                         $"Skipped ItemID={item1.ID}, Name={Util.GetItemName(item1.ID)} because it has data type={dataType}");
 
                                     break;
-                                case DataType.Int:
+                                case DataType.INTEGER:
                                 {
                                     var minValue = string.IsNullOrEmpty(item1.MinValue)
                                         ? int.MinValue
@@ -213,7 +213,7 @@ namespace TORSANO.PA800Plus
                                     // direct control. The set handler is attached only to
                                     // writeable properties, so read-only ones never reach
                                     // Property_OnSetProperty.
-                                    pInt.Writeable = item1.DataType != DataType.StateList || item1.DirectControl;
+                                    pInt.Writeable = item1.DataType != DataType.LIST || item1.DirectControl;
                                     if (pInt.Writeable) pInt.OnSetProperty += Property_OnSetProperty;
                                     pInt.CustomData = item1.ID;
                                     pInt.AuditLevel = Util.ParseAuditLevel(item1.AuditLevel);
@@ -224,7 +224,7 @@ namespace TORSANO.PA800Plus
                                     numberOfItemsRegistered++;
                                     break;
                                 }
-                                case DataType.Float:
+                                case DataType.FLOAT:
                                 {
                                     var minValue = string.IsNullOrEmpty(item1.MinValue)
                                         ? double.MinValue
@@ -247,11 +247,11 @@ namespace TORSANO.PA800Plus
                                     // PressureUnit and rounded to 2 decimals. The description's
                                     // kilopascal label is also replaced with that unit. 0 gets the
                                     // named value Off.
-                                    if (item1.ConventionType == ConventionType.Pressure)
+                                    if (item1.ConventionType == ConventionType.PRESSURE)
                                     {
                                         typeDouble.Unit = PA800PlusResources.Enum.GetEnumDescription(PressureUnit);
                                         description = item1.Description.Replace(
-                                            PA800PlusResources.Enum.GetEnumDescription(PressureUnit.KiloPascals),
+                                            PA800PlusResources.Enum.GetEnumDescription(PressureUnit.PSI),
                                             PA800PlusResources.Enum.GetEnumDescription(PressureUnit));
                                         // This relies on the Minimum and Maximum set just above.
                                         // An empty MinValue or MaxValue leaves double.MinValue or
@@ -277,7 +277,7 @@ namespace TORSANO.PA800Plus
                                         description,
                                         typeDouble);
 
-                                    pDouble.Writeable = item1.DataType != DataType.StateList || item1.DirectControl;
+                                    pDouble.Writeable = item1.DataType != DataType.LIST || item1.DirectControl;
                                     if (pDouble.Writeable) pDouble.OnSetProperty += Property_OnSetProperty;
                                     pDouble.AuditLevel = Util.ParseAuditLevel(item1.AuditLevel);
                                     pDouble.CustomData = item1.ID;
@@ -293,7 +293,7 @@ namespace TORSANO.PA800Plus
                                     numberOfItemsRegistered++;
                                     break;
                                 }
-                                case DataType.String:
+                                case DataType.STRING:
                                 {
                                     var typeString = m_cmDDK.CreateString(30);
 
@@ -301,7 +301,7 @@ namespace TORSANO.PA800Plus
                                         tempName,
                                         item1.Description,
                                         typeString);
-                                    pString.Writeable = item1.DataType != DataType.StateList || item1.DirectControl;
+                                    pString.Writeable = item1.DataType != DataType.LIST || item1.DirectControl;
                                     if (pString.Writeable) pString.OnSetProperty += Property_OnSetProperty;
                                     pString.AuditLevel = Util.ParseAuditLevel(item1.AuditLevel);
                                     pString.CustomData = item1.ID;
@@ -312,19 +312,19 @@ namespace TORSANO.PA800Plus
                                     numberOfItemsRegistered++;
                                     break;
                                 }
-                                case DataType.StateList:
+                                case DataType.LIST:
 
                                     Logger.Log(DebugLevel.Level1,
                                         $"Skipped ItemID={item1.ID}, Name={Util.GetItemName(item1.ID)} because it has data type={dataType}");
 
                                     break;
-                                case DataType.Event:
+                                case DataType.EXECUTE:
 
                                     Logger.Log(DebugLevel.Level1,
                                         $"Skipped ItemID={item1.ID}, Name={Util.GetItemName(item1.ID)} because it has data type={dataType}");
 
                                     break;
-                                case DataType.IntList:
+                                case DataType.LISTITEM:
 
                                 {
                                     // Unlike the Int case, an empty MinValue or MaxValue is not
@@ -355,7 +355,7 @@ namespace TORSANO.PA800Plus
                                         tempName,
                                         item1.Description,
                                         typeEnum);
-                                    pInt.Writeable = item1.DataType != DataType.StateList || item1.DirectControl;
+                                    pInt.Writeable = item1.DataType != DataType.LIST || item1.DirectControl;
                                     if (pInt.Writeable) pInt.OnSetProperty += Property_OnSetProperty;
                                     pInt.AuditLevel = Util.ParseAuditLevel(item1.AuditLevel);
                                     pInt.CustomData = item1.ID;

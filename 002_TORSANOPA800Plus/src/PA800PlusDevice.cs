@@ -9,8 +9,7 @@ using Mivotor.Chromeleon.Exceptions;
 using Mivotor.Chromeleon.Symbols;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
-using Command = TORSANO.PA800PlusResources.Command;
-using TORSANO.PA800PlusResources.Interfaces;
+using Command = TORSANO.PA800PlusResources.Enums.CommandType;
 
 namespace TORSANO.PA800Plus
 {
@@ -176,8 +175,8 @@ namespace TORSANO.PA800Plus
         private IStringProperty m_trayDescriptionProperty;
         private ITypeDouble m_volumeType;
         private volatile bool m_isConnected;
-        private TrayType m_inletSampleTrayType = TrayType.Universal;
-        private TrayType m_outletSampleTrayType = TrayType.Universal;
+        private TrayType m_inletSampleTrayType = TrayType.Tray8x6;
+        private TrayType m_outletSampleTrayType = TrayType.Tray8x6;
         private readonly List<SequenceVialPosition> m_sequenceVialPositions = new List<SequenceVialPosition>();
         private readonly object m_sequenceVialPositionsLock = new object();
 
@@ -403,10 +402,10 @@ namespace TORSANO.PA800Plus
             {
                 try
                 {
-                    // In simulation mode the simulated layer is always replaced with a real
+                    // In simulation mode the simulated layer is replaced with a real
                     // CommunicationLayer here, so downloading a configuration always talks to
-                    // hardware even when the device was opened as a simulator. The replaced layer
-                    // is not disposed at this point.
+                    // hardware even when the device was opened as a simulator. A real device keeps
+                    // its layer, the one its data channels poll.
                     if (!m_isConnected || SimulationMode)
                     {
                         wasNotConnected = true;
@@ -416,7 +415,7 @@ namespace TORSANO.PA800Plus
                         // first so OnDisconnect and OnConnect can tell this temporary connection
                         // from a normal one.
                         OnDisconnect(true);
-                        m_communicationLayer = new CommunicationLayer();
+                        if (SimulationMode) m_communicationLayer = new CommunicationLayer();
                         try
                         {
                             OnConnect(false);

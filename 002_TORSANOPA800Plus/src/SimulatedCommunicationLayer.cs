@@ -5,12 +5,12 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 
-using CmDDK.Enums;
 
 using TORSANO.PA800Plus.Comm;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using TORSANO.PA800PlusResources.Properties;
+using Properties = TORSANO.PA800PlusResources.Properties;
 
 namespace TORSANO.PA800Plus
 {
@@ -56,11 +56,12 @@ namespace TORSANO.PA800Plus
         private const int WaitForReadyTimeoutMs = 120000;
 
         private string m_infoMessageLIFCalibration;
-        private readonly Thread m_connectionSequenceThread;
+        private Thread m_connectionSequenceThread;
         private Thread m_timeProgramThread;
         private Thread m_fillDataThread;
         private readonly ItemValues m_itemValues;
-        private List<TimeProgramStep> m_timeProgram;
+        // Empty until a program is set, so a Run before any preflight runs no steps.
+        private List<TimeProgramStep> m_timeProgram = new List<TimeProgramStep>();
         private int m_xgmDataCountToCDS = 0;
         private int m_scanDataCountToCDS = 0;
         private DetectorType m_simulatorDetectorType;
@@ -72,7 +73,7 @@ namespace TORSANO.PA800Plus
             // m_itemValues is still null at this point, so this call only records Idle and raises
             // no StatusChanged event.
             SetSimulatedDeviceStatus(DeviceState.Idle);
-            m_lifCalibrationStatus = LIFCalibrationStatus.WaitToStart;
+            m_lifCalibrationStatus = LIFCalibrationStatus.Idle;
             m_infoMessageLIFCalibration = string.Empty;
             m_itemValues = Util.GetItemValues(Properties.Resources.InitialStatus);
             m_connectionSequenceThread = new Thread(ConnectionSequence) { Name = "Connection Sequence" };
@@ -101,19 +102,19 @@ namespace TORSANO.PA800Plus
             Logger.LogInfo(DebugLevel.Min, $"address={address}");
             permanentFailure = false;
             IsConnected = true;
-            // A Thread can be started only once, so Connect may be called only once per instance.
-            // A second call throws ThreadStateException.
+            // A Thread can be started only once, so each Connect starts a new connection thread.
+            m_connectionSequenceThread = new Thread(ConnectionSequence) { Name = "Connection Sequence" };
             m_connectionSequenceThread.Start();
             return true;
         }
 
         /// <summary>
-        /// Reports Fatal for 20 s after connecting, then Idle.
+        /// Reports Initializing for 20 s after connecting, then Idle.
         /// </summary>
         private void ConnectionSequence()
         {
             Logger.LogInfo(DebugLevel.Min, "begin");
-            SetSimulatedDeviceStatus(DeviceState.Fatal);
+            SetSimulatedDeviceStatus(DeviceState.LoadingConfig);
             Thread.Sleep(20_000);
             SetSimulatedDeviceStatus(DeviceState.Idle);
             Logger.LogInfo(DebugLevel.Min, "end");
@@ -174,8 +175,8 @@ namespace TORSANO.PA800Plus
             Logger.LogInfo(DebugLevel.Min, string.Empty);
             // Any other command, or a cancel with no calibration under way, is accepted as a
             // no-op.
-            if (commandId != (long) ElysiaCommand.CancelOperation ||
-                m_lifCalibrationStatus == LIFCalibrationStatus.WaitToStart)
+            if (commandId != (long) CommandType.StopLifCalibration ||
+                m_lifCalibrationStatus == LIFCalibrationStatus.Idle)
             {
                 return true;
             }
@@ -199,7 +200,7 @@ namespace TORSANO.PA800Plus
             }
 
             Logger.LogInfo(DebugLevel.Min, "Canceled by the user");
-            ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                 Resources.LIF_Calibration_Canceled_By_User, null);
             AbortRun();
             SetSimulatedDeviceStatus(DeviceState.Idle);
@@ -209,14 +210,14 @@ namespace TORSANO.PA800Plus
         public bool SendDirectCommand(long commandId, object extraData)
         {
             Logger.LogInfo(DebugLevel.Min, string.Empty);
-            if (commandId != (long) ElysiaCommand.StartOperation)
+            if (commandId != (long) CommandType.StartLifCalibration)
             {
                 return false;
             }
 
             // A new calibration may start only from WaitToStart or Failed. After Completed,
             // ManageCCFValue must be called first to return to WaitToStart.
-            if ((m_lifCalibrationStatus != LIFCalibrationStatus.WaitToStart &&
+            if ((m_lifCalibrationStatus != LIFCalibrationStatus.Idle &&
                 m_lifCalibrationStatus != LIFCalibrationStatus.Failed) ||
                 !(extraData is LIFCalibrationMethod calibrationMethod))
             {
@@ -283,7 +284,7 @@ namespace TORSANO.PA800Plus
                         }
                     }
 
-                    if (m_simulatorDetectorType == DetectorType.PhotoDiodeArray &&
+                    if (m_simulatorDetectorType == DetectorType.PDA &&
                         GetSimulatedScanData(out var scanData, timeTick))
                     {
                         lock (m_scanDataQueueLock)
@@ -337,7 +338,7 @@ namespace TORSANO.PA800Plus
             // The stop event must be cleared first, otherwise the new fill thread exits on its
             // first WaitOne.
             m_shouldStop.Reset();
-            SetSimulatedDeviceStatus(DeviceState.MonitorBaselineRunning);
+            SetSimulatedDeviceStatus(DeviceState.Preview);
 
             m_fillDataThread = new Thread(FillDataQueues) { Name = "Fill Data Queues" };
             m_fillDataThread.Start(double.MaxValue);
@@ -394,7 +395,7 @@ namespace TORSANO.PA800Plus
 
                 if (m_isLIFCalibrationCanceled)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                         Resources.LIF_Calibration_Canceled_By_User);
                     return;
                 }
@@ -415,7 +416,7 @@ namespace TORSANO.PA800Plus
 
                 if (m_isLIFCalibrationCanceled)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                         Resources.LIF_Calibration_Canceled_By_User);
                     return;
                 }
@@ -461,7 +462,7 @@ namespace TORSANO.PA800Plus
                     Resources.LIF_Calibration_Collecting_Data);
                 if (m_isLIFCalibrationCanceled)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                         Resources.LIF_Calibration_Canceled_By_User);
                     return;
                 }
@@ -473,7 +474,7 @@ namespace TORSANO.PA800Plus
                     Thread.Sleep(1000);
                     if (m_isLIFCalibrationCanceled)
                     {
-                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+                        ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                             Resources.LIF_Calibration_Canceled_By_User);
                         m_lifRunTimeStopWatch.Stop();
                         break;
@@ -482,7 +483,7 @@ namespace TORSANO.PA800Plus
 
                 if (m_isLIFCalibrationCanceled)
                 {
-                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart,
+                    ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle,
                         Resources.LIF_Calibration_Canceled_By_User);
                     return;
                 }
@@ -581,7 +582,7 @@ namespace TORSANO.PA800Plus
 
                             // The Completed status is raised before the saved CCF values are
                             // written back.
-                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Completed, message,
+                            ChangeLIFCalibrationStatus(LIFCalibrationStatus.CCFCalculated, message,
                                 warning);
 
                             // Restore both
@@ -667,7 +668,7 @@ namespace TORSANO.PA800Plus
 
             var duration = 0.0;
 
-            SetSimulatedDeviceStatus(DeviceState.Equilibrating);
+            SetSimulatedDeviceStatus(DeviceState.RunPrep);
 
             // Equilibration lasts 10 s unless a stop arrives first. In that case no step runs and
             // the device goes back to Idle.
@@ -728,7 +729,7 @@ namespace TORSANO.PA800Plus
                     
 
                     case 28:
-                        SetSimulatedDeviceStatus(DeviceState.Waiting);
+                        SetSimulatedDeviceStatus(DeviceState.ProgrammedWait);
                         // This break only leaves the switch. The stop check after the switch then
                         // ends the whole program.
                         if (m_shouldStop.WaitOne(3_000))
@@ -754,7 +755,7 @@ namespace TORSANO.PA800Plus
 
                         break;
                     case 42:
-                        SetSimulatedDeviceStatus(DeviceState.Waiting);
+                        SetSimulatedDeviceStatus(DeviceState.ProgrammedWait);
 
                         if (m_shouldStop.WaitOne(3_000))
                         {
@@ -786,7 +787,7 @@ namespace TORSANO.PA800Plus
 
                         break;
                     case 16:
-                        SetSimulatedDeviceStatus(DeviceState.Waiting);
+                        SetSimulatedDeviceStatus(DeviceState.ProgrammedWait);
 
                         if (m_shouldStop.WaitOne(3_000))
                         {
@@ -817,11 +818,11 @@ namespace TORSANO.PA800Plus
 
                         var waitStartTime = DateTime.Now;
 
-                        SetSimulatedDeviceStatus(DeviceState.Waiting);
+                        SetSimulatedDeviceStatus(DeviceState.ProgrammedWait);
                         while (!m_shouldStop.WaitOne(0) && DateTime.Now < waitStartTime.AddMinutes(duration))
                         {
                             var timeRemaining = waitStartTime.AddMinutes(duration).Subtract(DateTime.Now).TotalMinutes;
-                            SetSimulatedDeviceStatus(DeviceState.Waiting, timeRemaining);
+                            SetSimulatedDeviceStatus(DeviceState.ProgrammedWait, timeRemaining);
                             Thread.Sleep(200);
                         }
                         break;
@@ -1049,7 +1050,7 @@ namespace TORSANO.PA800Plus
         public bool ManageCCFValue(bool accept)
         {
             Logger.LogInfo(DebugLevel.Min, string.Empty);
-            ChangeLIFCalibrationStatus(LIFCalibrationStatus.WaitToStart, string.Empty);
+            ChangeLIFCalibrationStatus(LIFCalibrationStatus.Idle, string.Empty);
             return true;
         }
 
@@ -1106,7 +1107,7 @@ namespace TORSANO.PA800Plus
                 }
             }
 
-            SetSimulatedDeviceStatus(DeviceState.Equilibrating);
+            SetSimulatedDeviceStatus(DeviceState.RunPrep);
 
             Thread.Sleep(30000);
             if (m_isLIFCalibrationCanceled)
@@ -1114,7 +1115,7 @@ namespace TORSANO.PA800Plus
                 return;
             }
 
-            SetSimulatedDeviceStatus(DeviceState.MethodRunning);
+            SetSimulatedDeviceStatus(DeviceState.Run);
             InvokeReadyForInjectionChanged(null, new ReadyForInjectionChangedEventHandlerArgs { IsReadyForInjection = true });
 
             for (var i = 5; i != 0; --i)

@@ -197,7 +197,9 @@ namespace Mivotor.Chromeleon.StandIn
         protected Property(Host host, Device owner, string name, string helpText)
             : base(host, name, helpText, SymbolType.Property) { Device = owner; }
         public abstract IDataType ValueType { get; }
-        public bool Writeable { get; set; }
+        private bool? m_writeable;
+        /// <summary>As set by the driver; unset, a property with a set handler is writeable.</summary>
+        public bool Writeable { get => m_writeable ?? OnSetProperty != null; set => m_writeable = value; }
         public IDevice Device { get; }
         public IDevice Owner => Device;
         public event SetPropertyEventHandler OnSetProperty;
@@ -270,13 +272,10 @@ namespace Mivotor.Chromeleon.StandIn
         }
     }
 
-    public class Parameter : Symbol, IIntParameter, IDoubleParameter, IStringParameter
+    public class Parameter : Symbol, IParameter
     {
         public Parameter(Host host, string name, string helpText, IDataType type) : base(host, name, helpText, SymbolType.Parameter) { ValueType = type; }
         public IDataType ValueType { get; set; }
-        ITypeInt IIntParameter.DataType => ValueType as ITypeInt;
-        ITypeDouble IDoubleParameter.DataType => ValueType as ITypeDouble;
-        ITypeString IStringParameter.DataType => ValueType as ITypeString;
 
         /// <summary>Reads the text the user gave for this parameter into a parameter value.</summary>
         public IParameterValue Parse(string text, out string refusal)
@@ -289,6 +288,23 @@ namespace Mivotor.Chromeleon.StandIn
                 default: return new StringValue(text);
             }
         }
+    }
+
+    // A parameter is of one kind only: an int parameter is not also a double or string parameter.
+    public class IntParameter : Parameter, IIntParameter
+    {
+        public IntParameter(Host host, string name, string helpText, ITypeInt type) : base(host, name, helpText, type) { }
+        public ITypeInt DataType => ValueType as ITypeInt;
+    }
+    public class DoubleParameter : Parameter, IDoubleParameter
+    {
+        public DoubleParameter(Host host, string name, string helpText, ITypeDouble type) : base(host, name, helpText, type) { }
+        public ITypeDouble DataType => ValueType as ITypeDouble;
+    }
+    public class StringParameter : Parameter, IStringParameter
+    {
+        public StringParameter(Host host, string name, string helpText, ITypeString type) : base(host, name, helpText, type) { }
+        public ITypeString DataType => ValueType as ITypeString;
     }
 
     public class IntValue : IIntParameterValue, IIntPropertyValue { public IntValue(int? v) { Value = v; } public int? Value { get; } }
@@ -305,15 +321,15 @@ namespace Mivotor.Chromeleon.StandIn
         public bool ImmediateNotReady { get; set; }
         public event CommandEventHandler OnCommand;
 
-        private Parameter Add(string name, string helpText, IDataType type)
+        private T Add<T>(T parameter) where T : Parameter
         {
-            var parameter = new Parameter(Host, name, helpText, type) { Parent = this };
+            parameter.Parent = this;
             ChildList.Add(parameter);
             return parameter;
         }
-        public IIntParameter AddParameter(string name, string helpText, ITypeInt type) => Add(name, helpText, type);
-        public IDoubleParameter AddParameter(string name, string helpText, ITypeDouble type) => Add(name, helpText, type);
-        public IStringParameter AddParameter(string name, string helpText, ITypeString type) => Add(name, helpText, type);
+        public IIntParameter AddParameter(string name, string helpText, ITypeInt type) => Add(new IntParameter(Host, name, helpText, type));
+        public IDoubleParameter AddParameter(string name, string helpText, ITypeDouble type) => Add(new DoubleParameter(Host, name, helpText, type));
+        public IStringParameter AddParameter(string name, string helpText, ITypeString type) => Add(new StringParameter(Host, name, helpText, type));
         public IParameter FindParameter(string name) => Children[name] as IParameter;
 
         /// <summary>
@@ -479,6 +495,9 @@ namespace Mivotor.Chromeleon.StandIn
             PositionProperty.Writeable = true;
             VolumeProperty = device.CreateProperty("Volume", null, volumeType);
             InjectCommand = device.CreateCommand("Inject", "Injects a sample.");
+            // The host's inject command takes the sample's position and volume.
+            InjectCommand.AddParameter("Position", "Position of the sample.", positionType);
+            InjectCommand.AddParameter("Volume", "Volume to inject.", volumeType);
         }
         public IIntProperty PositionProperty { get; }
         public IDoubleProperty VolumeProperty { get; }

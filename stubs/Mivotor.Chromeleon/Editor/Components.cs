@@ -137,6 +137,7 @@ namespace Mivotor.Chromeleon.DDK.V2.InstrumentMethodEditor.Components
     /// <summary>A caption with a line after it.</summary>
     public class SeparatorLine : Control
     {
+        public SeparatorLine() { SetStyle(ControlStyles.SupportsTransparentBackColor | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true); }
         public Color LineColor { get; set; } = SystemColors.ControlDark;
 
         protected override void OnPaint(PaintEventArgs e)

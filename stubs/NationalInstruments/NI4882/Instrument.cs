@@ -36,6 +36,9 @@ namespace NationalInstruments.NI4882
         public string SerialNumber { get; set; } = "SN00000001";
         public byte MajorVersion { get; set; } = 1;
         public byte MinorVersion { get; set; } = 0;
+        /// <summary>Status bits 16 and 17: the cartridge is latched, the sample cover is closed.</summary>
+        public bool CartridgeLatched { get; set; } = true;
+        public bool CoverClosed { get; set; } = true;
         public int Board { get; private set; }
         public int Address { get; private set; }
         /// <summary>Item 71: the state text shown on the instrument.</summary>
@@ -213,14 +216,28 @@ namespace NationalInstruments.NI4882
             return m_runTicks >= 0 ? Math.Min(ticks, m_runTicks) : ticks;
         }
 
+        private static readonly Dictionary<int, string> StepStates = new Dictionary<int, string>
+            { [16] = "Rinse", [28] = "Inject", [42] = "Separate", [139] = "Programmed Wait" };
+
+        /// <summary>Item 71 during a timed run: the last rinse, inject, separate or wait step begun, else "Run".</summary>
+        private void FollowTimeProgram(int ticks)
+        {
+            var minutes = ticks / (60f * TicksPerSecond);
+            var step = TimeProgram.LastOrDefault(s => s.Time <= minutes && StepStates.ContainsKey(s.ItemId));
+            var state = step.ItemId == 0 ? "Run" : StepStates[step.ItemId];
+            if (Value(71) != state) SetState(state);
+        }
+
         private byte[] StatusBytes()
         {
             var ticks = RunTicks();
+            if (m_running && m_runTicks >= 0) FollowTimeProgram(ticks);
             var status = new byte[16];
             status[0] = 0x01 | 0x02;                                                     // available, ready
             if (m_running) status[0] |= 0x10;                                            // time program running
             if (m_serviceMessages.Count > 0) status[0] |= 0x40;                          // bit 6
             if (m_changed.Count > 0) status[0] |= 0x80;                                  // bit 7
+            status[2] = (byte)((CartridgeLatched ? 0x01 : 0) | (CoverClosed ? 0x02 : 0));  // bits 16, 17
             if (m_running || m_xgmEnd) status[1] |= (byte)(0x01 | (ticks > m_xgmSent || m_xgmEnd ? 0x04 : 0));              // bits 8, 10
             if (DetectorType == 0 && (m_running || m_scanEnd)) status[1] |= (byte)(0x10 | (ticks / TicksPerScan > m_scansSent || m_scanEnd ? 0x40 : 0)); // bits 12, 14
             return status;

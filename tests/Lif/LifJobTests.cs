@@ -1,0 +1,118 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using PA800Plus.Tests.Driver;
+using Mivotor.Chromeleon.StandIn;
+using Xunit;
+using Texts = TORSANO.PA800PlusResources.Properties.Resources;
+
+namespace PA800Plus.Tests.Lif
+{
+    /// <summary>
+    /// The LIF calibration jobs through the driver as example/Program.cs joins it. A whole
+    /// calibration lasts the method's run time (at least 4.4 min) plus the simulator's waits, so
+    /// the jobs here run up to the start and the cancel; the step analysis is in LifMethodTests.
+    /// </summary>
+    public class LifJobTests
+    {
+        private static string Text(Hosted hosted, string name) => hosted.Get<StringProperty>(name).Value;
+
+        private static float Ccf(Hosted hosted, int item) => float.Parse(hosted.Instrument.Value(item), CultureInfo.InvariantCulture);
+
+        // Connected once the driver has read the instrument's channel 1 factor after initializing.
+        private static void Connect(Hosted hosted, double ccf1)
+        {
+            hosted.Connect();
+            Assert.True(Hosted.WaitFor(() => hosted.Get<DoubleProperty>("User_Manual_Calibration_Correction_Factor_Channel_1").Value is double v && Math.Abs(v - ccf1) < 1e-6, 10000));
+        }
+
+        private static Hosted StartOnInstrument()
+        {
+            var hosted = new Hosted("LIF", false);
+            hosted.Instrument.SetValue(87, "60.2");
+            hosted.Instrument.SetValue(255, "2.5");
+            hosted.Instrument.SetValue(256, "0.8");
+            Connect(hosted, 2.5);
+            Assert.True(hosted.Set("Capillary_Internal_Diameter", "75"));
+            Assert.True(hosted.Set("LIF_Calibration_Channel", "2"));
+            Assert.True(hosted.Set("Target_RFU_Channel_2", "35"));
+            Assert.True(hosted.Run("Start_LIF_Calibration"));
+            Assert.Equal(1, hosted.Int("LIF_Calibration_Status"));  // Running
+            return hosted;
+        }
+
+        [Fact]
+        public void StartLifCalibration_RunsTheCalibrationMethodWithBothFactorsAtOne()
+        {
+            using (var hosted = StartOnInstrument())
+            {
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") != 1));  // the method runs
+                Assert.Equal(new[] { 13, 15, 12, 16, 38, 35, 37, 33, 42, 143 }, hosted.Instrument.TimeProgram.Select(s => s.ItemId));
+                Assert.Equal(4.42f, hosted.Instrument.TimeProgram.Last().Time, 3);
+                // Rinse pressure in psi from the instrument's capillary length (60.2 cm) and 75 um.
+                var rinsePressure = hosted.Instrument.TimeProgram.Single(s => s.ItemId == 15).Value;
+                Assert.Equal(11.1f, BitConverter.ToSingle(BitConverter.GetBytes(rinsePressure), 0));
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 1f && Ccf(hosted, 256) == 1f));
+                Assert.True(hosted.Run("Stop_LIF_Calibration"));
+            }
+        }
+
+        [Fact]
+        public void StopLifCalibration_CancelsAndRestoresTheFactors()
+        {
+            using (var hosted = StartOnInstrument())
+            {
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") != 1));
+
+                Assert.True(hosted.Run("Stop_LIF_Calibration"));
+
+                Assert.Equal(0, hosted.Int("LIF_Calibration_Status"));  // Idle
+                Assert.Equal(Texts.LIF_Calibration_Canceled_By_User, Text(hosted, "LIF_Calibration_Error_Message"));
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 1));
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 2.5f && Ccf(hosted, 256) == 0.8f));
+            }
+        }
+
+        [Fact]
+        public void SimulatedCalibration_StartsAndIsCanceledOnceTheMethodRuns()
+        {
+            using (var hosted = new Hosted("LIF", true))
+            {
+                hosted.Connect();
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 37, 3000));  // Initializing
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 1, 25000));
+                Assert.True(hosted.Set("Capillary_Internal_Diameter", "75"));
+
+                Assert.True(hosted.Run("Start_LIF_Calibration"));
+                Assert.Equal(1, hosted.Int("LIF_Calibration_Status"));
+                // Stop is refused while the instrument is still idle, then accepted once the
+                // simulated method has left idle (about 30 s).
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") != 1, 35000));
+                Assert.True(hosted.Run("Stop_LIF_Calibration"));
+
+                Assert.Equal(0, hosted.Int("LIF_Calibration_Status"));
+                Assert.Equal(Texts.LIF_Calibration_Canceled_By_User, Text(hosted, "LIF_Calibration_Error_Message"));
+            }
+        }
+
+        [Fact]
+        public void SetLifCcfValue_WritesTheUserFactorAndWarnsBeyondTwentyPercent()
+        {
+            using (var hosted = new Hosted("LIF", false))
+            {
+                hosted.Instrument.SetValue(255, "0.9");
+                Connect(hosted, 0.9);
+
+                Assert.True(hosted.Set("User_Manual_Calibration_Correction_Factor_Channel_1", "1.0"));
+                Assert.Equal(string.Empty, Text(hosted, "LIF_Calibration_Warning_Message"));
+                Assert.True(hosted.Set("User_Manual_Calibration_Correction_Factor_Channel_1", "1.5"));
+                Assert.Equal(Texts.LIF_Calibration_CCF_Warning, Text(hosted, "LIF_Calibration_Warning_Message"));
+                Assert.Equal(0.9f, Ccf(hosted, 255));
+
+                Assert.True(hosted.Run("Set_LIF_CCF_Value", "Channel=1"));
+
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 1.5f));
+            }
+        }
+    }
+}
