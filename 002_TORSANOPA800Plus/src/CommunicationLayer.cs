@@ -961,10 +961,10 @@ namespace TORSANO.PA800Plus
         {
             ServiceMessage?.Invoke(sender, e);
 
-            // A FatalError stops calibration in any state. A plain Error stops it only while
-            // RUNNING.
+            // A FatalError stops a calibration in any of its states; with none started (Idle) there
+            // is nothing to stop. A plain Error stops it only while RUNNING.
             if ((m_lifCalibrationStatus == LIFCalibrationStatus.Running && e.Level == ServiceMessageLevel.TimeProgramFatal) ||
-                e.Level == ServiceMessageLevel.InstrumentFatal)
+                (m_lifCalibrationStatus != LIFCalibrationStatus.Idle && e.Level == ServiceMessageLevel.InstrumentFatal))
             {
                 StopLIFCalibration(false, e.LongDescription);
             }

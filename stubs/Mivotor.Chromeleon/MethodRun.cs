@@ -250,16 +250,18 @@ namespace Mivotor.Chromeleon.StandIn
                 Stage("InjectPreparation");
                 var ready = Property<IntProperty>("Ready");
                 if (!Wait(() => ready.Value == 1, "Ready")) return Stop(sample);
+                Report($"sample {sample.Number}: Ready = {ready.Text}");
                 Stage("Inject");
                 int responses = m_device.InjectHandler.InjectResponses;
                 var step = (CommandStep)steps[inject];
                 var texts = new Dictionary<string, string>(step.Texts) { ["Position"] = sample.Position, ["Volume"] = "1" };
                 if (!((Command)step.Command).Run(texts, Execution)) return Stop(sample);
-                if (!Wait(() => m_device.InjectHandler.InjectResponses > responses, "the inject response")) return Stop(sample);
+                if (!Wait(() => m_device.InjectHandler.InjectResponses > responses, "inject response")) return Stop(sample);
                 Report($"sample {sample.Number}: injected from {sample.Position}");
             }
             Stage("StartRun");
             m_start = DateTime.UtcNow;
+            var before = m_host.Channels.ToDictionary(c => c, c => c is PDAChannel p ? p.Spectra.Count : c.Points.Count);
             double end = 0;
             for (int i = inject + 1; i < steps.Count; i++)
             {
@@ -270,9 +272,11 @@ namespace Mivotor.Chromeleon.StandIn
             }
             foreach (var channel in m_acquiring.ToList()) AcquisitionOff(channel, end);
             m_device.RaiseBroadcast(new BroadcastEventArgs(Broadcast.RunEnd, Execution));
-            Wait(() => !m_device.DelayTermination, "the end of data");
-            Report($"sample {sample.Number}: run end; " + string.Join(", ", m_host.Channels.Where(c => c.Points.Count > 0 || c.NoMoreDataReceived)
-                .Select(c => $"{c.Name} {c.Points.Count} points{(c is PDAChannel pda ? $" {pda.Spectra.Count} spectra" : "")}{(c.NoMoreDataReceived ? " (finished)" : "")}")));
+            Wait(() => !m_device.DelayTermination, "end of data");
+            Report($"sample {sample.Number}: run end; data: " + string.Join(", ", m_host.Channels
+                .Select(c => (c, (c is PDAChannel p ? p.Spectra.Count : c.Points.Count) - before[c])).Where(d => d.Item2 > 0)
+                .Select(d => $"{d.c.Name} {d.Item2} {(d.c is PDAChannel ? "spectra" : "points")}")) +
+                $"; channels finished: {m_host.Channels.Count(c => c.NoMoreDataReceived)} of {m_host.Channels.Count}");
             return true;
         }
 

@@ -8,6 +8,7 @@ using Error = TORSANO.PA800PlusResources.Error;
 using TORSANO.PA800PlusResources.Enums;
 using Xunit;
 using HostedDriver = TORSANO.PA800Plus.Driver;
+using Hosted = PA800Plus.Tests.Driver.Hosted;
 
 namespace PA800Plus.Tests.RealLink
 {
@@ -61,24 +62,13 @@ namespace PA800Plus.Tests.RealLink
             Driver.Connect();
             m_connected = true;
             // Initializing -> Idle: the post-init settings end with the "ready" audit.
-            Assert.True(WaitFor(() => State == (int)DeviceState.Idle && Ready > ready, 10000), $"state {State}: " + string.Join("\n", Audit));
+            Assert.True(Hosted.WaitFor(() => State == (int)DeviceState.Idle && Ready > ready, 10000), $"state {State}: " + string.Join("\n", Audit));
         }
 
         internal void Disconnect()
         {
             Driver.Disconnect();
             m_connected = false;
-        }
-
-        internal static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(20);
-            }
-            return true;
         }
 
         public void Dispose()
@@ -142,7 +132,7 @@ namespace PA800Plus.Tests.RealLink
                 Assert.Equal(IdentityText, rig.Send($"GetConfig;address={Rig.Address}"));
                 rig.Driver.Connect();
                 // The simulator (not the instrument) answers: it reports Initializing first.
-                Assert.True(Rig.WaitFor(() => rig.State == (int)DeviceState.LoadingConfig, 3000));
+                Assert.True(Hosted.WaitFor(() => rig.State == (int)DeviceState.LoadingConfig, 3000));
                 rig.Disconnect();
             }
         }
@@ -155,9 +145,9 @@ namespace PA800Plus.Tests.RealLink
             {
                 rig.Connect();
                 rig.Instrument.SetValue(71, "Rinse");
-                Assert.True(Rig.WaitFor(() => rig.State == (int)DeviceState.Rinse));
+                Assert.True(Hosted.WaitFor(() => rig.State == (int)DeviceState.Rinse));
                 rig.Instrument.SetValue(71, "Idle");
-                Assert.True(Rig.WaitFor(() => rig.State == (int)DeviceState.Idle));
+                Assert.True(Hosted.WaitFor(() => rig.State == (int)DeviceState.Idle));
 
                 rig.Disconnect();
                 ((Command)rig.Host.Find("PA800Plus.Home")).Run(null, RunContext.Manual());
@@ -180,7 +170,7 @@ namespace PA800Plus.Tests.RealLink
                 rig.Connect();
                 Error.GetErrorDescription(id, out _, out var longText, out var shortText);
                 rig.Instrument.RaiseServiceMessage(id);
-                Assert.True(Rig.WaitFor(() => ((StringProperty)rig.Host.Find("PA800Plus.Service_Message")).Value == shortText));
+                Assert.True(Hosted.WaitFor(() => ((StringProperty)rig.Host.Find("PA800Plus.Service_Message")).Value == shortText));
                 var audited = rig.Audit.Where(a => a.EndsWith(longText)).ToList();
                 if (audit == null) Assert.Empty(audited);
                 else Assert.Contains(audited, a => a.StartsWith(audit));
