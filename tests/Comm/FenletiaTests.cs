@@ -8,6 +8,7 @@ using TORSANO.PA800Plus.Comm;
 using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using Xunit;
+using Hosted = PA800Plus.Tests.Driver.Hosted;
 
 namespace PA800Plus.Tests.Comm
 {
@@ -42,18 +43,7 @@ namespace PA800Plus.Tests.Comm
             Connected = Fenletia.Connect(Address, new List<long> { 90 }, out _);
         }
 
-        internal static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(10);
-            }
-            return true;
-        }
-
-        internal bool WaitIdle() => WaitFor(() => Fenletia.InstrumentStatus == DeviceState.Idle);
+        internal bool WaitIdle() => Hosted.WaitFor(() => Fenletia.InstrumentStatus == DeviceState.Idle);
 
         public void Dispose()
         {
@@ -74,7 +64,7 @@ namespace PA800Plus.Tests.Comm
                 Assert.True(link.WaitIdle());
                 Assert.Contains(DeviceState.Idle, link.States);
                 Assert.True(link.Fenletia.IsConnected);
-                Assert.True(Link.WaitFor(() => "1".Equals(link.Fenletia.GetItem(5004))));
+                Assert.True(Hosted.WaitFor(() => "1".Equals(link.Fenletia.GetItem(5004))));
                 Assert.Equal(new object[] { "2", "1", "SN12345678", "3", "1" },
                     Enumerable.Range(5000, 5).Select(id => link.Fenletia.GetItem(id)).ToArray());
             }
@@ -87,8 +77,8 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 Assert.True(link.Fenletia.SetItem(95, 254));
-                Assert.True(Link.WaitFor(() => link.Instrument.Value(95) == "254"));
-                Assert.True(Link.WaitFor(() => "254".Equals(link.Fenletia.GetItem(95))));
+                Assert.True(Hosted.WaitFor(() => link.Instrument.Value(95) == "254"));
+                Assert.True(Hosted.WaitFor(() => "254".Equals(link.Fenletia.GetItem(95))));
             }
         }
 
@@ -99,7 +89,7 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 Assert.True(link.Fenletia.SendDirectCommand((long)CommandType.HomeXYZ));
-                Assert.True(Link.WaitFor(() => link.Instrument.Executed.Contains((int)CommandType.HomeXYZ)));
+                Assert.True(Hosted.WaitFor(() => link.Instrument.Executed.Contains((int)CommandType.HomeXYZ)));
                 Thread.Sleep(100);
                 Assert.DoesNotContain(link.Statuses, s => s.Contains(Refused));
                 Assert.Equal(DeviceState.Idle, link.Fenletia.InstrumentStatus);
@@ -115,7 +105,7 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 link.Fenletia.SendDirectCommand(0);   // the instrument knows no item 0
-                Assert.True(Link.WaitFor(() => link.Statuses.Any(s => s.Contains("Item(0) - Command(") && s.Contains(Refused))));
+                Assert.True(Hosted.WaitFor(() => link.Statuses.Any(s => s.Contains("Item(0) - Command(") && s.Contains(Refused))));
             }
         }
 
@@ -132,7 +122,7 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 Assert.True(link.Fenletia.SetTimeProgram(Program(0.5f)));
-                Assert.True(Link.WaitFor(() => link.ReadyForInjection.Contains(true)));
+                Assert.True(Hosted.WaitFor(() => link.ReadyForInjection.Contains(true)));
                 Assert.True(link.Instrument.TimeProgramLoaded);
                 Assert.Equal(new[] { 0f, 0.5f }, link.Instrument.TimeProgram.Select(s => s.Time));
             }
@@ -147,13 +137,13 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 Assert.True(link.Fenletia.SetTimeProgram(Program(0.02f)));   // the run ends after 1.2 s
-                Assert.True(Link.WaitFor(() => link.ReadyForInjection.Contains(true)));
+                Assert.True(Hosted.WaitFor(() => link.ReadyForInjection.Contains(true)));
                 Assert.True(link.Fenletia.StartRun());
 
                 var xgm = new List<XgmData>();
                 var spectra = new List<ScanData>();
                 bool xgmEnd = false, scanEnd = !scans;
-                Assert.True(Link.WaitFor(() =>
+                Assert.True(Hosted.WaitFor(() =>
                 {
                     while (link.Fenletia.GetXgmData(out var data, out var end) || end)
                     {
@@ -181,7 +171,7 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 link.Instrument.RaiseServiceMessage(3);
-                Assert.True(Link.WaitFor(() => !link.ServiceMessages.IsEmpty));
+                Assert.True(Hosted.WaitFor(() => !link.ServiceMessages.IsEmpty));
                 Error.GetErrorDescription(3, out var level, out var longText, out var shortText);
                 link.ServiceMessages.TryPeek(out var message);
                 Assert.Equal(3, message.ServiceId);
@@ -222,7 +212,7 @@ namespace PA800Plus.Tests.Comm
             {
                 Assert.True(link.WaitIdle());
                 link.Instrument.SetValue(itemId, value);
-                Assert.True(Link.WaitFor(() => value.Equals(link.Fenletia.GetItem(itemId))));
+                Assert.True(Hosted.WaitFor(() => value.Equals(link.Fenletia.GetItem(itemId))));
             }
         }
     }
