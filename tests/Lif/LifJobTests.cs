@@ -10,8 +10,8 @@ namespace PA800Plus.Tests.Lif
 {
     /// <summary>
     /// The LIF calibration jobs through the driver as example/Program.cs joins it. A whole
-    /// calibration lasts the method's run time (at least 4.4 min) plus the simulator's waits, so
-    /// the jobs here run up to the start and the cancel; the step analysis is in LifMethodTests.
+    /// calibration lasts the method's run time (at least 4.42 min) plus the layer's waits, so only
+    /// two run to the end (on the stand-in instrument); the step analysis is in LifMethodTests.
     /// </summary>
     public class LifJobTests
     {
@@ -26,7 +26,7 @@ namespace PA800Plus.Tests.Lif
             Assert.True(Hosted.WaitFor(() => hosted.Get<DoubleProperty>("User_Manual_Calibration_Correction_Factor_Channel_1").Value is double v && Math.Abs(v - ccf1) < 1e-6, 10000));
         }
 
-        private static Hosted StartOnInstrument()
+        private static Hosted StartOnInstrument(string channel = "2")
         {
             var hosted = new Hosted("LIF", false);
             hosted.Instrument.SetValue(87, "60.2");
@@ -34,8 +34,8 @@ namespace PA800Plus.Tests.Lif
             hosted.Instrument.SetValue(256, "0.8");
             Connect(hosted, 2.5);
             Assert.True(hosted.Set("Capillary_Internal_Diameter", "75"));
-            Assert.True(hosted.Set("LIF_Calibration_Channel", "2"));
-            Assert.True(hosted.Set("Target_RFU_Channel_2", "35"));
+            Assert.True(hosted.Set("LIF_Calibration_Channel", channel));
+            Assert.True(hosted.Set("Target_RFU_Channel_" + channel, "35"));
             Assert.True(hosted.Run("Start_LIF_Calibration"));
             Assert.Equal(1, hosted.Int("LIF_Calibration_Status"));  // Running
             return hosted;
@@ -54,6 +54,43 @@ namespace PA800Plus.Tests.Lif
                 Assert.Equal(11.1f, BitConverter.ToSingle(BitConverter.GetBytes(rinsePressure), 0));
                 Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 1f && Ccf(hosted, 256) == 1f));
                 Assert.True(hosted.Run("Stop_LIF_Calibration"));
+            }
+        }
+
+        // A whole calibration on the stand-in: the shortest method (4.42 min) plus the layer's waits.
+        private static void WaitForTheEnd(Hosted hosted) =>
+            Assert.True(Hosted.WaitFor(() => hosted.Int("LIF_Calibration_Status") != 1, 330000));
+
+        [Fact]
+        public void LifCalibration_Channel1Completes_AcceptYesKeepsTheNewFactor_NoRestoresTheOld()
+        {
+            using (var hosted = StartOnInstrument("1"))
+            {
+                WaitForTheEnd(hosted);
+                Assert.Equal(3, hosted.Int("LIF_Calibration_Status"));  // CCFCalculated
+                var message = Text(hosted, "LIF_Calibration_Error_Message");
+                Assert.StartsWith(Texts.LIF_Calibration_Completed, message);
+                Assert.Equal(70.08f, float.Parse(message.Substring(Texts.LIF_Calibration_Completed.Length), CultureInfo.InvariantCulture), 2);
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 2.5f && Ccf(hosted, 256) == 0.8f));  // until accepted
+
+                Assert.True(hosted.Run("Accept_LIF_CCF_Value", "Accept=Yes"));
+                Assert.True(Hosted.WaitFor(() => Math.Abs(Ccf(hosted, 255) - 70.08f) < 0.01f && hosted.Int("LIF_Calibration_Status") == 0));
+                Assert.Equal(0.8f, Ccf(hosted, 256));
+
+                Assert.True(hosted.Run("Accept_LIF_CCF_Value", "Accept=No"));
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 2.5f && Ccf(hosted, 256) == 0.8f));
+            }
+        }
+
+        [Fact]
+        public void LifCalibration_Channel2StepTooSmall_FailsAndRestoresTheFactors()
+        {
+            using (var hosted = StartOnInstrument())
+            {
+                WaitForTheEnd(hosted);
+                Assert.Equal(2, hosted.Int("LIF_Calibration_Status"));  // Failed
+                Assert.Equal(Texts.LIF_Calibration_Step_Not_Found, Text(hosted, "LIF_Calibration_Error_Message"));
+                Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 2.5f && Ccf(hosted, 256) == 0.8f));
             }
         }
 
