@@ -402,20 +402,16 @@ namespace TORSANO.PA800Plus
             {
                 try
                 {
-                    // In simulation mode the simulated layer is replaced with a real
-                    // CommunicationLayer here, so downloading a configuration always talks to
-                    // hardware even when the device was opened as a simulator. A real device keeps
-                    // its layer, the one its data channels poll.
+                    // The driver downloads a configuration only through a real device (a
+                    // simulated one is never asked: Driver uses a temporary real device), which
+                    // keeps its layer, the one its data channels poll.
                     if (!m_isConnected || SimulationMode)
                     {
                         wasNotConnected = true;
                         m_isDownloadingConfig = true;
-                        // Disconnecting before swapping m_communicationLayer keeps the old layer
-                        // from running while the new one is created; m_isDownloadingConfig is set
-                        // first so OnDisconnect and OnConnect can tell this temporary connection
-                        // from a normal one.
+                        // m_isDownloadingConfig is set first so OnDisconnect and OnConnect can tell
+                        // this temporary connection from a normal one.
                         OnDisconnect(true);
-                        if (SimulationMode) m_communicationLayer = new CommunicationLayer();
                         try
                         {
                             OnConnect(false);
