@@ -1283,7 +1283,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
         /// <summary>
         /// Collects three kinds of property in this order. Direct instrument properties named in
         /// Constants.TimeProgramProperties come first. Then comes the first listed child of each
-        /// nest. Last come the Bandwidth and Wavelength children of modules that belong to one of
+        /// nest. Last come the Bandwidth and Wavelength children of channels that belong to one of
         /// the detector channels.
         /// </summary>
         private List<ISymbol> GetPropertiesFromMethodSymbolTable() {
@@ -1323,7 +1323,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                 }
             }
 
-            foreach (var item in instrumentSymbol.ChildrenOfType(SymbolType.Module))
+            foreach (var item in instrumentSymbol.ChildrenOfType(SymbolType.Channel))
             {
                 foreach (var child in item.Children)
                 {

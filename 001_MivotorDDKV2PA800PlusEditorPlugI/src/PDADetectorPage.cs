@@ -331,20 +331,20 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
       double.TryParse(rate.BindingValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double hz) ? hz : (double)rate.Value;
 
     /// <summary>
-    /// A 2D grid channel counts as active only if the MethodInitDirectCall stage holds an AcqOn
-    /// step for it as a manual, non-3D channel. If that stage is absent, every 2D grid channel is
+    /// A 2D grid channel counts as active only if the AcquisitionOn stage holds an AcqOn
+    /// step for it as a normal, non-3D channel. If that stage is absent, every 2D grid channel is
     /// returned.
     /// </summary>
     private List<string> GetNonActiveChannelsList()
     {
       var activeChannelsList = new List<string>();
-      IStage method = m_currentMethod.Stages.GetStage(SeparationMethodStage.MethodInitDirectCall, false);
+      IStage method = m_currentMethod.Stages.GetStage(SeparationMethodStage.AcquisitionOn, false);
       if (method != null)
         foreach (ITimeStep timeStep in method.TimeSteps)
         {
           foreach (ISymbolStep symbolStep in timeStep.SymbolSteps)
           {
-            if (symbolStep.Symbol.Name == "AcqOn" && symbolStep.Symbol.Parent.Type == SymbolType.Channel &&  false == ((IChannel)symbolStep.Symbol.Parent).Is3DChannel && ((IChannel)symbolStep.Symbol.Parent).EvaluationType == ChannelEvaluationType.ManualChannel)
+            if (symbolStep.Symbol.Name == "AcqOn" && symbolStep.Symbol.Parent.Type == SymbolType.Channel &&  false == ((IChannel)symbolStep.Symbol.Parent).Is3DChannel && ((IChannel)symbolStep.Symbol.Parent).EvaluationType == ChannelEvaluationType.Normal)
             {
               activeChannelsList.Add(symbolStep.Symbol.Parent.Name);
             }

@@ -295,10 +295,10 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
                 {
                     foreach (var symbolStep in step.SymbolSteps)
                     {
-                        // Only non-3D MultipleWavelength channels count as active; AcqOn on any
+                        // Only non-3D Normal channels count as active; AcqOn on any
                         // other channel type leaves that channel inactive.
                         if (symbolStep.Symbol.Name is "AcqOn" && symbolStep.Symbol.Parent.Type == SymbolType.Channel
-                                                              && !((IChannel)symbolStep.Symbol.Parent).Is3DChannel && ((IChannel)symbolStep.Symbol.Parent).EvaluationType == ChannelEvaluationType.MultipleWavelength)
+                                                              && !((IChannel)symbolStep.Symbol.Parent).Is3DChannel && ((IChannel)symbolStep.Symbol.Parent).EvaluationType == ChannelEvaluationType.Normal)
                         {
                             activeChannelsList.Add(symbolStep.Symbol.Parent.Name);
                         }

@@ -55,7 +55,11 @@ namespace PA800Plus.Tests.Editor
                 Assert.Contains(R.MethodValidatioError_Reference_Channel_Disabled, errors);
 
                 Row(s, "channelGrid2D", "Reference_Channel").Cells["AcqOn"].Value = true;
-                Assert.DoesNotContain(R.MethodValidatioError_Reference_Channel_Disabled, s.Method.Validate().Errors);
+                Row(s, "channelGrid2D", "Absorbance_1").Cells["AcqOn"].Value = true;
+                Row(s, "channelGrid2D", "Absorbance_1").Cells["Wavelength"].Value = "230";
+                errors = s.Method.Validate().Errors;
+                Assert.DoesNotContain(R.MethodValidatioError_Reference_Channel_Disabled, errors);
+                Assert.DoesNotContain(string.Format(R.MethodValidationError_Time_Program_has_Property_of_Disabled_Channel, "Wavelength", "Absorbance_1"), errors);
             }
         }
 
@@ -92,12 +96,15 @@ namespace PA800Plus.Tests.Editor
         }
 
         [Fact]
-        public void UvValidation_WavelengthOfChannelWithoutAcquisition()
+        public void UvValidation_WavelengthOfChannelOnlyWithAcquisition()
         {
             using (var s = new EditorSession("UV"))
             {
                 Row(s, "channelGrid2D", "Absorbance_1").Cells["Wavelength"].Value = "214";
-                Assert.Contains(string.Format(R.MethodValidationError_Time_Program_has_Property_of_Disabled_Channel, "Wavelength", "Absorbance_1"), s.Method.Validate().Errors);
+                var message = string.Format(R.MethodValidationError_Time_Program_has_Property_of_Disabled_Channel, "Wavelength", "Absorbance_1");
+                Assert.Contains(message, s.Method.Validate().Errors);
+                Row(s, "channelGrid2D", "Absorbance_1").Cells["AcqOn"].Value = true;
+                Assert.DoesNotContain(message, s.Method.Validate().Errors);
             }
         }
 

@@ -76,6 +76,24 @@ namespace PA800Plus.Tests.Editor
             }
         }
 
+        [Fact]
+        public void Properties_ListChannelWavelengthAndBandwidth_AndInsertOne()
+        {
+            using (var s = new EditorSession("PDA"))
+            {
+                s.Ctl<TabControl>("tabControl").SelectedIndex = 1;
+                var combo = s.Ctl<ComboBox>("propertiesComboBox");
+                var paths = combo.Items.Cast<Mivotor.Chromeleon.DDK.V2.Symbols.Client.ISymbol>().Select(p => p.Path).ToList();
+                foreach (var channel in new[] { "Absorbance_1", "Absorbance_2", "Absorbance_3", "Peak_Channel" })
+                    foreach (var property in new[] { ".Wavelength", ".Bandwidth" })
+                        Assert.Contains(s.Device + "." + channel + property, paths);
+                combo.SelectedItem = combo.Items.Cast<Mivotor.Chromeleon.DDK.V2.Symbols.Client.ISymbol>().First(p => p.Path == s.Device + ".Absorbance_2.Wavelength");
+                s.Ctl<TextBox>("propertyTimeTextBox").Text = "4";
+                s.Ctl<Button>("insertPropertyButton").PerformClick();
+                Assert.Contains(s.Steps(SeparationMethodStage.Run).OfType<IPropertyStep>(), p => p.Symbol.Path == s.Device + ".Absorbance_2.Wavelength");
+            }
+        }
+
         [Theory]
         [InlineData("11", false)]
         [InlineData("9.5", true)]
