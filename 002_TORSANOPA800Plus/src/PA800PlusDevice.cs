@@ -372,9 +372,12 @@ namespace TORSANO.PA800Plus
         public void Dispose()
         {
             Logger.Log(DebugLevel.LogInTraceFile, "");
-            // The wait handles are closed before the channels and communication layer are
-            // disposed; any thread still waiting on them afterwards gets ObjectDisposedException.
-            // m_isDeviceStateIdle is not closed here.
+            // The property update thread, and a disconnect's thread that stops it, have ended
+            // before the wait handles they use are closed. m_isDeviceStateIdle is not closed here.
+            m_stopPropertyUpdateThread?.Join();
+            StopPropertyUpdateThread();
+            if (m_propertyUpdateThread != null && m_propertyUpdateThread.ThreadState != System.Threading.ThreadState.Unstarted)
+                m_propertyUpdateThread.Join();
             m_waitForStatusChange.Close();
             m_isPropertyUpdateThreadStopped.Close();
             m_shouldStop?.Dispose();

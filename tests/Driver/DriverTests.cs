@@ -79,9 +79,9 @@ namespace PA800Plus.Tests.Driver
             Assert.True(WaitFor(() => Int("Device_State") == 1, 10000));
         }
 
-        internal void Exit()
+        internal void Exit(bool disconnect = true)
         {
-            if (m_connected) Driver.Disconnect();
+            if (m_connected && disconnect) Driver.Disconnect();
             m_connected = false;
             Driver.Exit();
             m_exited = true;
@@ -171,6 +171,7 @@ namespace PA800Plus.Tests.Driver
                 Assert.True(Hosted.WaitFor(() => hosted.Audit.Any(a => a.Contains("ready for operation"))));
                 Assert.Contains("Tray SI", hosted.Get<StringProperty>("TrayDescription").Value);
                 Assert.True(Hosted.WaitFor(() => hosted.Int("Inlet_Tray_Description") == 1 && hosted.Int("Outlet_Tray_Description") == 3));
+                Assert.True(Hosted.WaitFor(() => hosted.Get<StringProperty>("Inlet_Vial_Description").Value == "A1"));
                 Assert.Equal(1, hosted.Int("Cartridge_Latched"));
                 Assert.Equal(1, hosted.Int("Sample_Cover_Closed"));
 
@@ -243,6 +244,7 @@ namespace PA800Plus.Tests.Driver
                 Assert.True(Hosted.WaitFor(() => hosted.Instrument.Value(65) != "1"));
                 Assert.True(hosted.Run("ExecuteVialPositioning"));
                 Assert.True(Hosted.WaitFor(() => hosted.Instrument.Executed.Contains(245)));
+                Assert.True(Hosted.WaitFor(() => hosted.Get<StringProperty>("Inlet_Vial_Description").Value == "B2"));
             }
         }
 
@@ -309,6 +311,24 @@ namespace PA800Plus.Tests.Driver
                 hosted.Exit();
                 Assert.ThrowsAny<ObjectDisposedException>(() => hosted.Driver.Connect());
             }
+        }
+
+        /// <summary>The property update thread has ended before Exit closes the events it waits on.</summary>
+        [Fact]
+        public void Exit_WhileConnected_LeavesNoThreadOnClosedEvents()
+        {
+            var faults = new List<object>();
+            UnhandledExceptionEventHandler record = (sender, e) => faults.Add(e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += record;
+            using (var hosted = new Hosted("PDA", true))
+            {
+                hosted.Connect();
+                Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 37, 3000));
+                hosted.Exit(disconnect: false);
+                Thread.Sleep(500);
+            }
+            AppDomain.CurrentDomain.UnhandledException -= record;
+            Assert.Empty(faults);
         }
     }
 }

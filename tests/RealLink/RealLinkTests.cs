@@ -74,11 +74,7 @@ namespace PA800Plus.Tests.RealLink
         public void Dispose()
         {
             if (m_connected) Disconnect();
-            if (m_init)
-            {
-                Thread.Sleep(100);   // the property update thread ends before Exit closes its events
-                Driver.Exit();
-            }
+            if (m_init) Driver.Exit();
             Instrument.Detach(Address);
         }
     }

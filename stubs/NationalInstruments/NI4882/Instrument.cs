@@ -134,6 +134,8 @@ namespace NationalInstruments.NI4882
                 case 0x30:
                     if (!ItemId(text, 4, out id)) return Ack(IllegalItem);
                     Executed.Add(id);
+                    // Vial positioning (245): the set inlet/outlet vial and tray (65..68) become the current ones (75..78).
+                    if (id == 245) foreach (var (current, set) in new[] { (75, 65), (76, 67), (77, 66), (78, 68) }) Store(current, Value(set));
                     return Ack(Accepted);
                 case 0x78:
                     TimeProgram.Clear();
