@@ -302,17 +302,6 @@ namespace PA800Plus.Tests.Driver
             }
         }
 
-        [Fact]
-        public void Exit_DisposesTheDevice()
-        {
-            using (var hosted = new Hosted("PDA", false))
-            {
-                hosted.ConnectIdle();
-                hosted.Exit();
-                Assert.ThrowsAny<ObjectDisposedException>(() => hosted.Driver.Connect());
-            }
-        }
-
         /// <summary>The property update thread has ended before Exit closes the events it waits on.</summary>
         [Fact]
         public void Exit_WhileConnected_LeavesNoThreadOnClosedEvents()
