@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Mivotor.Chromeleon.StandIn;
 using NationalInstruments.NI4882;
 using Error = TORSANO.PA800PlusResources.Error;
