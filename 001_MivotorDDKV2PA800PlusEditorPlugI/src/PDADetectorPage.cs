@@ -146,7 +146,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
             foreach (ISymbolStep symbolStep in timeStep.SymbolSteps)
             {
               IPropertyStep propertyStep = symbolStep as IPropertyStep;
-              if (propertyStep != null && symbolStep.Symbol.Path.EndsWith(".Filter"))
+              if (propertyStep != null && symbolStep.Symbol.Path.EndsWith(".Filter") && symbolStep.Symbol.Path.StartsWith(m_currentMethod.SymbolTable.Child(m_editorPlugIn.Symbol.Name).Path + "."))
               {
                 (propertyStep.SymbolValue as INumericSymbolValue).Value = filterChanelValue.Value;
                 notSynchronizedHeadingChannels.RemoveAll(symbol => symbol.Path == symbolStep.Symbol.Path);
