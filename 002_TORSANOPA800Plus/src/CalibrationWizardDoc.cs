@@ -282,12 +282,13 @@ namespace TORSANO.PA800Plus
         internal bool AppendDataEnlarged(float[] pnData)
         {
             var nLength = pnData.Length;
+            m_mPDataBuffer.Clear();
             foreach (var dVal in pnData)
             {
                 m_mPDataBuffer.Add((float) Convert.ToInt32(dVal * 100000d));
             }
-            // The index is the size of this block, while the buffer keeps earlier blocks, so the
-            // return is true only on the first append.
+            // The index is the size of this block, and the buffer holds only this block, so the
+            // return is true when every value was stored.
             m_dataBufferIndex = nLength;
 
             if (!m_diagnosticDataDump) return m_mPDataBuffer.Count == nLength;
