@@ -73,11 +73,11 @@ namespace TORSANO.PA800Plus
                     //Get Manual CCF
                     if (m_calibrationCorrectionFactorChannel1Property != null)
                     {
-                        // float.Parse uses the current culture, so a reply written with '.' as
-                        // decimal separator can fail or misread on a machine with ',' as
-                        // separator; a FormatException is rethrown by the catch below.
-                        float ccf1 = float.Parse(m_communicationLayer.GetItem(255).ToString());
-                        float ccf2 = float.Parse(m_communicationLayer.GetItem(256).ToString());
+                        // float.Parse uses InvariantCulture, so a reply written with '.' as
+                        // decimal separator reads the same on any locale; a FormatException
+                        // is rethrown by the catch below.
+                        float ccf1 = float.Parse(m_communicationLayer.GetItem(255).ToString(), CultureInfo.InvariantCulture);
+                        float ccf2 = float.Parse(m_communicationLayer.GetItem(256).ToString(), CultureInfo.InvariantCulture);
                         Logger.Log(DebugLevel.Debug, string.Format("Intialize Manual CCF1={0},Manual CCF2={1}", ccf1, ccf2));
 
                         // Only the channel 1 property is null-checked; the channel 2 property is
