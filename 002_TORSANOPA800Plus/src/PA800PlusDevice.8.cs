@@ -535,10 +535,12 @@ namespace TORSANO.PA800Plus
             catch (ArgumentException e)
             {
                 Logger.LogError(DebugLevel.Info, $"ID={item.ID}, Name={itemName}, tempNamedValueString={tempNamedValueString}, exception={e}");
+                throw;
             }
             catch (FormatException e)
             {
                 Logger.LogError(DebugLevel.Info, $"ID={item.ID}, MinValue={item.MinValue}, MaxValue={item.MaxValue}, exception={e}");
+                throw;
             }
             catch (Exception e)
             {
