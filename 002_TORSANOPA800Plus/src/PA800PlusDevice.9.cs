@@ -387,11 +387,13 @@ namespace TORSANO.PA800Plus
             {
                 Logger.LogError(DebugLevel.Level1,
                     $"ID={item.ID}, Name={tempName}, tempNamedValueString={tempNamedValueString}, exception={ex}");
+                throw;
             }
             catch (FormatException ex)
             {
                 Logger.LogError(DebugLevel.Level1,
                     $"ID={item.ID}, MinValue={item.MinValue}, MaxValue={item.MaxValue}, exception={ex}");
+                throw;
             }
             catch (Exception ex)
             {
