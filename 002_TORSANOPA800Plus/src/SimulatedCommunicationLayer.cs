@@ -161,8 +161,11 @@ namespace TORSANO.PA800Plus
         public void Dispose()
         {
             Logger.LogInfo(DebugLevel.Min, string.Empty);
-            // After Dispose the events are closed. Any later Set or WaitOne on them throws
-            // ObjectDisposedException.
+            // Running fill and time-program loops are stopped and awaited first. After Dispose the
+            // events are closed. Any later Set or WaitOne on them throws ObjectDisposedException.
+            m_shouldStop.Set();
+            m_timeProgramThread?.Join();
+            m_fillDataThread?.Join();
             m_waitForReadyForInjectionEvent.Close();
             m_finishedLIFMethodEvent.Close();
             m_shouldStop.Close();
