@@ -295,6 +295,10 @@ namespace TORSANO.PA800PlusResources
             catch (Exception)
             {
                 AddAppenderToRepository(loggerName);
+                if (LogManager.GetRepository("repository_" + loggerName).GetAppenders().Length == 0)
+                {
+                    AddAppenderToLogger(loggerName, Path.Combine(GetPathName(), loggerName + ".log"));
+                }
                 // If the repository still does not exist, this throws out to the public Log
                 // methods, which swallow it and drop the message.
                 return LogManager.GetLogger("repository_" + loggerName, "logger_" + loggerName);
