@@ -17,7 +17,7 @@ namespace TORSANO.PA800Plus.Comm
         private const int ReadWaitTimeout = 10 * 1000;
         private const int WriteWaitTimeout = 10 * 1000;
         /// <summary>
-        /// Short wait used after aborting I/O, for the read callback to finish.
+        /// Short wait used after aborting I/O, for the read or write callback to finish.
         /// </summary>
         private const int AbortedReadWaitTimeout = 1000;
 
@@ -113,7 +113,8 @@ namespace TORSANO.PA800Plus.Comm
         public int NumberOfWriteTimeouts { get; private set; }
 
         /// <summary>
-        /// m_disposed is set first so Disconnect skips its wait on the handle that is closed next.
+        /// m_disposed is set first so Disconnect skips its wait. The handles are closed only after
+        /// Disconnect, so a callback fired by its abort can still signal them.
         /// Set releases any thread still blocked on a handle before it is closed.
         /// </summary>
         public void Dispose()
@@ -123,10 +124,10 @@ namespace TORSANO.PA800Plus.Comm
             {
                 m_disposed = true;
                 m_readWaitHandle.Set();
-                m_readWaitHandle.Close();
                 m_writeWaitHandle.Set();
-                m_writeWaitHandle.Close();
                 Disconnect();
+                m_readWaitHandle.Close();
+                m_writeWaitHandle.Close();
                 GC.SuppressFinalize(this);
             }
             catch (Exception exception)
@@ -1272,6 +1273,11 @@ namespace TORSANO.PA800Plus.Comm
                             NumberOfWriteTimeouts++;
                             Logger.LogError(DebugLevel.INFO, $"BeginWrite.Result={asyncResult}");
                             Logger.LogError(DebugLevel.INFO, $"Timeout of writeWaitHandle.WaitOne({WriteWaitTimeout} ms)");
+                            m_gpibDevice?.AbortAsynchronousIO();
+                            if (!m_writeWaitHandle.WaitOne(AbortedReadWaitTimeout))
+                            {
+                                Logger.LogError(DebugLevel.INFO, $"Timeout of writeWaitHandle.WaitOne({AbortedReadWaitTimeout} ms)");
+                            }
                         }
 
                         writeSucceeded = timeout;
