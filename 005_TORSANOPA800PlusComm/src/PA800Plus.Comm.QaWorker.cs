@@ -159,11 +159,13 @@ namespace TORSANO.PA800Plus.Comm
                         break;
                 }
 
-                // Spins until the request thread reports alive, so nothing below runs before it
-                // exists. This loop never yields the processor.
+                // Waits until the request thread reports alive, so nothing below runs before it
+                // exists. This loop yields the processor and ends if the thread has already ended.
                 do
                 {
-                } while (m_requestWorker.IsAlive == false);
+                    Thread.Yield();
+                } while (m_requestWorker.IsAlive == false &&
+                         (m_requestWorker.ThreadState & (ThreadState.Stopped | ThreadState.Aborted)) == 0);
 
                 // Nothing here runs when already connected or when m_comm is null. The method then
                 // returns false even though the thread was started.
