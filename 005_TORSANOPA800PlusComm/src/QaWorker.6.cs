@@ -125,11 +125,11 @@ namespace TORSANO.PA800Plus.Comm
                     }
                 }
 
-                // Every configuration reply ends by clearing the IsConnected flag on the comm
+                // Every configuration reply ends by setting the IsConnected flag on the comm
                 // object, whatever the reply held.
                 if (m_comm != null)
                 {
-                    m_comm.IsConnected = false;
+                    m_comm.IsConnected = true;
                 }
             }
             catch (Exception ex)
