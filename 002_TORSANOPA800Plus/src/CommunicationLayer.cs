@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using TORSANO.PA800Plus.Comm;
@@ -252,8 +253,8 @@ namespace TORSANO.PA800Plus
                     // restore path (cancel, failure, completion, reject) writes these saved values
                     // back. Parse throws if the item comes back null or as non-numeric text, and
                     // that exception reaches the caller.
-                    m_currentChannel1CCF = float.Parse(GetItem((int)Constants.LIFChannel1CCFItemId).ToString());
-                    m_currentChannel2CCF = float.Parse(GetItem((int)Constants.LIFChannel2CCFItemId).ToString());
+                    m_currentChannel1CCF = float.Parse(GetItem((int)Constants.LIFChannel1CCFItemId).ToString(), CultureInfo.InvariantCulture);
+                    m_currentChannel2CCF = float.Parse(GetItem((int)Constants.LIFChannel2CCFItemId).ToString(), CultureInfo.InvariantCulture);
                     Logger.LogInfo(DebugLevel.GENERAL,
                         $"Current CCF Channel 1 {m_currentChannel1CCF}, Channel 2 {m_currentChannel2CCF}");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.Symbols;
@@ -234,7 +235,7 @@ namespace TORSANO.PA800Plus
 								// percentage. For example, 1.00 against 1.25 gives 25, which is
 								// over 20 and shows the warning. A value that does not parse as a
 								// float throws, and the exception is logged and rethrown below.
-								double offsetPercentage = Math.Abs(float.Parse(m_communicationLayer.GetItem(255).ToString()) - arg.NewValue.Value) * 100;
+								double offsetPercentage = Math.Abs(float.Parse(m_communicationLayer.GetItem(255).ToString(), CultureInfo.InvariantCulture) - arg.NewValue.Value) * 100;
 								// Any accepted value within 20 percent clears the warning by
 								// writing an empty string, so the message always reflects the
 								// latest entry on either channel.
@@ -248,7 +249,7 @@ namespace TORSANO.PA800Plus
 							{
 								// This is the same 20 percent check as for channel 1, but against
 								// item 256.
-								double offsetPercentage = Math.Abs(float.Parse(m_communicationLayer.GetItem(256).ToString()) - arg.NewValue.Value) * 100;
+								double offsetPercentage = Math.Abs(float.Parse(m_communicationLayer.GetItem(256).ToString(), CultureInfo.InvariantCulture) - arg.NewValue.Value) * 100;
 								m_lifCalibrationWarningMessageProperty.Update((offsetPercentage > 20) ? Resources.LIF_Calibration_CCF_Warning : string.Empty);
 							}
 						}
