@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using PA800Plus.Tests.Method;
 using Mivotor.Chromeleon.StandIn;
 using NationalInstruments.NI4882;
 using Xunit;
@@ -302,9 +304,14 @@ namespace PA800Plus.Tests.Driver
             }
         }
 
-        /// <summary>The property update thread has ended before Exit closes the events it waits on.</summary>
-        [Fact]
-        public void Exit_WhileConnected_LeavesNoThreadOnClosedEvents()
+        /// <summary>
+        /// The property update thread, and the simulator's time program during a run, have ended
+        /// before Exit closes the events they wait on.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Exit_WhileConnected_LeavesNoThreadOnClosedEvents(bool running)
         {
             var faults = new List<object>();
             UnhandledExceptionEventHandler record = (sender, e) => faults.Add(e.ExceptionObject);
@@ -313,8 +320,16 @@ namespace PA800Plus.Tests.Driver
             {
                 hosted.Connect();
                 Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 37, 3000));
+                if (running)
+                {
+                    Assert.True(Hosted.WaitFor(() => hosted.Audit.Any(a => a.Contains("ready for operation")), 30000));
+                    var run = Methods.Run(hosted, Methods.Short, "SI:A1");
+                    Task.Run(() => run.Run());
+                    Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") == 33, 10000));   // RunPrep: equilibrating
+                    Assert.True(Hosted.WaitFor(() => hosted.Int("Device_State") != 33, 15000));   // the program's steps
+                }
                 hosted.Exit(disconnect: false);
-                Thread.Sleep(500);
+                Thread.Sleep(running ? 3500 : 500);
             }
             AppDomain.CurrentDomain.UnhandledException -= record;
             Assert.Empty(faults);
