@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using PA800Plus.Tests.Driver;
 using Mivotor.Chromeleon.StandIn;
 using Xunit;
@@ -149,6 +150,29 @@ namespace PA800Plus.Tests.Lif
                 Assert.True(hosted.Run("Set_LIF_CCF_Value", "Channel=1"));
 
                 Assert.True(Hosted.WaitFor(() => Ccf(hosted, 255) == 1.5f));
+            }
+        }
+
+        /// <summary>The instrument writes its factors with a dot, also to a host with a comma locale.</summary>
+        [Fact]
+        public void ManualCcf_OnACommaLocale_IsReadWithTheInstrumentsDecimalPoint()
+        {
+            var (defaultCulture, culture) = (CultureInfo.DefaultThreadCurrentCulture, Thread.CurrentThread.CurrentCulture);
+            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var hosted = new Hosted("LIF", false))
+                {
+                    hosted.Instrument.SetValue(255, "0.9");
+                    Connect(hosted, 0.9);
+                    Assert.True(hosted.Set("User_Manual_Calibration_Correction_Factor_Channel_1", "1.0"));
+                    Assert.Equal(string.Empty, Text(hosted, "LIF_Calibration_Warning_Message"));
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }
