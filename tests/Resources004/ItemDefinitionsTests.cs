@@ -33,7 +33,7 @@ namespace PA800Plus.Tests.Resources004
             Assert.Equal(items.Count, items.Select(it => it.ID).Distinct().Count());
             var missing = UsedIds.Where(id => Find(id) == null || string.IsNullOrEmpty(Find(id).Name) || string.IsNullOrEmpty(Find(id).Description));
             Assert.Empty(missing);
-            // The command parameter lists all resolve (002 PA800PlusDevice.8.cs builds commands from them).
+            // The command parameter lists all resolve (002 PA800PlusDevice.Commands.cs builds commands from them).
             Assert.All(Constants.RinseItemCollection.Concat(Constants.InjectionItemCollection)
                 .Concat(Constants.SeparateItemCollection).Concat(Constants.WaitItemCollection), id => Assert.NotNull(Find(id)));
         }
@@ -132,8 +132,8 @@ namespace PA800Plus.Tests.Resources004
         [Fact]
         public void RateAndGainListsHoldTheValuesTheDriverParses()
         {
-            // 002 Channels.cs reads the default rate as List[DefaultValue], 002 PA800PlusDevice.2.cs item 48
-            // as ints, and index 0 of the rates is "Off" (005 QaWorker.2.cs).
+            // 002 Channels.cs reads the default rate as List[DefaultValue], 002 PA800PlusDevice.Create.cs item 48
+            // as ints, and index 0 of the rates is "Off" (005 QaWorker.CommandsAndConversions.cs).
             foreach (var id in new long[] { 69, 70 })
             {
                 var item = Find(id);
