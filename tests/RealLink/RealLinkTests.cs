@@ -151,7 +151,7 @@ namespace PA800Plus.Tests.RealLink
             }
         }
 
-        /// <summary>Each level of the instrument's service messages (004 Error table) audited by its meaning.</summary>
+        /// <summary>Each level of the instrument's service messages (the Error table of TORSANO.PA800PlusResources) audited by its meaning.</summary>
         [Theory]
         [InlineData(1, "[Info]")]         // Information
         [InlineData(23, "[Warning]")]     // Skip

@@ -4,11 +4,11 @@ using TORSANO.PA800PlusResources;
 using TORSANO.PA800PlusResources.Enums;
 using Xunit;
 
-namespace PA800Plus.Tests.Resources004
+namespace PA800Plus.Tests.PA800PlusResources
 {
     public class ItemDefinitionsTests
     {
-        // Ids the driver (002), the link (005) and the editor (001) look up in the item table.
+        // Ids the driver, the link and the editor look up in the item table.
         private static readonly long[] UsedIds =
         {
             1, 4, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24, 25, 26, 28, 29, 30, 31, 32,
@@ -33,7 +33,7 @@ namespace PA800Plus.Tests.Resources004
             Assert.Equal(items.Count, items.Select(it => it.ID).Distinct().Count());
             var missing = UsedIds.Where(id => Find(id) == null || string.IsNullOrEmpty(Find(id).Name) || string.IsNullOrEmpty(Find(id).Description));
             Assert.Empty(missing);
-            // The command parameter lists all resolve (002 PA800PlusDevice.Commands.cs builds commands from them).
+            // The command parameter lists all resolve (PA800PlusDevice.Commands.cs builds commands from them).
             Assert.All(Constants.RinseItemCollection.Concat(Constants.InjectionItemCollection)
                 .Concat(Constants.SeparateItemCollection).Concat(Constants.WaitItemCollection), id => Assert.NotNull(Find(id)));
         }
@@ -82,7 +82,7 @@ namespace PA800Plus.Tests.Resources004
         }
 
         [Theory]
-        // 002 Channels.cs strips the channel suffix; 001 binds "<signal>.Filter" etc.
+        // Channels.cs strips the channel suffix; the editor binds "<signal>.Filter" etc.
         [InlineData(97, "Filter")]
         [InlineData(175, "Filter")]
         [InlineData(176, "Filter")]
@@ -132,8 +132,8 @@ namespace PA800Plus.Tests.Resources004
         [Fact]
         public void RateAndGainListsHoldTheValuesTheDriverParses()
         {
-            // 002 Channels.cs reads the default rate as List[DefaultValue], 002 PA800PlusDevice.Create.cs item 48
-            // as ints, and index 0 of the rates is "Off" (005 QaWorker.CommandsAndConversions.cs).
+            // Channels.cs reads the default rate as List[DefaultValue], PA800PlusDevice.Create.cs item 48
+            // as ints, and index 0 of the rates is "Off" (QaWorker.CommandsAndConversions.cs).
             foreach (var id in new long[] { 69, 70 })
             {
                 var item = Find(id);

@@ -5,7 +5,7 @@ using TORSANO.PA800PlusResources;
 using Xunit;
 using Resources = TORSANO.PA800PlusResources.Properties.Resources;
 
-namespace PA800Plus.Tests.Resources004
+namespace PA800Plus.Tests.PA800PlusResources
 {
     public class ResourceTextTests
     {
