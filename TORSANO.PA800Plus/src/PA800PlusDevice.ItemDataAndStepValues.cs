@@ -308,7 +308,7 @@ namespace TORSANO.PA800Plus
         /// </summary>
         private float GetCommandStepTime(ICommandStep commandStep, ref bool timeProgramTimeZeroPassed)
         {
-            float itemTime = (float)Convert.ToSingle(commandStep.Retention.Minutes);
+            float itemTime = Convert.ToSingle(commandStep.Retention.Minutes);
 
             try
             {
@@ -319,7 +319,7 @@ namespace TORSANO.PA800Plus
                     case (long)Constants.SeparateItemId:            // 42
                         // the command has to be executed at time zero
                         timeProgramTimeZeroPassed = true;
-                        itemTime = (float)Convert.ToSingle(commandStep.Retention.Minutes);
+                        itemTime = Convert.ToSingle(commandStep.Retention.Minutes);
                         break;
                     case (long)Constants.AutoZeroItemId:   // 1
                     case (long)Constants.RinseItemId:        // 16
@@ -328,7 +328,7 @@ namespace TORSANO.PA800Plus
                         // those after time zero are timed.
                         if (timeProgramTimeZeroPassed)
                         {
-                            itemTime = (float)Convert.ToSingle(commandStep.Retention.Minutes);
+                            itemTime = Convert.ToSingle(commandStep.Retention.Minutes);
                         }
                         else
                         {

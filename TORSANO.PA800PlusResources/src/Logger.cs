@@ -99,7 +99,7 @@ namespace TORSANO.PA800PlusResources
                     MethodBase callingMethod = new StackFrame(1, false).GetMethod();
                     StringBuilder stringBuilder = new StringBuilder();
                     if (callingMethod.DeclaringType != null)
-                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", (object)callingMethod.DeclaringType.FullName, (object)callingMethod.Name, (object)Thread.CurrentThread.Name, (object)Thread.CurrentThread.ManagedThreadId);
+                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", callingMethod.DeclaringType.FullName, callingMethod.Name, Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
                     // When the caller has no reflected type, the empty name still gives the
                     // repository "repository_" and the logger "logger_".
                     string loggerName = string.Empty;
@@ -132,7 +132,7 @@ namespace TORSANO.PA800PlusResources
                     MethodBase callingMethod = new StackFrame(1, false).GetMethod();
                     StringBuilder stringBuilder = new StringBuilder();
                     if (callingMethod.DeclaringType != null)
-                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", (object)callingMethod.DeclaringType.FullName, (object)callingMethod.Name, (object)Thread.CurrentThread.Name, (object)Thread.CurrentThread.ManagedThreadId);
+                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", callingMethod.DeclaringType.FullName, callingMethod.Name, Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
                     string loggerName = string.Empty;
                     if (callingMethod.ReflectedType != null)
                     {
@@ -161,7 +161,7 @@ namespace TORSANO.PA800PlusResources
                     MethodBase callingMethod = new StackFrame(1, false).GetMethod();
                     StringBuilder stringBuilder = new StringBuilder();
                     if (callingMethod.DeclaringType != null)
-                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", (object)callingMethod.DeclaringType.FullName, (object)callingMethod.Name, (object)Thread.CurrentThread.Name, (object)Thread.CurrentThread.ManagedThreadId);
+                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", callingMethod.DeclaringType.FullName, callingMethod.Name, Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
                     string loggerName = string.Empty;
                     if (callingMethod.ReflectedType != null)
                     {
@@ -191,7 +191,7 @@ namespace TORSANO.PA800PlusResources
                     MethodBase callingMethod = new StackFrame(1, false).GetMethod();
                     StringBuilder stringBuilder = new StringBuilder();
                     if (callingMethod.DeclaringType != null)
-                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", (object)callingMethod.DeclaringType.FullName, (object)callingMethod.Name, (object)Thread.CurrentThread.Name, (object)Thread.CurrentThread.ManagedThreadId);
+                        stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} - ", callingMethod.DeclaringType.FullName, callingMethod.Name, Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
                     string loggerName = string.Empty;
                     if (callingMethod.ReflectedType != null)
                     {
@@ -224,7 +224,7 @@ namespace TORSANO.PA800PlusResources
                 MethodBase callingMethod = new StackFrame(1, false).GetMethod();
                 StringBuilder stringBuilder = new StringBuilder();
                 if (callingMethod.DeclaringType != null)
-                    stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} XML - ", (object)callingMethod.DeclaringType.FullName, (object)callingMethod.Name, (object)Thread.CurrentThread.Name, (object)Thread.CurrentThread.ManagedThreadId);
+                    stringBuilder.AppendFormat("{0}.{1} - '{2}' {3} XML - ", callingMethod.DeclaringType.FullName, callingMethod.Name, Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
                 string loggerName = string.Empty;
                 if (callingMethod.ReflectedType != null)
                 {
