@@ -139,6 +139,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
       // handlers pass "Value" to match.
       if (filterChanelValue != null && e.PropertyName == nameof(filterChanelValue.Value))
       {
+        string devicePathPrefix = m_currentMethod.SymbolTable.Child(m_editorPlugIn.Symbol.Name).Path + ".";
         foreach (ITimeStep timeStep in m_currentMethod.Stages.GetStage(SeparationMethodStage.InstrumentConfiguration).TimeSteps)
         {
           if (filterChanelValue.Value != null)
@@ -146,7 +147,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn
             foreach (ISymbolStep symbolStep in timeStep.SymbolSteps)
             {
               IPropertyStep propertyStep = symbolStep as IPropertyStep;
-              if (propertyStep != null && symbolStep.Symbol.Path.EndsWith(".Filter") && symbolStep.Symbol.Path.StartsWith(m_currentMethod.SymbolTable.Child(m_editorPlugIn.Symbol.Name).Path + "."))
+              if (propertyStep != null && symbolStep.Symbol.Path.EndsWith(".Filter") && symbolStep.Symbol.Path.StartsWith(devicePathPrefix))
               {
                 (propertyStep.SymbolValue as INumericSymbolValue).Value = filterChanelValue.Value;
                 notSynchronizedHeadingChannels.RemoveAll(symbol => symbol.Path == symbolStep.Symbol.Path);
