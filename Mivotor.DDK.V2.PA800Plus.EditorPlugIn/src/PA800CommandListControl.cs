@@ -397,7 +397,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                 this.InjectPreparationTimeStage.TimeSteps.First().SymbolSteps.Add(waitStep);
             }
             else {
-                this.InjectPreparationTimeStage.TimeSteps.Insert(0, MethodTime.Zero);
+                this.InjectPreparationTimeStage.TimeSteps.Insert(0, MethodTime.Zero).SymbolSteps.Add(waitStep);
             }
         }
 
@@ -458,7 +458,7 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
                     this.RunTimeStage.TimeSteps.First().SymbolSteps.Add(separateStep);
                 }
                 else {
-                    this.RunTimeStage.TimeSteps.Insert(0, MethodTime.Zero);
+                    this.RunTimeStage.TimeSteps.Insert(0, MethodTime.Zero).SymbolSteps.Add(separateStep);
                 }
             }
             catch (Exception e) {
@@ -1109,8 +1109,8 @@ namespace Mivotor.DDK.V2.PA800Plus.EditorPlugIn {
 
         /// <summary>
         /// In Edit mode, an End step and a Separate step with starting values are added once per
-        /// control instance. Each flag is set even when the symbol is missing or the step found no
-        /// time step, so a later page entry does not retry.
+        /// control instance. Each flag is set even when the symbol is missing or End found no
+        /// StopRun time step, so a later page entry does not retry.
         /// </summary>
         private void Component_PageEnterEvent(object sender, PageEnterArgs e) {
             Logger.LogInfo(DebugLevel.Normal, string.Empty);

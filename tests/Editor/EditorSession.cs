@@ -26,7 +26,8 @@ namespace PA800Plus.Tests.Editor
         public readonly Form Form = new Form();
         public readonly List<string> Messages = new List<string>();
 
-        public EditorSession(string detector, double runTime = 10)
+        /// <param name="prepare">Runs on the new method before the pages open it.</param>
+        public EditorSession(string detector, double runTime = 10, System.Action<EditMethod> prepare = null)
         {
             var driver = new TORSANO.PA800Plus.Driver();
             driver.Configuration = driver.Configuration.Replace(">PDA<", ">" + detector + "<");
@@ -36,6 +37,7 @@ namespace PA800Plus.Tests.Editor
             new PlugIn().Initialize(PlugIn);
             CustomErrorMessage.Display = (title, text) => Messages.Add(text);
             Method = PlugIn.NewMethod(runTime);
+            prepare?.Invoke(Method);
             PlugIn.Open(Method);
             var tabs = new TabControl { Dock = DockStyle.Fill };
             foreach (var page in PlugIn.Pages)

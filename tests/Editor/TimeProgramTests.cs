@@ -118,6 +118,22 @@ namespace PA800Plus.Tests.Editor
             }
         }
 
+        /// <summary>A method whose Run and InjectPreparation stages hold no time step gets one at 0 for Separate and for Wait.</summary>
+        [Fact]
+        public void StagesWithoutTimeSteps_GetOneAtZeroForSeparateAndWait()
+        {
+            void Empty(EditMethod m, SeparationMethodStage stage) =>
+                EditorSession.Field<System.Collections.Generic.List<ITimeStep>>(m.Stages.GetStage(stage).TimeSteps, "m_steps").Clear();
+            using (var s = new EditorSession("UV", prepare: m => { Empty(m, SeparationMethodStage.Run); Empty(m, SeparationMethodStage.InjectPreparation); }))
+            {
+                Assert.Equal("Separate", s.Steps(SeparationMethodStage.Run).Single().Symbol.Name);
+                var combo = s.Ctl<ComboBox>("commandsComboBox");
+                combo.SelectedItem = combo.Items.Cast<Mivotor.Chromeleon.DDK.V2.Symbols.Client.ISymbol>().First(c => c.Path == "Wait");
+                s.Command(null, "0");
+                Assert.Equal("Wait", s.Steps(SeparationMethodStage.InjectPreparation).Single().Symbol.Name);
+            }
+        }
+
         /// <summary>A command typed for a time that has a Run time step goes there, also while a StopRun step is selected.</summary>
         [Fact]
         public void Insert_AtExistingTime_WithEndSelected_LandsAtTypedTime()
