@@ -279,7 +279,7 @@ namespace TORSANO.PA800Plus
 
                         // Samples from an earlier run are dropped so the step analysis only sees
                         // this run's signal.
-                        m_calibrationData.Clear();
+                        lock (m_calibrationData) m_calibrationData.Clear();
                         // The events are manual-reset and may still be signaled from a previous
                         // run or cancel. Without the reset, the waits in the worker threads would
                         // return at once.
@@ -294,6 +294,9 @@ namespace TORSANO.PA800Plus
                     }
 
                     Logger.LogError(DebugLevel.GENERAL, "Set CCF = 1 for channels failed");
+                    // A channel that took the reference factor gets its saved factor back.
+                    SetCCFValueForChannel(1, m_currentChannel1CCF);
+                    SetCCFValueForChannel(2, m_currentChannel2CCF);
                     ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
                     return false;
                 }
@@ -419,10 +422,9 @@ namespace TORSANO.PA800Plus
             catch (Exception ex)
             {
                 Logger.LogError(DebugLevel.GENERAL, ex.Message ?? "");
+                // Not rethrown: this is a worker thread with no handler above it. Listeners hear of
+                // the failure through the FAILED status.
                 ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
-                // The rethrow happens on a worker thread with no handler above it. Listeners are
-                // notified first through the FAILED status.
-                throw;
             }
             finally
             {
@@ -480,31 +482,33 @@ namespace TORSANO.PA800Plus
                                                 lIfCalibrationMethod.SeparateDuration);
 
                             // m_calibrationData is filled by GetXgmData on whichever thread calls
-                            // it. This read is not synchronized with those adds.
-                            if (m_calibrationData.Any())
+                            // it, maybe still now; the analysis reads a copy taken under its lock.
+                            List<XgmData> calibrationData;
+                            lock (m_calibrationData) calibrationData = m_calibrationData.ToList();
+                            if (calibrationData.Any())
                             {
                                 var rawData = new List<float>();
                                 // Only the earliest points by timeTick are kept when there are too
                                 // many, so the analysis window starts at the beginning of the run.
                                 // The shorter branch keeps the order in which the samples arrived.
-                                if (m_calibrationData.Count > dataPointsNeeded)
+                                if (calibrationData.Count > dataPointsNeeded)
                                 {
                                     Logger.LogInfo(DebugLevel.GENERAL,
-                                        $"There are {m_calibrationData.Count} data points for Channel {m_lifDetectorChannel}, but only first ({dataPointsNeeded}) points would be used.");
+                                        $"There are {calibrationData.Count} data points for Channel {m_lifDetectorChannel}, but only first ({dataPointsNeeded}) points would be used.");
                                     // A channel other than 1 or 2 leaves rawData empty, and the
                                     // wizard is then given an empty array.
                                     if (m_lifDetectorChannel == 1)
                                     {
                                         // Raw channel counts are divided by 2^21 (2097152), so for
                                         // example a count of 4194304 becomes 2.0.
-                                        rawData.AddRange(m_calibrationData.OrderBy(d => d.timeTick)
+                                        rawData.AddRange(calibrationData.OrderBy(d => d.timeTick)
                                             .Take(dataPointsNeeded)
                                             .Select(d => (float)(d.channel1 / m_powerFactor))
                                             .ToArray());
                                     }
                                     else if (m_lifDetectorChannel == 2)
                                     {
-                                        rawData.AddRange(m_calibrationData.OrderBy(d => d.timeTick)
+                                        rawData.AddRange(calibrationData.OrderBy(d => d.timeTick)
                                             .Take(dataPointsNeeded)
                                             .Select(d => (float)(d.channel2 / m_powerFactor))
                                             .ToArray());
@@ -513,14 +517,14 @@ namespace TORSANO.PA800Plus
                                 else
                                 {
                                     Logger.LogInfo(DebugLevel.GENERAL,
-                                        $"There are ({m_calibrationData.Count}) data points for Channel {m_lifDetectorChannel}.");
+                                        $"There are ({calibrationData.Count}) data points for Channel {m_lifDetectorChannel}.");
                                     if (m_lifDetectorChannel == 1)
                                     {
-                                        rawData.AddRange(m_calibrationData.Select(d => (float)(d.channel1 / m_powerFactor)).ToArray());
+                                        rawData.AddRange(calibrationData.Select(d => (float)(d.channel1 / m_powerFactor)).ToArray());
                                     }
                                     else if (m_lifDetectorChannel == 2)
                                     {
-                                        rawData.AddRange(m_calibrationData.Select(d => (float)(d.channel2 / m_powerFactor)).ToArray());
+                                        rawData.AddRange(calibrationData.Select(d => (float)(d.channel2 / m_powerFactor)).ToArray());
                                     }
                                 }
 
@@ -638,7 +642,6 @@ namespace TORSANO.PA800Plus
             {
                 Logger.LogError(DebugLevel.GENERAL, ex.Message ?? "");
                 ChangeLIFCalibrationStatus(LIFCalibrationStatus.Failed, Resources.LIF_Calibration_Failed);
-                throw;
             }
             finally
             {
@@ -831,7 +834,7 @@ namespace TORSANO.PA800Plus
             // buffered.
             if (m_lifCalibrationStatus == LIFCalibrationStatus.Running && status && !endOfData)
             {
-                m_calibrationData.Add(data);
+                lock (m_calibrationData) m_calibrationData.Add(data);
             }
 
             // End of data signals the calibration wait whether or not a calibration is running.
